@@ -1,0 +1,8 @@
+namespace Bravolia.Audit.Compression
+{
+    public enum CompressOption
+    {
+        TargetOnly,
+        All
+    }
+}

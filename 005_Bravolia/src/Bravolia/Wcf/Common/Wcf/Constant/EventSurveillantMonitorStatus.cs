@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace Bravolia.Audit
+{
+	[DataContract(Namespace="wcf")]
+	public enum EventSurveillantMonitorStatus
+	{					
+		[EnumMember(Value="Running")] Running = 0,		
+		[EnumMember(Value="Stopping")] Stopping = 1
+	}
+}

@@ -1,0 +1,8 @@
+namespace Bravolia.Audit
+{
+    public enum StorageType
+    {
+        Local,
+        Network
+    }
+}
