@@ -24,8 +24,15 @@ namespace Common.license
 
         public LicensePropertyAttribute(string version, PropertyType propType)
         {
-            PropertyType = propType;
+            PropertyType = propType == PropertyType.TEXT ? PropertyType.INFORMATION
+                : propType == PropertyType.NUMBER ? PropertyType.LIMITATION
+                : propType == PropertyType.FLAG ? PropertyType.PERMISSION : propType;
             Version = version;
+        }
+
+        public LicensePropertyAttribute(string version)
+            : this(version, PropertyType.INFORMATION)
+        {
         }
     }
 }

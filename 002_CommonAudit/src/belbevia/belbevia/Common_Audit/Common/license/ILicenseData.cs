@@ -11,6 +11,12 @@ namespace Common.license
     {
         INFORMATION,
         LIMITATION,
-        PERMISSION
+        PERMISSION,
+        // LicenseInfoBean の名前：LicensePropertyAttribute で上の値に読み替える
+        TEXT,
+        NUMBER,
+        FLAG,
+        // LMCache の名前：ToString().ToLower() は同じ "information"
+        Information = INFORMATION
     }
 }

@@ -29,6 +29,24 @@ namespace Common.license
         [LisenceErrMsgAttribute("Defaultデータ有効期限範囲外です")]
         OutOfRangeDefaultData = 12,
         [LisenceErrMsgAttribute("ライセンスファイルが不正です")]
-        InvalidLicenseFile = 13
+        InvalidLicenseFile = 13,
+
+        // エージェント（LicenseManager）とLicenseInfoBeanが使う名前
+        NORMAL = None,
+        SUCCESS = None,
+        EXTRA_DAT = InvalidExtraData,
+        EXPIRE_LICENSE = OutOfRangeExtraData,
+        INVALID_NODEID = InvalidNode,
+        NODE_NOT_MATCH = InvalidNode,
+        STATUS_DAT = InvalidStatus,
+        UNSUPPORTED_STATUS_SAVE_TIME = DisappearLastCheckDate,
+        UNSUPPORTED_LICENSE_START_DATE = DisappearLastConfirmDate,
+        UNSUPPORTED_LICENSE_END_DATE = DisappearLastWarnDate,
+        NEXT_BOOT_DATE = InvalidLastCheckDateFromConfirm,
+        NEXT_BOOT_DATE_END = InvalidLastCheckDateFromWarn,
+        START_END_DATE = InvalidLastConfirmDate,
+        DEFAULT_DAT = InvalidDefaultData,
+        EXPIRE_DEFAULT_LICENSE = OutOfRangeDefaultData,
+        NO_USE_LICENSE = InvalidLicenseFile
     }
 }
