@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using PrivilegeClass;
 using Common;
