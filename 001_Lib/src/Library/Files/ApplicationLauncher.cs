@@ -42,7 +42,7 @@ namespace Common {
       arguments = args;
     }
 
-    private static string toLocalPath(string exe) {
+    internal static string toLocalPath(string exe) {
       if (Path.DirectorySeparatorChar == '\\') return exe;
       string path = exe.Replace('\\', Path.DirectorySeparatorChar);
       if (!File.Exists(path) && path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) {
@@ -110,6 +110,20 @@ namespace Common {
 
     public int getExitCode() {
       return process.ExitCode;
+    }
+
+    /// <summary>start済みか（ApplicationManager用）</summary>
+    internal bool IsStarted {
+      get { return process != null; }
+    }
+
+    /// <summary>起動したプロセスが動いているか（ApplicationManager用。起動失敗・Dispose後はfalse）</summary>
+    internal bool isExecuting() {
+      try {
+        return process != null && !process.HasExited;
+      } catch (InvalidOperationException) {
+        return false;
+      }
     }
 
     public void stop() {
