@@ -1,5 +1,4 @@
 using Common;
-using Common.audit;
 using Common.eventlog;
 using Bravolia.Audit.DB;
 using System;

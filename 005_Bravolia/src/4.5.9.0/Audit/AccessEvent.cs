@@ -1,5 +1,4 @@
 using Common;
-using Common.audit;
 using Common.eventlog;
 using System;
 using System.IO;
@@ -17,7 +16,7 @@ namespace Bravolia.Audit
   [DataContractAttribute()]  // ※外部von公開
   [Serializable]
   [Obsolete("ShareContentAccessを参考に、各種対応が必要", true)]
-  public class FileAccess : AuditEvent {
+  public abstract class FileAccessEvent : AuditEvent {
 
     public string object_server {
       get;
@@ -92,7 +91,7 @@ namespace Bravolia.Audit
   #endif
   [Serializable]
   [Obsolete("ShareContentAccessを参考に、各種対応が必要", true)]
-  public class FileCopy : AuditEvent {
+  public abstract class FileCopy : AuditEvent {
 
     #region コピー元
     public string source_handle_id {

@@ -21,7 +21,7 @@ namespace Bravolia.Audit.Message
 
         private static readonly ILogger logger = LogManager.GetLogger();
 
-        public static String createSubject(String baseSbj, bool? isError)
+        public static String createSubject(String baseSbj, bool? isError = null)
         {
             StringBuilder subject = new StringBuilder(baseSbj);
             subject.Append("（").Append(Environment.MachineName).Append("）");

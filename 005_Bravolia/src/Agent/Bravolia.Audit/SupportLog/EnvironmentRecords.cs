@@ -396,7 +396,7 @@ namespace Bravolia.Audit.SupportLog
                     + "\t" + fileEnum.Current.LastWriteTime;
                 if (isWriteHash)
                 {
-                    Current += "\t" + Common.crypto.HashConverter.ComputeHashStr(Common.crypto.AlgorithmName.Atcual, fileEnum.Current.FullName);
+                    Current += "\t" + Common.crypto.HashConverter.ComputeHashStr(Common.crypto.AlgorithmName.SHA256, fileEnum.Current.FullName);
                 }
             }
             return hasValue;

@@ -46,7 +46,7 @@ namespace Bravolia.Audit.Wcf
         /// </summary>
         public class LicenseChecker : ICallContextInitializer
         {
-            public object BeforeInvoke(InstanceContext instanceContext, IClientChannel channel, Message message)
+            public object BeforeInvoke(InstanceContext instanceContext, IClientChannel channel, System.ServiceModel.Channels.Message message)
             {
                 String failureMessage = null;
                 try

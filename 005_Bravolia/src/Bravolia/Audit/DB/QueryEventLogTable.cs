@@ -1,4 +1,3 @@
-using Common.Audit.EventLog;
 using System;
 using System.Linq;
 
@@ -25,8 +24,8 @@ namespace Bravolia.Audit.DB
         static string colStr = DBQueryUtil.getPropertyStr(typeof(EventLogTableBean), "");
         public static String SelectAll = "select " + colStr + " from " + TableName;
         // ログ追加中は、statusは0から
-        public static String SelectByActive = SelectAll + " where data_status>" + ((int)Common.Audit.EventLog.PublicStatus.NotYet).ToString() + " order by start_date";
-        public static String SelectByActiveTableType = SelectAll + " where table_type=@table_type and data_status>" + ((int)Common.Audit.EventLog.PublicStatus.NotYet).ToString() + " order by start_date";
+        public static String SelectByActive = SelectAll + " where data_status>" + ((int)EventLogTableDataStatus.Unused).ToString() + " order by start_date";
+        public static String SelectByActiveTableType = SelectAll + " where table_type=@table_type and data_status>" + ((int)EventLogTableDataStatus.Unused).ToString() + " order by start_date";
         public static String SelectByPrimaryKey = SelectAll + " where table_type=@table_type and table_number=@table_number";
         public static String SelectToBackup = SelectAll + " where data_status=@data_status and table_number<=@table_number order by table_number";
         public static String SelectToArc = SelectAll + " where data_status=@data_status and arc_flag<=@arc_flag and table_number<=@table_number order by table_number";

@@ -5,7 +5,6 @@ using System.Text;
 using System.ServiceModel;
 using Common;
 using Common.http;
-using AgentServerService;
 using System.IO;
 using Common.license;
 using Common.wcf;
@@ -17,7 +16,6 @@ using Bravolia.Audit.IO;
 using Bravolia.Audit.Message;
 using Bravolia.Audit.Compression;
 using Bravolia.Audit.Firewall;
-using Bravolia.Audit.ProxyRelay;
 
 namespace Bravolia.Audit.Wcf
 {
@@ -1023,7 +1021,7 @@ namespace Bravolia.Audit.Wcf
                             searchConditions.subject_group_namesList,
                             searchConditions.subject_group_names_detail_condition,
                             searchConditions.getAccessList(),//アクセス種類
-                            searchConditions.keywords,//キーワード
+                            (long)searchConditions.keywords,//キーワード
                             searchTargetInfo.AuditLogID,
                             searchTargetInfo.IsAfterSpecifiedID,
                             searchTargetInfo.EventLogTableNumber,
@@ -2341,7 +2339,7 @@ namespace Bravolia.Audit.Wcf
                 {
                     agent.beginTransaction();
                     AttackDetectionStatus stat = agent.getAttackDetectionStatus(target.detect_id);
-                    if (stat == AttackDetectionStatus.NotFound)
+                    if (stat == AttackDetectionStatus.None)
                     {
                         throw ErrorInfo.createFault("02", String.Format("該当する攻撃検知が見つかりません。{0} {1}", target.account_id, target.address));
                     }
@@ -2398,7 +2396,7 @@ namespace Bravolia.Audit.Wcf
                 {
                     agent.beginTransaction();
                     AttackDetectionStatus stat = agent.getAttackDetectionStatus(target.detect_id);
-                    if (stat == AttackDetectionStatus.NotFound)
+                    if (stat == AttackDetectionStatus.None)
                     {
                         throw ErrorInfo.createFault("02", String.Format("該当する攻撃検知が見つかりません。{0} {1}", target.account_id, target.address));
                     }

@@ -144,7 +144,7 @@ namespace Bravolia.Audit.DB
                     return false;
                 }
                 // ハッシュチェック
-                if (!string.IsNullOrEmpty(hash) && !HashConverter.ComputeHashStr(AlgorithmName.Sha256 , dfpath).Equals(hash))
+                if (!string.IsNullOrEmpty(hash) && !HashConverter.ComputeHashStr(AlgorithmName.SHA256, dfpath).Equals(hash))
                 {
                     log.WriteLine(DateTime.Now.ToString("o") + " ダンプファイルが破損しています：" + dfpath);
                     return false;

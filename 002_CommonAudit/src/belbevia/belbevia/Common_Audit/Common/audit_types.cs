@@ -29,6 +29,24 @@ namespace Common.eventlog
         Execute,
         DeleteChild,
         ReadAttributes,
-        WriteAttributes
+        WriteAttributes,
+
+        // 他の部品が使う名前（呼び出し元のコメントの番号の値）
+        DeleteFile = Delete,
+        DataRead = ReadData,
+        DataWrite = WriteData,
+        CreateFile = WriteData,
+        CreateFolder = AppendData,
+        WriteExtentdedAttributes = WRITE_OWNER,
+        ApplyACL = synchronize,
+        Change = ACCESS_SYS_SEC,
+        readDACL = ReadEA,
+        writeDACL = WriteEA,
+        readOWNER = Execute,
+        writeOWNER = ReadAttributes,
+        readCentralPolicy = WriteAttributes,
+        共有フォルダ読取り = ReadData,
+        共有フォルダ書込み = WriteData,
+        ファイル削除 = Delete
     }
 }

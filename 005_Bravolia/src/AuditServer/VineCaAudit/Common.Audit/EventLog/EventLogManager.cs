@@ -50,20 +50,20 @@ namespace Bravolia.Audit
         /// <param name="baseList">検索する対象</param>
         /// <param name="existGap">検索期間に連続性がない場合</param>
         /// <returns></returns>
-        public static List<EventLogTableBean> AbstractionEffectiveTable(List<EventLogTableBean> baseList, ref bool existGap) {
+        public static List<EventLogTableBean> AbstractionEffectiveTable(List<EventLogTableBean> baseList, out bool existGap) {
+            existGap = false;
             List<EventLogTableBean> result = new List<EventLogTableBean>(baseList.Count);
             bool breakPoint = false;
             foreach (EventLogTableBean next in baseList)
             {
                 switch (next.DataStatus) {
-                    case EventLogTableDataStatus.Normal:
+                    case EventLogTableDataStatus.DuringRecording: case EventLogTableDataStatus.Recorded:
                         if (breakPoint) {
                             existGap = true;
                         }
                         result.Add(next);
                         break;
                     case EventLogTableDataStatus.Restored:
-                    case EventLogTableDataStatus.ManagedRestored:
                         if (breakPoint) {
                             existGap = true;
                         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Bravolia.Audit.Wcf;
-using Bravolia.Audit.Wcf.Data;
 
 namespace Bravolia.Audit
 {
