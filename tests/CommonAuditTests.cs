@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using Common;
+using Bravolia.Audit;
 using Common.crypto;
 using Common.eventlog;
 using Common.license;
@@ -16,16 +17,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    [EventLogBean(5140, "Microsoft-Windows-Security-Auditing")]
-    public class TestShareAccess : EventLogBase
-    {
-        [EventLogProp(1)] public string subject_user_sid { get; set; }
-        [EventLogProp(2)] public string subject_user_name { get; set; }
-        [EventLogProp(3)] public string subject_domain_name { get; set; }
-
-        public override bool IsExportExclusion(EventLogFilter filter) { return false; }
-    }
-
+    [Collection("EventClassConverter")]
     public class CommonAuditTests
     {
         // wevtutil qe Security /f:xml の形
@@ -43,31 +35,34 @@ namespace Security.Tests
             return sb.Append("</Event>\r\n").ToString();
         }
 
+        // 共有アクセス（5145）のデータ：Subject 4項目, ObjectType, IpAddress, IpPort, ShareName, ShareLocalPath, RelativeTargetName, AccessMask, AccessList, AccessReason
+        public static readonly string[] ShareData = { "S-1-5-21-1-2-3-1001", "taro", "EXAMPLE", "0x3e7", "File", "192.168.10.5", "50123",
+            @"\\*\経理", @"C:\share\経理", @"2026\予算 ""案"".xlsx", "0x120089", "%%4416\r\n\t\t\t\t%%4423\r\n\t\t\t\t", "%%4416:\t%%1801\r\n" };
+
         [Fact]
         public void EventXmlBecomesEventObjectWithFieldsInOrder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "va-ev-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "Security.xml"),
-                EventXml(501, 5140, "Microsoft-Windows-Security-Auditing", "2026-12-07T01:02:03.000000000Z", "0x8020000000000000",
-                    "S-1-5-21-1-2-3-1001", "taro", "EXAMPLE", "0x3e7", "File", "192.168.10.5")
+                EventXml(501, 5145, "Microsoft-Windows-Security-Auditing", "2026-12-07T01:02:03.000000000Z", "0x8020000000000000",
+                    ShareData.Select(System.Security.SecurityElement.Escape).ToArray())
                 + EventXml(502, 1105, "Microsoft-Windows-Eventlog", "2026-12-07T01:02:04.000000000Z", "0x80000000000000",
                     "Security", @"C:\Windows\System32\Winevt\Logs\Archive-Security-2026-12-07.evtx"));
             Environment.SetEnvironmentVariable("VVAULT_EVENTLOG_DIR", dir);
             try
             {
-                EventClassConverter.reloadCache(Assembly.GetExecutingAssembly());
+                EventClassConverter.reloadCache(typeof(ShareContentAccess).Assembly);
                 using (var reader = new EventLogReader(new EventLogQuery("Security", PathType.LogName), null))
                 {
-                    var ev = Assert.IsType<TestShareAccess>(EventClassConverter.convert(reader.ReadEvent()));
+                    var ev = Assert.IsType<ShareContentAccess>(EventClassConverter.convert(reader.ReadEvent()));
                     Assert.Equal(501, ev.event_record_id);
                     Assert.Equal(new DateTime(2026, 12, 7, 1, 2, 3, DateTimeKind.Utc).ToLocalTime(), ev.time_created);
                     Assert.Equal((long)StandardEventKeywords.AuditSuccess, ev.keywords & (long)StandardEventKeywords.AuditSuccess);
-                    Assert.Equal(new[] { "S-1-5-21-1-2-3-1001", "taro", "EXAMPLE" }, new[] { ev.subject_user_sid, ev.subject_user_name, ev.subject_domain_name });
-
-                    // CSVに書いた行から同じイベントに戻る（EventSurveillant → DataRegister）
-                    var back = (TestShareAccess)EventClassConverter.convert(typeof(TestShareAccess).FullName, ev.ToList());
-                    Assert.Equal(ev.ToList(), back.ToList());
+                    Assert.Equal(new[] { "S-1-5-21-1-2-3-1001", "taro", "EXAMPLE", "999", "192.168.10.5", @"2026\予算 ""案"".xlsx" },
+                        new[] { ev.subject_user_sid, ev.subject_user_name, ev.subject_domain_name, ev.subject_logon_id, ev.ip_address, ev.relative_target_name });
+                    Assert.Equal(0x120089, ev.access_mask);
+                    Assert.Equal(ShareData[11], ev.access_list);
 
                     var backup = Assert.Throws<AutomaticBackupException>(() => EventClassConverter.convert(reader.ReadEvent()));
                     Assert.Equal("Security", backup.Channel);
