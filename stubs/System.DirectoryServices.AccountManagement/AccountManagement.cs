@@ -1,7 +1,8 @@
 // Stand-in for System.DirectoryServices.AccountManagement, which Mono lacks.
 // The accounts of this machine stand in for Windows' local accounts: users from /etc/passwd, groups from
 // /etc/group, passwords checked against /etc/shadow with crypt(3). SIDs are derived from the machine id and
-// uid/gid (machine SID S-1-5-21-a-b-c, rid uid*2+1000 for users and gid*2+1001 for groups).
+// uid/gid (machine SID S-1-5-21-a-b-c, rid uid*2+1000 for users and gid*2+1001 for groups; root, the built-in
+// administrator, has rid 500).
 // No domain can be reached: a Domain context throws PrincipalServerDownException.
 using System;
 using System.Collections;
@@ -200,7 +201,7 @@ namespace System.DirectoryServices.AccountManagement
             foreach (string[] f in ReadTable("/etc/passwd").Where(f => f.Length > 3))
             {
                 list.Add(new UserPrincipal(context) { SamAccountName = f[0], Gid = int.Parse(f[3]),
-                    Sid = new SecurityIdentifier(machine + "-" + (long.Parse(f[2]) * 2 + 1000)) });
+                    Sid = new SecurityIdentifier(machine + "-" + (f[2] == "0" ? 500 : long.Parse(f[2]) * 2 + 1000)) });
             }
             foreach (string[] f in ReadTable("/etc/group").Where(f => f.Length > 2))
             {
