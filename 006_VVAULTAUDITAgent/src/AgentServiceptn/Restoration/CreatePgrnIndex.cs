@@ -4,7 +4,6 @@ using Bravolia.Audit.DB;
 using AgentService.job;
 using System;
 using System.Linq;
-using Bravolia.Audit.Util;
 using System.Diagnostics;
 using AgentService.wcf;
 using AgentService.job.periodic;

@@ -9,7 +9,6 @@ using Common;
 using AgentService.wcf;
 using AgentService.job;
 using AgentService.job.periodic;
-using Bravolia.Audit.Util;
 
 namespace AgentService.Restoration
 {

@@ -5,7 +5,6 @@ using Bravolia.Audit;
 using Bravolia.Audit.DB;
 using Bravolia.Audit.Firewall;
 using Bravolia.Audit.Message;
-using Bravolia.Audit.Security;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

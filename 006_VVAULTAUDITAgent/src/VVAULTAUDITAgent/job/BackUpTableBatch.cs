@@ -1,9 +1,6 @@
 using Common;
-using Common.gui;
-using Common.windows;
 using Bravolia.Audit;
 using Bravolia.Audit.DB;
-using Bravolia.Audit.Security;
 using System;
 using System.Collections.Generic;
 using System.Linq;

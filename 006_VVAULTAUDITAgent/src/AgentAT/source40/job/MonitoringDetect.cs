@@ -7,6 +7,13 @@ using Bravolia.Audit.Wcf;
 
 namespace AgentService.job
 {
+    /// <summary>検知ジョブの状態</summary>
+    internal class MonitoringDetectParam
+    {
+        /// <summary>前回の検知で記録を追加した（待たずに次を検知する）</summary>
+        public bool isRecordAdded = false;
+    }
+
     /// <summary>
     /// <para>サーバの監査ツールから生成された不正アクセスルール定義と、監査対象システムの監査ツールによるイベントログ一覧を照合し、</para>
     /// <para>不正アクセスが行われていないかを監視するスレッド。</para>

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using Common;
 using Bravolia.Audit;
 using Bravolia.Audit.Message;
-using Bravolia.Audit.Notice;
 using Bravolia.Audit.SupportLog;
 
 namespace AgentService.job.periodic.MemoryUsage

@@ -6,7 +6,6 @@ using Common;
 using Bravolia.Audit;
 using Common.license;
 using Bravolia.Audit.Wcf;
-using Common.Audit;
 using System.Threading.Tasks;
 using AgentService.license;
 using AgentService.job;

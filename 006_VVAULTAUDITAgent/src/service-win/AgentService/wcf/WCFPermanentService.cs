@@ -5,7 +5,6 @@ using Common.wcf;
 using Microsoft.Win32;
 using System.Net.Sockets;
 using Bravolia.Audit;
-using Common.Audit;
 
 namespace AgentService.wcf
 {

@@ -2,7 +2,6 @@ using Common;
 using Bravolia.Audit;
 using Bravolia.Audit.DB;
 using Bravolia.Audit.Message;
-using Bravolia.Audit.Notice;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

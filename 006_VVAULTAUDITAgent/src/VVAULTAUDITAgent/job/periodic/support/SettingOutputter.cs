@@ -1,6 +1,5 @@
 using Common;
 using Bravolia.Audit;
-using Bravolia.Audit.Notice;
 using Bravolia.Audit.SupportLog;
 using System;
 using System.Net;
