@@ -220,4 +220,41 @@ namespace AppServer.diverge {
         [System.ServiceModel.OperationContractAttribute(Action="wcf/ShareAuditCtrl/cancelGetShareList", ReplyAction="wcf/ShareAuditCtrl/cancelGetShareListResponse")]
         System.Threading.Tasks.Task cancelGetShareListAsync(string MAServerId, string CancelId);
     }
+
+    // メッセージコントラクト（サーバ側 Bravolia.Audit の同名クラスと同じ形）
+    [System.ServiceModel.MessageContractAttribute()]
+    public partial class AttackDetectionCSVRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute()]
+        public string MAServerId;
+        [System.ServiceModel.MessageBodyMemberAttribute()]
+        public int code;
+    }
+
+    [System.ServiceModel.MessageContractAttribute()]
+    public partial class FileData {
+        [System.ServiceModel.MessageHeaderAttribute()]
+        public long length;
+        [System.ServiceModel.MessageBodyMemberAttribute()]
+        public System.IO.Stream data;
+    }
+
+    [System.ServiceModel.MessageContractAttribute()]
+    public partial class LicenseFileDataRequest {
+        [System.ServiceModel.MessageHeaderAttribute()]
+        public string MAServerId;
+        [System.ServiceModel.MessageHeaderAttribute()]
+        public string LicenseCord;
+    }
+
+    [System.ServiceModel.MessageContractAttribute()]
+    public partial class LicenseFileData {
+        [System.ServiceModel.MessageHeaderAttribute()]
+        public string MAServerId;
+        [System.ServiceModel.MessageBodyMemberAttribute()]
+        public System.IO.Stream Data;
+    }
+
+    [System.ServiceModel.MessageContractAttribute(IsWrapped=false)]
+    public partial class registerSpecifiedLicenseFileDataResponse {
+    }
 }
