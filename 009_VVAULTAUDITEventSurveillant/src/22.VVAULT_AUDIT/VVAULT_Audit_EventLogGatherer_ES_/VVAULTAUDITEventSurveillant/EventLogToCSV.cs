@@ -223,13 +223,15 @@ namespace EventSurveillant
             {
                 //* 1時書き込みファイル参照
                 FileInfo tmpinfo = new FileInfo(Path.Combine(parentDir.FullName, string.Format("tmp_{0}.tmp", pair.Key.FullName)));
-                //* 出力先ファイル
+                //* 出力先ファイル（前回の同じ秒のファイルが残っていれば次の秒の名前）
                 FileInfo finalinfo = new FileInfo(Path.Combine(parentDir.FullName, string.Format("{0}_{1}.csv", pair.Key.FullName, lastLogDateTimeStamp)));
+                for (int s = 1; finalinfo.Exists; s++)
+                    finalinfo = new FileInfo(Path.Combine(parentDir.FullName, string.Format("{0}_{1}.csv", pair.Key.FullName, lastLogDate.AddSeconds(s).ToString("yyMMddHHmmss"))));
                 try
                 {
                     pair.Value.Close();
                     // * 出力対象無し
-                    if( pair.Value.RowCount == 0 || finalinfo.Exists)
+                    if( pair.Value.RowCount == 0)
                     { 
                         // 一時ファイルを消す
                         logger.DebugFormat("{0}ログは出力されませんでした,{1}", tmpinfo.Name, pair.Value.RowCount);

@@ -66,7 +66,7 @@ namespace EventSurveillant
                 if (this.svrObj != null) forceStop.Start();
                 try
                 {
-                    resetEv.Wait(suspendSpan, tokenSource.Token);
+                    resetEv.Wait(suspendSpan > TimeSpan.Zero ? suspendSpan : TimeSpan.Zero, tokenSource.Token);
                 }
                 finally
                 {

@@ -35,7 +35,13 @@ namespace Bravolia.Audit
             /// <summary>その他でエラー</summary>
             ERROR_OTHER,
             /// <summary>続行不可エラー</summary>
-            NOT_CONTINUE
+            NOT_CONTINUE,
+            /// <summary>ディスク容量不足（EventSurveillant）</summary>
+            DISK_FULL,
+            /// <summary>大量出力（EventSurveillant：件数・ファイルサイズの上限）</summary>
+            FILE_SIZE_OVER = ERROR_LIMIT,
+            /// <summary>その他でエラー（EventSurveillant）</summary>
+            ERROR = ERROR_OTHER
         }
         /// <summary>handler for EndSurveillant</summary>
         /// <param name="stat">更新時に設定する状態</param>
