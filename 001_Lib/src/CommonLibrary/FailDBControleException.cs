@@ -21,7 +21,7 @@ namespace Common
         public string ErrorCode { get; private set; }
 
         /// <summary>エラーになった件数目など、呼び出し元が付ける番号</summary>
-        public int Number { get; set; }
+        public long Number { get; set; }
 
         public FailDBControleException(string message, Exception inner)
             : base(message, inner)

@@ -116,7 +116,7 @@ namespace DataRegister
                         {
                              bean = EventClassConverter.convert(etype, row);
                         }
-                        catch (FormatException ex)
+                        catch (Exception ex) when (ex is FormatException || ex.InnerException is FormatException)
                         {
                             formaterror++;
                             logger.Warn(
@@ -359,6 +359,7 @@ namespace DataRegister
                                 bean.GetType().FullName, table_number);
                         db.createAuditTable(ret, indexType);
                         ret.monitoring_data_status = 100;
+                        db.updateEventLogTableMonitoringStatus(ret, ret.MonitoringDataStatus);
                     }
                 }
                 catch (InvalidOperationException)

@@ -145,9 +145,8 @@ namespace DataRegister
             Console.WriteLine("戻り値");
             Console.WriteLine("-20：PGROONGAインデックス障害");
             Console.WriteLine("-11：中断");
-            Console.WriteLine("-10：プロセス通信オブジェクト取得失敗");
-            Console.WriteLine(" -4：DB接続エラー");
-            Console.WriteLine(" -3：CSVファイルの内容が不正");
+            Console.WriteLine(" -4：CSVファイルの内容が不正");
+            Console.WriteLine(" -3：DB接続エラー");
             Console.WriteLine(" -2：ファイル入力IOエラー");
             Console.WriteLine(" -1：エラー");
             Console.WriteLine("  0：正常終了");

@@ -6,6 +6,7 @@ namespace Bravolia.Audit
 	public enum EventLogTableDataStatus
 	{					
 		Unused = 0,								
+		NotExist = 0,
 		[EnumMember(Value="DuringRecording")] DuringRecording = 100,			
 		[EnumMember(Value="Recorded")] Recorded = 101,						
 		[EnumMember(Value="DuringRestore")] DuringRestore = 200,			
