@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Bravolia.Audit;
+using Bravolia.Audit.DB;
 using Bravolia.Audit.IO;
 using Common;
 using Npgsql;
@@ -10,7 +11,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // 子プロセスの mono が他のテストのタイマーを遅らせないよう、他のテストと並行させない
+    // 子プロセスの mono が他のテストのタイマーを遅らせないよう、また bin/inf のブックマークを共有するので、並行させない
     [CollectionDefinition("DataRegister", DisableParallelization = true)]
     public class DataRegisterCollection { }
 
@@ -132,6 +133,21 @@ namespace Security.Tests
             Query("insert into event_log_table(table_type, table_number, start_date, end_date, data_status, monitoring_data_status, data_count_id) values ('" + typeof(ShareContentAccess).FullName + "', 20261101, '2026-11-03 10:00', '2026-11-03 10:00', 100, 0, 0)");
             Assert.Equal(0, Run(share));
             Assert.Equal(new[] { "100|monitoring_detection_20261101" }, Query("select monitoring_data_status, to_regclass('monitoring_detection_20261101')::text from event_log_table"));
+        }
+
+        [Fact]
+        public void EventSurveillantCsvIsLoaded()
+        {
+            EventSurveillantTests.WithoutBookmark(() =>
+            {
+                File.WriteAllText(Path.Combine(dir, "Security.xml"), EventSurveillantTests.Event(21, 4624, 1, EventSurveillantTests.LogonData)
+                    + EventSurveillantTests.Event(22, 5145, 2, CommonAuditTests.ShareData));
+                EventSurveillantTests.Run(dir, dir, 1);
+            });
+            foreach (string type in new[] { typeof(WinLogon).FullName, typeof(ShareContentAccess).FullName })
+                Assert.Equal(0, Run(Directory.GetFiles(dir, type + "_*.csv").Single()));
+            string week = QueryEventLogTable.createTableNumber(new DateTime(2026, 12, 7, 1, 2, 2, DateTimeKind.Utc).ToLocalTime(), DayOfWeek.Sunday).ToString();
+            Assert.Equal(new[] { "22|192.168.10.5（PC01）" }, Query("select event_record_id, ip_address from audit_share_" + week));
         }
 
         [Fact]

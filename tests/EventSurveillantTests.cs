@@ -9,15 +9,16 @@ using Xunit;
 
 namespace Security.Tests
 {
+    [Collection("DataRegister")]
     public class EventSurveillantTests
     {
         // ログオン（4624 版2）のデータ：Subject 4項目, Target 4項目, LogonType, LogonProcessName, AuthenticationPackageName, WorkstationName,
         // LogonGuid, TransmittedServices, LmPackageName, KeyLength, ProcessId, ProcessName, IpAddress, IpPort と、Beanに無い7項目
-        private static readonly string[] LogonData = { "S-1-5-18", "FS01$", "EXAMPLE", "0x3e7", "S-1-5-21-1-2-3-1001", "taro", "EXAMPLE", "0x1a2b3c",
+        internal static readonly string[] LogonData = { "S-1-5-18", "FS01$", "EXAMPLE", "0x3e7", "S-1-5-21-1-2-3-1001", "taro", "EXAMPLE", "0x1a2b3c",
             "3", "NtLmSsp ", "NTLM", "PC01", "{00000000-0000-0000-0000-000000000000}", "-", "NTLM V2", "128", "0x0", "-", "192.168.10.5", "50124",
             "%%1833", "-", "-", "-", "%%1843", "0x0", "%%1843" };
 
-        private static string Event(long recordId, int eventId, int second, string[] data)
+        internal static string Event(long recordId, int eventId, int second, string[] data)
         {
             return CommonAuditTests.EventXml(recordId, eventId, "Microsoft-Windows-Security-Auditing", "2026-12-07T01:02:0" + second + ".000000000Z",
                 "0x8020000000000000", data.Select(SecurityElement.Escape).ToArray());
@@ -38,7 +39,7 @@ namespace Security.Tests
         }
 
         // エージェントと同じ引数（-u 無し）。--force で監視は -m によらず3秒
-        private static void Run(string logDir, string outDir, int exitCode)
+        internal static void Run(string logDir, string outDir, int exitCode)
         {
             var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VVAULTAUDITEventSurveillant.exe"),
                 "-m 10 -c 10000 -p \"" + outDir + "\" -e Share --force") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -56,12 +57,10 @@ namespace Security.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "va-esv-" + Guid.NewGuid().ToString("N")), outDir = Path.Combine(dir, "tmp");
             string log = Path.Combine(dir, "Security.xml");
-            string[] infFiles = new[] { "Bookmark.ves", "ELSetting.ves", "Complete.ves" }.Select(f => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "inf", f)).ToArray();
-            byte[][] saved = infFiles.Select(f => File.Exists(f) ? File.ReadAllBytes(f) : null).ToArray();
             Directory.CreateDirectory(outDir);
             try
             {
-                foreach (string f in infFiles) File.Delete(f);
+                WithoutBookmark(() => {
                 File.WriteAllText(log, Event(11, 5145, 3, CommonAuditTests.ShareData) + Event(12, 4624, 4, LogonData) + Event(13, 4634, 5, new[] { "S-1-5-21-1-2-3-1001" }));
                 Run(dir, outDir, 1);
 
@@ -81,12 +80,28 @@ namespace Security.Tests
                 string added = Assert.Single(Directory.GetFiles(outDir).Select(Path.GetFileName).Except(first));
                 Assert.Matches(@"^Bravolia\.Audit\.ShareContentAccess_\d{12}\.csv$", added);
                 Assert.Equal(new[] { Row(14, 5, share) }, Rows(Path.Combine(outDir, added)));
+                });
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        // bin/inf のブックマークを消して body を実行し、元に戻す
+        internal static void WithoutBookmark(Action body)
+        {
+            string[] infFiles = new[] { "Bookmark.ves", "ELSetting.ves", "Complete.ves" }.Select(f => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "inf", f)).ToArray();
+            byte[][] saved = infFiles.Select(f => File.Exists(f) ? File.ReadAllBytes(f) : null).ToArray();
+            try
+            {
+                foreach (string f in infFiles) File.Delete(f);
+                body();
             }
             finally
             {
                 for (int i = 0; i < infFiles.Length; i++)
                     if (saved[i] == null) File.Delete(infFiles[i]); else File.WriteAllBytes(infFiles[i], saved[i]);
-                Directory.Delete(dir, true);
             }
         }
     }
