@@ -13,8 +13,8 @@ namespace AgentService.job
         internal const int CODE_SUCCESS = 1;
         internal const int CODE_ERROR_AM = -2;
         internal const int CODE_SUCCESS_AM = 2;
-        private WarnObstacleManager success = new WarnObstacleManager(WarnObstacleJobType.RESTORE);
-        private WarnObstacleManager error = new WarnObstacleManager(WarnObstacleJobType.RESTORE);
+        private WarnObstacleManager success = new WarnObstacleManager(WarnObstacleJobType.TableRestore);
+        private WarnObstacleManager error = new WarnObstacleManager(WarnObstacleJobType.TableRestore);
         /// <summary>復元処理開始時間</summary>
         public DateTime? start = null;
 
@@ -113,11 +113,11 @@ namespace AgentService.job
                         //キャンセルされる場合エラー票をつけて戻す
                         if (isMonitor)
                         {
-                            adm.updateEventLogTableMonitoringStatus(new EventLogTableBean() { table_type = table_type, table_number = table_number }, EventLogTableDataStatus.DATA_STATUS_ERROR);
+                            adm.updateEventLogTableMonitoringStatus(new EventLogTableBean() { table_type = table_type, table_number = table_number }, EventLogTableDataStatus.RestoreError);
                         }
                         else
                         {
-                            adm.updateEventLogTableStatus(table_type, table_number, EventLogTableDataStatus.DATA_STATUS_ERROR);
+                            adm.updateEventLogTableStatus(table_type, table_number, EventLogTableDataStatus.RestoreError);
                         }
                     }
                 }
@@ -130,7 +130,7 @@ namespace AgentService.job
         /// <returns></returns>
         protected override bool exec(RestoreTableBatchParam param)
         {
-            EventLogTableDataStatus status = EventLogTableDataStatus.DATA_STATUS_ARCHIVED;
+            EventLogTableDataStatus status = EventLogTableDataStatus.Deleted;
             try
             {
                 if (!param.start.HasValue) param.start = DateTime.Now;
@@ -149,8 +149,8 @@ namespace AgentService.job
                 {
                     using (var m = new AuditDBManager())
                     {
-                        var results = m.getEventTableList(int.MaxValue, EventLogTableDataStatus.DATA_STATUS_TO_RESTORE, true);
-                        var results2 = m.getEventTableListAM(int.MaxValue, EventLogTableDataStatus.DATA_STATUS_TO_RESTORE, null, true);
+                        var results = m.getEventTableList(int.MaxValue, EventLogTableDataStatus.DuringRestore, true);
+                        var results2 = m.getEventTableListAM(int.MaxValue, EventLogTableDataStatus.DuringRestore, null, true);
                         if (results.Count > 0)
                         {
                             if (results2.Count > 0 && results[0].table_number < results2[0].table_number)
@@ -201,7 +201,7 @@ namespace AgentService.job
                 {
                     logger.DebugFormat("復元成功：{0}", table_name);
 
-                    status = EventLogTableDataStatus.DATA_STATUS_RESTORED;
+                    status = EventLogTableDataStatus.Restored;
                     if (Current.IsExecMonitor)
                     {
                         param.addSuccessAM(Current.table_number.ToString());
@@ -250,7 +250,7 @@ namespace AgentService.job
             {
                 logger.WarnFormat("復元キャンセル：{0}", Current == null ? "-" : Current.getTableName());
                 isCanceled = false;
-                status = EventLogTableDataStatus.DATA_STATUS_ERROR;
+                status = EventLogTableDataStatus.RestoreError;
             }
             catch (Exception ex)
             {
@@ -283,10 +283,10 @@ namespace AgentService.job
                                 m.updateEventLogTableMonitoringStatus(Current, status);
                             }
                             //ゴミデータを削除
-                            if (status != EventLogTableDataStatus.DATA_STATUS_RESTORED)
+                            if (status != EventLogTableDataStatus.Restored)
                             {
                                 logger.DebugFormat("ごみデータ削除：{0}", Current.getTableName());
-                                if (Current.DataStatus == EventLogTableDataStatus.DATA_STATUS_ERROR)
+                                if (Current.DataStatus == EventLogTableDataStatus.RestoreError)
                                 {
                                     AuditDBManager.DropAuditTable(Current);
                                     AuditDBManager.DropMonitoringTable(Current);
@@ -303,10 +303,10 @@ namespace AgentService.job
                             {
                                 m.updateEventLogTableStatus(Current.table_type, Current.table_number, status);
                             }
-                            if (status != EventLogTableDataStatus.DATA_STATUS_RESTORED)
+                            if (status != EventLogTableDataStatus.Restored)
                             {
                                 logger.DebugFormat("ごみデータ削除：{0}", Current.getTableName());
-                                if (Current.MonitoringDataStatus == EventLogTableDataStatus.DATA_STATUS_ERROR)
+                                if (Current.MonitoringDataStatus == EventLogTableDataStatus.RestoreError)
                                 {
                                     AuditDBManager.DropAuditTable(Current);
                                     AuditDBManager.DropMonitoringTable(Current);
@@ -432,9 +432,9 @@ namespace AgentService.job
         {
             using (var m = new AuditDBManager())
             {
-                m.updateEventLogTableStatus(table.table_type, table.table_number, EventLogTableDataStatus.DATA_STATUS_TO_RESTORE);
+                m.updateEventLogTableStatus(table.table_type, table.table_number, EventLogTableDataStatus.DuringRestore);
             }
-            var mgr = new WarnObstacleManager(WarnObstacleJobType.RESTORE);
+            var mgr = new WarnObstacleManager(WarnObstacleJobType.TableRestore);
             try
             {
                 mgr.delete(RestoreTableBatchParam.CODE_ERROR, table.table_number.ToString());
@@ -450,10 +450,10 @@ namespace AgentService.job
         {
             using (var m = new AuditDBManager())
             {
-                m.updateEventLogTableMonitoringStatus(table, EventLogTableDataStatus.DATA_STATUS_TO_RESTORE);
+                m.updateEventLogTableMonitoringStatus(table, EventLogTableDataStatus.DuringRestore);
             }
             //警告レコードもここで確実にリセットしましょう。
-            var mgr = new WarnObstacleManager(WarnObstacleJobType.RESTORE);
+            var mgr = new WarnObstacleManager(WarnObstacleJobType.TableRestore);
             try
             {
                 mgr.delete(RestoreTableBatchParam.CODE_ERROR_AM, table.table_number.ToString());
@@ -471,9 +471,9 @@ namespace AgentService.job
         {
             using (var m = new AuditDBManager())
             {
-                m.updateEventLogTableStatus(EventLogTableDataStatus.DATA_STATUS_TO_RESTORE, EventLogTableDataStatus.DATA_STATUS_ARCHIVED);
+                m.updateEventLogTableStatus(EventLogTableDataStatus.DuringRestore, EventLogTableDataStatus.Deleted);
                 //監視ステータスも同時にリセットする
-                m.updateEventLogTableMonitoringStatus(EventLogTableDataStatus.DATA_STATUS_TO_RESTORE, EventLogTableDataStatus.DATA_STATUS_ARCHIVED);
+                m.updateEventLogTableMonitoringStatus(EventLogTableDataStatus.DuringRestore, EventLogTableDataStatus.Deleted);
             }
             base.init(param);
         }

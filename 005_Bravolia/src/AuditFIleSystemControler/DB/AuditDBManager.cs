@@ -1648,7 +1648,7 @@ namespace Bravolia.Audit.DB {
 		/// <summary>
 		/// テーブル/全文検索情報の大きさを記録する
 		/// </summary>
-		public int updateEventLogTableAtDatComp(EventLogTableBean bean, AnalyzeTableSize size, long? data_count_id) {
+		public int updateEventLogTableAtDatComp(EventLogTableBean bean, AnalyzeTableSize size, long? data_count_id = null) {
 			var prms = new List<System.Data.Common.DbParameter>();
 			var sql = new StringBuilder("update ");
 			sql.Append(QueryEventLogTable.TableName).Append(" set ");

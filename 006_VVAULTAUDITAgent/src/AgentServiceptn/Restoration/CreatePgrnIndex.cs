@@ -56,7 +56,7 @@ namespace AgentService.Restoration
                 RestorationSetting rs = SettingManager.getInstance().
                     getSetting<RestorationSetting>();
                 RestorationStatus st = rs.RestorationStatusEnum;
-                if (st != RestorationStatus.Damage2)
+                if (st != RestorationStatus.AllPgrnDroped)
                 {
                     logger.Debug("復旧後初期化が完了していないので無視します。");
                     return false;
@@ -69,7 +69,7 @@ namespace AgentService.Restoration
                         for (int i = 0; i < rs.PgrnDropTables.Count(); i++)
                         {
                             if (rs.PgrnDropTables[i].Status !=
-                                EventLogTableDataStatus.IndexTaiki)
+                                EventLogTableDataStatus.DuringReindex)
                                 continue;
                             targ = rs.PgrnDropTables[i];
                             break;
@@ -80,7 +80,7 @@ namespace AgentService.Restoration
                             {
                                 logger.Info("全テーブルのインデックス作成が完了しました。"
                                 + "復旧モードから通常モードに移行します。");
-                                rs.RestorationStatusEnum = RestorationStatus.Nomal;
+                                rs.RestorationStatusEnum = RestorationStatus.None;
                                 SettingManager.getInstance().saveSettingFile(rs);
                                 param.AllIndexRestoration();
                             }
@@ -93,7 +93,7 @@ namespace AgentService.Restoration
                         mngr.getEventTable(targ.TableType, targ.TableNumber);
 
                     bool dp_flg = bean.DataStatus ==
-                        EventLogTableDataStatus.DatKaishi;
+                        EventLogTableDataStatus.DuringRecording;
                     if (dp_flg)
                     {
                         logger.Warn("記録中のテーブルに対してインデックスを作成"
@@ -132,7 +132,7 @@ namespace AgentService.Restoration
                             rs = SettingManager.getInstance().
                                    getSetting<RestorationSetting>();
                             if (rs.UpdatePgrnDropTables(
-                                bean, EventLogTableDataStatus.Miryo))
+                                bean, EventLogTableDataStatus.ErrorReindex))
                                 SettingManager.getInstance().saveSettingFile(rs);
                         }
                     }
@@ -166,7 +166,7 @@ namespace AgentService.Restoration
             {
                 RestorationSetting rs = SettingManager.getInstance().
                     getSetting<RestorationSetting>();
-                if (rs.UpdatePgrnDropTables(table, EventLogTableDataStatus.IndexTaiki))
+                if (rs.UpdatePgrnDropTables(table, EventLogTableDataStatus.DuringReindex))
                     SettingManager.getInstance().saveSettingFile(rs);
             }
             Notice();

@@ -102,20 +102,20 @@ namespace AgentService.Restoration
             {
                 switch (bean.DataStatus)
                 {
-                    case EventLogTableDataStatus.NoData:
+                    case EventLogTableDataStatus.Deleted:
                         
                         break;
-                    case EventLogTableDataStatus.Gabageend:
+                    case EventLogTableDataStatus.Unused:
                         AuditDBManager.DropAuditTable(bean);
                         break;
-                    case EventLogTableDataStatus.Errorend:
-                    case EventLogTableDataStatus.Junbi:
+                    case EventLogTableDataStatus.RestoreError:
+                    case EventLogTableDataStatus.DuringRestore:
                         using (AuditDBManager smngr = new AuditDBManager())
                         {
                             smngr.updateEventLogTableStatus(
                                 bean.table_type, 
                                 bean.table_number, 
-                                EventLogTableDataStatus.Gabageend);
+                                EventLogTableDataStatus.Unused);
                         }
                         AuditDBManager.DropAuditTable(bean);
                         break;
@@ -125,7 +125,7 @@ namespace AgentService.Restoration
                             mngr.dropFTSIndex(bean);
                         }
                         rs.AddPgrnDropTables(bean,
-                            EventLogTableDataStatus.Gabageing);
+                            EventLogTableDataStatus.NecessaryToReindex);
                         break;
                 }
             }
@@ -143,7 +143,7 @@ namespace AgentService.Restoration
             MaintenanceLogTable.getInstance().Start();
             RestoreTableBatch.getInstance().Start();
             job.periodic.DairyReport.getInstance().Start();
-            if (settg.Basic.DBRegDelayMode == PerformanceDelayMode.Nomal)
+            if (settg.Basic.DBRegDelayMode == PerformanceDelayMode.None)
             {
                 MonitoringDetect.getInstance().Start();
             }
@@ -167,7 +167,7 @@ namespace AgentService.Restoration
 
                 RestorationSetting rs = SettingManager.getInstance().
                     getSetting<RestorationSetting>();
-                if (rs.RestorationStatusEnum != RestorationStatus.Damage)
+                if (rs.RestorationStatusEnum != RestorationStatus.DetectPgrnDamage)
                 {
                     logger.Info("破損状態からの初期化は不要です："
                         + rs.RestorationStatusEnum.ToString());
@@ -268,7 +268,7 @@ namespace AgentService.Restoration
                 RestartAll();
 
                 Message = null;
-                rs.RestorationStatusEnum = RestorationStatus.Damage2;
+                rs.RestorationStatusEnum = RestorationStatus.AllPgrnDroped;
                 SettingManager.getInstance().saveSettingFile(rs);
                 logger.Info("Pgroongaの初期化に成功しました。");
                 param.addDropIndexSuccess("");

@@ -6,13 +6,13 @@ namespace AgentService.Restoration
     public class RestorationParam
     {
         private WarnObstacleManager dbError = new WarnObstacleManager(
-            WarnObstacleJobType.Restoration);
+            WarnObstacleJobType.DBDamageError);
         private WarnObstacleManager clearAll = new WarnObstacleManager(
-            WarnObstacleJobType.RestorationError);
+            WarnObstacleJobType.RestorationInit);
         private WarnObstacleManager successRI = new WarnObstacleManager(
-            WarnObstacleJobType.RestorationError2);
+            WarnObstacleJobType.RestorationReIndex);
         private WarnObstacleManager errorRI = new WarnObstacleManager(
-            WarnObstacleJobType.RestorationError2);
+            WarnObstacleJobType.RestorationReIndex);
 
         public DateTime? start = null;
         public int Count { get; set; }

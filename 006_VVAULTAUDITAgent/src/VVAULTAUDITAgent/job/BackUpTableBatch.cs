@@ -36,7 +36,7 @@ namespace AgentService.job
             return string.Format("成功：{0}, 失敗：{1}", "未カウント", error.Count);
         }
 
-        WarnObstacleManager error = new WarnObstacleManager(WarnObstacleJobType.強制バックアップ);
+        WarnObstacleManager error = new WarnObstacleManager(WarnObstacleJobType.TableBackup);
         public DateTime? start = null;
     }
 
@@ -79,7 +79,7 @@ namespace AgentService.job
                     tables.Enqueue(bean);
                 }
 
-                WarnObstacleManager warnObstacle = new WarnObstacleManager(WarnObstacleJobType.強制バックアップ);
+                WarnObstacleManager warnObstacle = new WarnObstacleManager(WarnObstacleJobType.TableBackup);
                 try
                 {
                     if (isMonitor)

@@ -27,6 +27,9 @@ namespace Bravolia.Audit.Message
         public const int CODE_CSV_Dir_Free = -13;
         public const int CODE_CSV_Dir_NotFound = -14;
 
+        //DairyReport
+        public const int RET_CODE_DB_ERROR = -2;
+
         public string getMessage(int jobType, int errCode)
         {
             try
@@ -119,6 +122,7 @@ namespace Bravolia.Audit.Message
                 //日報
                 XMLDictionary<int, WarnObstacleSet> DairyReport = new XMLDictionary<int, WarnObstacleSet>();
                 DairyReport.Add(-1, new WarnObstacleSet { Level = WarnObstacleLevel.Warn, Message = "登録されたイベントログが0件でした。正しく動作していない可能性があります。" });
+                DairyReport.Add(RET_CODE_DB_ERROR, new WarnObstacleSet { Level = WarnObstacleLevel.Error, Message = "データベースに接続できませんでした。" });
                 _default.Messages.Add(WarnObstacleJobType.DairyReport, DairyReport);
 
                 //ユーザ所属グループ取得障害

@@ -70,7 +70,7 @@ namespace AgentService.job.periodic
                 // 監査設定（ファイル共有）
                 try
                 {
-                    if (auditMng.readAuditPolicy(AuditPolicyManager.Audit_DetailedFile_Share).Equals(AuditPolicyManager.AuditEvent.Success_and_Failure))
+                    if (auditMng.readAuditPolicy(AuditPolicyManager.Audit_DetailedFile_Share).Equals(AuditPolicyManager.AuditEvent.BOTH))
                     {
                         // 正常となった場合、解消データを登録
                         warnMng.delete(AgentConstant.WarnObs_AuditSetting_FileShare, "");
@@ -93,7 +93,7 @@ namespace AgentService.job.periodic
                 try
                 {
                     AuditPolicyManager.AuditEvent logonState = auditMng.readAuditPolicy(AuditPolicyManager.Audit_Logon_Logon);
-                    if (logonState.Equals(AuditPolicyManager.AuditEvent.Success) || logonState.Equals(AuditPolicyManager.AuditEvent.Success_and_Failure))
+                    if (logonState.Equals(AuditPolicyManager.AuditEvent.SUCCESS) || logonState.Equals(AuditPolicyManager.AuditEvent.BOTH))
                     {
                         // 正常となった場合、解消データを登録
                         warnMng.delete(AgentConstant.WarnObs_AuditSetting_Logon, "");

@@ -67,7 +67,7 @@ namespace AgentService.job
         /// <returns>false：イベントログの追加はなかった</returns>
         public static bool doDetect()
         {
-            WarnObstacleManager mgr = new WarnObstacleManager(WarnObstacleJobType.AM_DETECT);
+            WarnObstacleManager mgr = new WarnObstacleManager(WarnObstacleJobType.MonitoringDetect);
             bool isRecordAdd = false;
             try
             {
@@ -81,13 +81,13 @@ namespace AgentService.job
                     //ルールがない場合終了
                     if (ruleList.Count == 0)
                     {
-                        tables = mdm.getEventTableListAM(int.MaxValue, EventLogTableDataStatus.DATA_STATUS_AUDITING, null, false);
+                        tables = mdm.getEventTableListAM(int.MaxValue, EventLogTableDataStatus.DuringRecording, null, false);
                         foreach (var table in tables)
                         {
-                            if (table.DataStatus != EventLogTableDataStatus.DATA_STATUS_AUDITING
-                                && table.DataStatus != EventLogTableDataStatus.DATA_STATUS_DELETED)
+                            if (table.DataStatus != EventLogTableDataStatus.DuringRecording
+                                && table.DataStatus != EventLogTableDataStatus.Deleted)
                             {
-                                mdm.updateEventLogTableMonitoringStatus(table, EventLogTableDataStatus.DATA_STATUS_AUDIT_TABLE_COMP);
+                                mdm.updateEventLogTableMonitoringStatus(table, EventLogTableDataStatus.Recorded);
                             }
                         }
                         mgr.delete();
@@ -101,21 +101,21 @@ namespace AgentService.job
                     {
                         logger.DebugFormat("イベントログ抽出：{0}({1})  detected: {2}", table.table_number, table.DataStatus, ruleList[0].detect_event_table_num);
 
-                        if (table.DataStatus == EventLogTableDataStatus.DATA_STATUS_AUDITING || table.DataStatus == EventLogTableDataStatus.DATA_STATUS_AUDIT_TABLE_COMP)
+                        if (table.DataStatus == EventLogTableDataStatus.DuringRecording || table.DataStatus == EventLogTableDataStatus.Recorded)
                         {
                             if (table.table_number >= ruleList[0].detect_event_table_num)
                             {
                                 tables.Add(table);
                             }
-                            else if (table.MonitoringDataStatus == EventLogTableDataStatus.DATA_STATUS_AUDITING
-                                && table.DataStatus == EventLogTableDataStatus.DATA_STATUS_AUDIT_TABLE_COMP)
+                            else if (table.MonitoringDataStatus == EventLogTableDataStatus.DuringRecording
+                                && table.DataStatus == EventLogTableDataStatus.Recorded)
                             {
-                                mdm.updateEventLogTableMonitoringStatus(table, EventLogTableDataStatus.DATA_STATUS_AUDIT_TABLE_COMP);
+                                mdm.updateEventLogTableMonitoringStatus(table, EventLogTableDataStatus.Recorded);
                             }
                         }
-                        else if (table.MonitoringDataStatus == EventLogTableDataStatus.DATA_STATUS_AUDITING)
+                        else if (table.MonitoringDataStatus == EventLogTableDataStatus.DuringRecording)
                         {
-                            mdm.updateEventLogTableMonitoringStatus(table, EventLogTableDataStatus.DATA_STATUS_AUDIT_TABLE_COMP);
+                            mdm.updateEventLogTableMonitoringStatus(table, EventLogTableDataStatus.Recorded);
                         }
                     }
                 }
@@ -168,7 +168,7 @@ namespace AgentService.job
                                     sc.share_path, sc.path_keywordList, sc.path_keyword_detail_condition,
                                     sc.subject_group_namesList, sc.subject_group_names_detail_condition,
                                     sc.getAccessList(),
-                                    sc.keywords, rule.detect_event_id, currentID, table.table_number,
+                                    (long)sc.keywords, rule.detect_event_id, currentID, table.table_number,
                                     setting.Basic.ConvertedIndexType);
                                 logger.InfoFormat("{0}が{2}で{1}件のデータを検知しました", rule.rule_name, ret, table.table_number);
                                 AgentService.job.periodic.MonitoringDetectReporter.getInstance().addDetectCount(rule.rule_id, ret);
@@ -187,8 +187,8 @@ namespace AgentService.job
                         mdm.updateEventLogTableAtMonitoringComp(table, asize);
 
                         //テーブル管理情報変更
-                        if (table.data_status != (int)EventLogTableDataStatus.DATA_STATUS_AUDITING)
-                            mdm.updateEventLogTableMonitoringStatus(table, EventLogTableDataStatus.DATA_STATUS_AUDIT_TABLE_COMP);
+                        if (table.data_status != (int)EventLogTableDataStatus.DuringRecording)
+                            mdm.updateEventLogTableMonitoringStatus(table, EventLogTableDataStatus.Recorded);
                         mdm.commitTransaction();
                     }
                 }

@@ -11,6 +11,8 @@ using System.Diagnostics;
 using AgentService.license;
 using AgentService.wcf;
 using ManagedAgentServerInfo = Bravolia.Audit.ManagedAgentServerInfo;
+using ManagedAgentServerStatus = Bravolia.Audit.ManagedAgentServerStatus;
+using AppSrvAccessInfo = AgentService.MA.AppSrvAccessInfo;
 
 namespace AgentService.job.periodic
 {
@@ -62,7 +64,7 @@ namespace AgentService.job.periodic
             LocalInf = new ManagedAgentServerInfo()
             {
                 ServerName = System.Environment.MachineName,
-                ServerStatus = ManagedAgentServerStatus.ACTIVE,
+                ServerStatus = ManagedAgentServerStatus.Connected,
                 ServerVersion = Common.Utility.getCurrentVersion()
             };
         }
@@ -172,10 +174,10 @@ namespace AgentService.job.periodic
                 LocalInf.SetDisplayNumber(mgr.getAttackDetectionLogCount(100)
                         , (info, num) => info.AttackLogNumber = num);
 
-                LocalInf.SetDisplayNumber(mgr.getAttackDetectionBlockStatusCount(AttackDetectionBlockStatus.遮断成功)
+                LocalInf.SetDisplayNumber(mgr.getAttackDetectionBlockStatusCount(AttackDetectionBlockStatus.Block)
                         , (info, num) => info.AttackBlockNumber = num);
 
-                LocalInf.SetDisplayNumber(mgr.getAttackDetectionBlockStatusCount(AttackDetectionBlockStatus.遮断失敗)
+                LocalInf.SetDisplayNumber(mgr.getAttackDetectionBlockStatusCount(AttackDetectionBlockStatus.BlockFailure)
                         , (info, num) => info.AttackBlockFailureNumber = num);
 
                 LocalInf.EventSurveillantMonitorStatus = AccumulateEventlog.getInstance().ProcessMonitor.Status;
@@ -236,7 +238,7 @@ namespace AgentService.job.periodic
 
                     logger.DebugFormat("ServerName:{0}, ServerStatus:{1}", svr.ServerName, svr.ServerStatus);
 
-                    if (svr.ServerStatus == ManagedAgentServerStatus.TEMPORARILY_STOP)
+                    if (svr.ServerStatus == ManagedAgentServerStatus.Disconnection)
                     {
                         continue;
                     }
@@ -254,12 +256,12 @@ namespace AgentService.job.periodic
                             //masvinfがnullならAuditManagerからのレスポンスがなかったということ
                             if (masvinf == null)
                             {
-                                svr.ServerStatus = ManagedAgentServerStatus.ERROR_FROM_MA;
+                                svr.ServerStatus = ManagedAgentServerStatus.AccountNameOrPasswordInputMiss;
                                 logger.WarnFormat("サーバ【{0}】にログイン出来ませんでした。ユーザ名又はパスワードが間違っています。", svr.ServerID, svr.getData().SessionID);
                             }
                             else
                             {
-                                svr.ServerStatus = ManagedAgentServerStatus.ACTIVE;
+                                svr.ServerStatus = ManagedAgentServerStatus.Connected;
                                 masvinf.mergeTo(svr);
                                 //ManagedAgentServerにログインユーザーが存在して、
                                 //（
@@ -343,8 +345,8 @@ namespace AgentService.job.periodic
             {
                 if (!(chkInf.LicenseType > 0)) return;
                 //ログインしていないものは比較しない
-                if (chkInf.ServerStatus >= ManagedAgentServerStatus.LOGIN_FAILURE
-                    || chkInf.ServerStatus == ManagedAgentServerStatus.TEMPORARILY_STOP
+                if (chkInf.ServerStatus >= ManagedAgentServerStatus.NotFound
+                    || chkInf.ServerStatus == ManagedAgentServerStatus.Disconnection
                     ) return;
 
                 //ローカルサーバと比較
@@ -352,7 +354,7 @@ namespace AgentService.job.periodic
                 {
                     logger.WarnFormat("{0}をライセンス重複により強制ログアウトにします。(管理サーバ)", chkInf.ServerName);
                     logout(chkInf.getData(), execTokenSource);
-                    chkInf.ServerStatus = ManagedAgentServerStatus.TEMPORARILY_STOP;
+                    chkInf.ServerStatus = ManagedAgentServerStatus.Disconnection;
                     chkInf.IsLicenseOverlap = true;
                 }
 
@@ -360,8 +362,8 @@ namespace AgentService.job.periodic
                 {
                     var x = svrlistCDate[i];
                     //ログインしていないものは比較しない
-                    if (x.ServerStatus >= ManagedAgentServerStatus.LOGIN_FAILURE
-                        || x.ServerStatus == ManagedAgentServerStatus.TEMPORARILY_STOP
+                    if (x.ServerStatus >= ManagedAgentServerStatus.NotFound
+                        || x.ServerStatus == ManagedAgentServerStatus.Disconnection
                         || chkInf.ServerID.Equals(x.ServerID)
                         ) continue;
 
@@ -370,7 +372,7 @@ namespace AgentService.job.periodic
                         ManagedAgentServerInfo loosenInf = chkInf.getData().CreateDate > x.getData().CreateDate ? chkInf : x;
                         logger.WarnFormat("{0}をライセンス重複により強制ログアウトにします。(接続先サーバ間)", loosenInf.ServerName);
                         logout(loosenInf.getData(), execTokenSource);
-                        loosenInf.ServerStatus = ManagedAgentServerStatus.TEMPORARILY_STOP;
+                        loosenInf.ServerStatus = ManagedAgentServerStatus.Disconnection;
                         loosenInf.IsLicenseOverlap = true;
                     }
                 }
@@ -406,7 +408,7 @@ namespace AgentService.job.periodic
         /// <param name="tokenSource">対象処理の中断用トークンソース</param>
         public void login(ManagedAgentServerInfo serverInf, CancellationTokenSource tokenSource)
         {
-            if (serverInf.ServerStatus == ManagedAgentServerStatus.TEMPORARILY_STOP) return;
+            if (serverInf.ServerStatus == ManagedAgentServerStatus.Disconnection) return;
 
             serverInf.IsLicenseOverlap = false;
 
@@ -431,7 +433,7 @@ namespace AgentService.job.periodic
                             serverInf.getData().OneTimePassWd = masvinf.Onetime_Passwd;
                             serverInf.getData().SessionID = masvinf.Id;
                             mpctrl.logout(serverInf.getData(), null, tokenSource.Token);
-                            serverInf.ServerStatus = ManagedAgentServerStatus.BAD_VERSION;
+                            serverInf.ServerStatus = ManagedAgentServerStatus.NotSupportAgentVersion;
 
                             return;
                         }
@@ -463,7 +465,7 @@ namespace AgentService.job.periodic
                                 chk2Task.Wait(tokenSource.Token);
                             }
 
-                            serverInf.ServerStatus = ManagedAgentServerStatus.ACTIVE;
+                            serverInf.ServerStatus = ManagedAgentServerStatus.Connected;
                         }
 
                         IgnoreOverlapLicense(serverInf);
@@ -471,7 +473,7 @@ namespace AgentService.job.periodic
                     else
                     {
                         logger.Info("ログイン失敗（アカウント）：" + serverInf.ServerID);
-                        serverInf.ServerStatus = ManagedAgentServerStatus.ERROR_FROM_MA;
+                        serverInf.ServerStatus = ManagedAgentServerStatus.AccountNameOrPasswordInputMiss;
                     }
                     serverInf.ErrorMessage = null;
                 }

@@ -85,7 +85,7 @@ namespace AgentService.job.periodic
         /// </summary>
         protected override void exec(object state)
         {
-            WarnObstacleManager wom = new WarnObstacleManager(WarnObstacleJobType.グループ情報取得);
+            WarnObstacleManager wom = new WarnObstacleManager(WarnObstacleJobType.UserBelongGroup);
             try
             {
                 string grouppath = Path.Combine(InfFolderSetting.FolderPath, "Group.ves");

@@ -41,4 +41,37 @@ namespace AgentService.MA {
         [System.ServiceModel.OperationContractAttribute(Action="wcf/LoginCtrl/check", ReplyAction="wcf/LoginCtrl/checkResponse")]
         System.Threading.Tasks.Task<ManagedAgentServerInfo> checkAsync(string user_name, string passwd, string license, int id);
     }
+    
+    [System.Runtime.Serialization.DataContractAttribute(Name="ErrorInfo", Namespace="wcf")]
+    public partial class ErrorInfo {
+    }
+    
+    [System.Runtime.Serialization.DataContractAttribute(Name="AppSrvAccessInfo", Namespace="wcf")]
+    public partial class AppSrvAccessInfo {
+        [System.Runtime.Serialization.DataMemberAttribute()] public int Id { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public string Onetime_Passwd { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public int[] Version { get; set; }
+    }
+    
+    [System.Runtime.Serialization.DataContractAttribute(Name="ManagedAgentServerInfo", Namespace="Bravolia.Audit")]
+    public partial class ManagedAgentServerInfo {
+        [System.Runtime.Serialization.DataMemberAttribute()] public string AttackBlockFailureNumber { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public string AttackBlockNumber { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public string AttackLogNumber { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public string AttackNumber { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public string DetectionNumber { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public string ErrorNumber { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public EventSurveillantMonitorStatus EventSurveillantMonitorStatus { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public bool IsLicenseInExpirationDate { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public bool IsLicenseLapse { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public bool IsLogin { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public bool IsSearchableRangeMissing { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public System.Nullable<System.DateTime> LatestEndDate { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public string LicenseCode { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public string LicenseLapseResonMessage { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public string LicenseSystemName { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public System.Nullable<System.DateTime> SearchableStartDate { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public int[] ServerVersion { get; set; }
+        [System.Runtime.Serialization.DataMemberAttribute()] public string WarningNumber { get; set; }
+    }
 }

@@ -56,31 +56,31 @@ namespace AgentService.wcf
         {
             switch (ctrl)
             {
-                case AppSrvRemoteObject.TableCtrlType.COPY:
+                case AppSrvRemoteObject.TableCtrlType.RestoreExec:
                     AgentService.job.RestoreTableBatch.getInstance().Set(table);
                     break;
-                case AppSrvRemoteObject.TableCtrlType.COPY_INTERUPT:
+                case AppSrvRemoteObject.TableCtrlType.RestoreCancel:
                     AgentService.job.RestoreTableBatch.getInstance().InterruptCurrent(table.table_type, table.table_number, false);
                     break;
-                case AppSrvRemoteObject.TableCtrlType.TABLE_DELETE:
+                case AppSrvRemoteObject.TableCtrlType.DropTable:
                     AgentService.job.MaintenanceLogTable.deleteAuditDBTable(table);
                     break;
-                case AppSrvRemoteObject.TableCtrlType.BCP:
+                case AppSrvRemoteObject.TableCtrlType.ForceArcExec:
                     AgentService.job.BackUpTableBatch.getInstance().Set(table, false);
                     break;
-                case AppSrvRemoteObject.TableCtrlType.MONITORING_COPY:
+                case AppSrvRemoteObject.TableCtrlType.RestoreExecAM:
                     AgentService.job.RestoreTableBatch.getInstance().SetMonitoring(table);
                     break;
-                case AppSrvRemoteObject.TableCtrlType.MONITORING_COPY_INTERUPT:
+                case AppSrvRemoteObject.TableCtrlType.RestoreCancelAM:
                     AgentService.job.RestoreTableBatch.getInstance().InterruptCurrent(table.table_type, table.table_number, true);
                     break;
-                case AppSrvRemoteObject.TableCtrlType.MONITORING_TABLE_DELETE:
+                case AppSrvRemoteObject.TableCtrlType.DropTableAM:
                     AgentService.job.MaintenanceLogTable.deleteMonitoringDBTable(table);
                     break;
-                case AppSrvRemoteObject.TableCtrlType.MONITORING_BCP:
+                case AppSrvRemoteObject.TableCtrlType.ForceArcExecAM:
                     AgentService.job.BackUpTableBatch.getInstance().Set(table, true);
                     break;
-                case AppSrvRemoteObject.TableCtrlType.PgRn_CREATE:
+                case AppSrvRemoteObject.TableCtrlType.CreatePGIndex:
                     AgentService.Restoration.CreatePgrnIndex.getInstance().Set(table);
                     break;
             }
@@ -151,7 +151,7 @@ namespace AgentService.wcf
             //自動アーカイブ停止
             if (!settingOld.Basic.Arc_Maintenance_Exec && copySettingOld.Basic.Arc_Maintenance_Exec)
             {
-                WarnObstacleManager warnManager = new WarnObstacleManager(WarnObstacleJobType.AutoArchiveBatch);
+                WarnObstacleManager warnManager = new WarnObstacleManager(WarnObstacleJobType.TableBackup);
                 warnManager.delete();
             }
             //自動アーカイブ有効
@@ -169,7 +169,7 @@ namespace AgentService.wcf
             //CSV出力停止
             if (!settingOld.Basic.IsAutoCSVOutput && copySettingOld.Basic.IsAutoCSVOutput)
             {
-                WarnObstacleManager warnManager = new WarnObstacleManager(WarnObstacleJobType.CSVOutPutJob);
+                WarnObstacleManager warnManager = new WarnObstacleManager(WarnObstacleJobType.CSVOutput);
                 warnManager.delete();
             }
             //CSV出力開始
@@ -332,7 +332,7 @@ namespace AgentService.wcf
             }
             if (svr == null)
             {
-                svr = new ManagedAgentServerInfo(server, ManagedAgentServerStatus.INITIALIZING);
+                svr = new ManagedAgentServerInfo(server, ManagedAgentServerStatus.DuringConnection);
             }
 
             AgentService.MA.MAPrmCtrl ctrl = new AgentService.MA.MAPrmCtrl(1);
@@ -347,11 +347,11 @@ namespace AgentService.wcf
                     svr.ErrorMessage = null;
                     if (masvinf == null)
                     {
-                        svr.ServerStatus = ManagedAgentServerStatus.NEED_XML;
+                        svr.ServerStatus = ManagedAgentServerStatus.AccountNameOrPasswordInputMiss;
                     }
                     else
                     {
-                        if (svr.ServerStatus != ManagedAgentServerStatus.LOGIN) svr.ServerStatus = ManagedAgentServerStatus.SYNC_OK;
+                        if (svr.ServerStatus != ManagedAgentServerStatus.Disconnection) svr.ServerStatus = ManagedAgentServerStatus.Connected;
 
                         masvinf.mergeTo(svr);
                     }
@@ -367,17 +367,17 @@ namespace AgentService.wcf
 
             MASetting setting = SettingManager.getInstance().getSetting<MASetting>();
             ManagedAgentServerInfo svr = setting.getCachedInf(serverId);
-            if (svr == null || (svr.ServerStatus == ManagedAgentServerStatus.LOGIN && status != ManagedAgentServerStatus.INITIALIZING))
+            if (svr == null || (svr.ServerStatus == ManagedAgentServerStatus.Disconnection && status != ManagedAgentServerStatus.DuringConnection))
             {
 
             }
             else
             {
-                if (svr.ServerStatus == ManagedAgentServerStatus.SYNC_OK && status == ManagedAgentServerStatus.LOGIN)
+                if (svr.ServerStatus == ManagedAgentServerStatus.Connected && status == ManagedAgentServerStatus.Disconnection)
                 {
                     MAConnect.getInstance().logout(svr.getData(),tokenSource);
                 }
-                if (status == ManagedAgentServerStatus.INITIALIZING)
+                if (status == ManagedAgentServerStatus.DuringConnection)
                 {
                     MAConnect.getInstance().login(svr, tokenSource);
                 }
@@ -443,7 +443,7 @@ namespace AgentService.wcf
         public void ControlCSVOutput(AppSrvRemoteObject.ControlCSVOutputCommand command)
         {
             ExtracteCSV ec = ExtracteCSV.getInstance();
-            if (command == AppSrvRemoteObject.ControlCSVOutputCommand.START)
+            if (command == AppSrvRemoteObject.ControlCSVOutputCommand.RUN)
             {
                 ec.Notice();
                 return;

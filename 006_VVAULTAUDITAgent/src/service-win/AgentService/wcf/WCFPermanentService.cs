@@ -56,7 +56,7 @@ namespace AgentService.wcf
           if (clientVer[1] > currentVer[1]) throw ErrorInfo.createFault("03", string.Format("バージョン{0}以上のクライアントからは接続できません",gtVerStr));
 
           var status = SettingManager.getInstance().getSetting<RestorationSetting>();
-          if (status.RestorationStatusEnum == RestorationStatus.DROPPED && Utility.Compare(clientVer, currentVer) < 0)
+          if (status.RestorationStatusEnum == RestorationStatus.AllPgrnDroped && Utility.Compare(clientVer, currentVer) < 0)
           {
             throw ErrorInfo.createFault("RI", string.Format("ログインできません。\r\nログインする場合はエージェント（{0}）と同等以上のバージョンを使用して下さい。", currentVerStr));
           }

@@ -57,7 +57,7 @@ namespace AgentService.job
 				AgentSetting setting = SettingManager.getInstance().getSetting<AgentSetting>();
 				TmpDirHistoryManager thm = TmpDirHistoryManager.GetInstance();
 
-				WarnObstacleManager wom = new WarnObstacleManager(WarnObstacleJobType.DBRegist);
+				WarnObstacleManager wom = new WarnObstacleManager(WarnObstacleJobType.DataRegister);
 
 				DirectoryInfo inf = null;
 
@@ -119,7 +119,7 @@ namespace AgentService.job
 							int retInit = al.getExitCode();
 
 							bool Wait = false;
-							WarnObstacleManager wo = new WarnObstacleManager(WarnObstacleJobType.DBRegist);
+							WarnObstacleManager wo = new WarnObstacleManager(WarnObstacleJobType.DataRegister);
 							if (retInit == 0)
 							{
 								logger.InfoFormat("データ登録が正常終了しました {0}", strFilePath.Name);
@@ -204,10 +204,10 @@ namespace AgentService.job
 		public void execRestortion() {
 			lock ( lockobj ) {
 				RestorationSetting rs = SettingManager.getInstance().getSetting<RestorationSetting>();
-				if (rs.RestorationStatusEnum == RestorationStatus.Started)
+				if (rs.RestorationStatusEnum == RestorationStatus.DetectPgrnDamage)
 					return;
 
-				rs.RestorationStatusEnum = RestorationStatus.Started;
+				rs.RestorationStatusEnum = RestorationStatus.DetectPgrnDamage;
 				SettingManager.getInstance().saveSettingFile<RestorationSetting>(rs);
 
 				Restoration.DropAllPgrn.getInstance().Notice();

@@ -7,6 +7,13 @@ using Common;
 
 namespace AgentService.job
 {
+	/// <summary>CSV出力の対象テーブルの状態</summary>
+	enum AuditTableStatus
+	{
+		/// <summary>テーブルがない</summary>
+		NoTableError
+	}
+
 	/// <summary>
 	/// 定期的なCSV出力ファイルを抽出する
 	/// </summary>
@@ -200,7 +207,7 @@ namespace AgentService.job
 
 			try
 			{
-				WarnObstacleManager wom = new WarnObstacleManager(WarnObstacleJobType.Auto_Csv);
+				WarnObstacleManager wom = new WarnObstacleManager(WarnObstacleJobType.CSVOutput);
 				if (ecount > 0)
 				{
 					wom.add(-1, "", errmessages.ToString());

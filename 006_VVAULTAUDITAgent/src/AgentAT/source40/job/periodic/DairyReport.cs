@@ -136,10 +136,10 @@ namespace AgentService.job.periodic
                     WarnObstacleMessage wom = WarnObstacleMessage.getDefault();
                     WarnObstacleBean error = new WarnObstacleBean()
                     {
-                        job_type = (int)WarnObstacleJobType.REPORT_WARNING_CHECK,
+                        job_type = (int)WarnObstacleJobType.DairyReport,
                         ret_code = WarnObstacleMessage.RET_CODE_DB_ERROR,
                         code_ext = "",
-                        level = (int)wom.getLevel(WarnObstacleJobType.REPORT_WARNING_CHECK, WarnObstacleMessage.RET_CODE_DB_ERROR),
+                        level = (int)wom.getLevel((int)WarnObstacleJobType.DairyReport, WarnObstacleMessage.RET_CODE_DB_ERROR),
                         message = "",
                         occurr_date = DateTime.Now
                     };

@@ -99,7 +99,7 @@ namespace AgentService.job.periodic.support
 				}
 				logger.Info(String.Format("{0:f} 一時フォルダ：{1}\r\n{2}", DateTime.Now, dirInf.DirPath, dirInf));
 
-				WarnObstacleManager boundary = new WarnObstacleManager(WarnObstacleJobType.主体管理サーバ);
+				WarnObstacleManager boundary = new WarnObstacleManager(WarnObstacleJobType.LogImportChecker);
 				//AUDITプロセスの動作の監視
 				if (CheckEventSurveillant(setting))
 				{
@@ -228,10 +228,10 @@ namespace AgentService.job.periodic.support
 				using (AuditDBManager db = new AuditDBManager())
 				{
 					seqList.Add("win_logon_id_seq", db.getSerialCurrentValue("win_logon_id_seq"));
-					List<EventLogTableBean> evList = db.getEventTableList(Int32.MaxValue, EventLogTableDataStatus.UnknownDate);
+					List<EventLogTableBean> evList = db.getEventTableList(Int32.MaxValue, EventLogTableDataStatus.DuringRecording, false);
 					foreach (EventLogTableBean ev in evList)
 					{
-						String name = DBQueryUtil.getSerialName(ev.table_type, (object)ev.table_number);
+						String name = DBQueryUtil.getSerialName(ev.table_type, (object)ev.table_number, "id");
 						long current = db.getSerialCurrentValue(name);
 						seqList.Add(name, current);
 					}

@@ -9,6 +9,13 @@ namespace Bravolia.Audit
 		[EnumMember] NotBlock = 1,			
 		[EnumMember] Block = 2,			
 		[EnumMember] BlockFailure = 3,		
-		[EnumMember] Error = 9
+		[EnumMember] Error = 9,
+
+		// 攻撃検知ジョブが使う名前（EnumMember なし：シリアライズは変わらない）
+		ブロック待ち = Wait,
+		ブロック対象外 = NotBlock,
+		ブロックする = Block,
+		ブロック失敗 = BlockFailure,
+		ブロック異常 = Error
 	}
 }

@@ -177,7 +177,7 @@ namespace AgentService.job
                     }
                     int res = p.ExitCode;
                     logger.DebugFormat("{2}({0}) ExitCode:{1}", p.Id, res, EXE_ESV);
-                    var warn = new WarnObstacleManager(WarnObstacleJobType.EXTEXT_LOG);
+                    var warn = new WarnObstacleManager(WarnObstacleJobType.EventSurveillant);
 
                     if (res > 0)
                     {
@@ -287,7 +287,7 @@ namespace AgentService.job
             if (!esvObj.check())
             {
                 logger.Info(string.Format("停止が実行されているので監視終了時ステータスを{0}から「継続不可」に変更します", stat));
-                stat = ESVRemoteObject.SurveillantEndStatus.FORCE_STOP_RE;
+                stat = ESVRemoteObject.SurveillantEndStatus.NOT_CONTINUE;
             }
 
             string level;
@@ -295,17 +295,17 @@ namespace AgentService.job
             bool fforce = false;
             switch (stat)
             {
-                case ESVRemoteObject.SurveillantEndStatus.OK://正常終了
+                case ESVRemoteObject.SurveillantEndStatus.NORMAL://正常終了
                     level = "正常";
                     break;
-                case ESVRemoteObject.SurveillantEndStatus.BAD_OUTPUT://イベントログ取得エラー
+                case ESVRemoteObject.SurveillantEndStatus.ERROR_LIMIT://イベントログ取得エラー
                     level = "大量出力エラー";
                     fforce = true;
                     break;
-                case ESVRemoteObject.SurveillantEndStatus.INSIDE_ERROR://ファイル書き出し時エラー
+                case ESVRemoteObject.SurveillantEndStatus.ERROR_OTHER://ファイル書き出し時エラー
                     level = "その他エラー";
                     break;
-                case ESVRemoteObject.SurveillantEndStatus.FORCE_STOP_RE://強制終了（停止以外）
+                case ESVRemoteObject.SurveillantEndStatus.NOT_CONTINUE://強制終了（停止以外）
                     ProcessMonitor.Stop();
                     return;
 
@@ -414,7 +414,7 @@ namespace AgentService.job
                                     }
                                     last_exec_PID = -1;
                                     checkInterrupt();
-                                    this.OnRestartSurveillant(ESVRemoteObject.SurveillantEndStatus.INSIDE_ERROR, AccumulateEventlog.count);
+                                    this.OnRestartSurveillant(ESVRemoteObject.SurveillantEndStatus.ERROR_OTHER, AccumulateEventlog.count);
                                 }
                             }else{
                                 logger.Warn(string.Format("プロセスが3分以上稼働しているので強制的に再起動します:{0}, {1}",
@@ -437,7 +437,7 @@ namespace AgentService.job
                                 }
                                 last_exec_PID = -1;
                                 checkInterrupt();
-                                this.OnRestartSurveillant(ESVRemoteObject.SurveillantEndStatus.INSIDE_ERROR, AccumulateEventlog.count);
+                                this.OnRestartSurveillant(ESVRemoteObject.SurveillantEndStatus.ERROR_OTHER, AccumulateEventlog.count);
                             }
                         }
                     }
@@ -462,7 +462,7 @@ namespace AgentService.job
                             logger.Error("一時ファイル書き出しプロセスを強制的に再起動します");
                             checkInterrupt();
 
-                            var warn = new WarnObstacleManager(WarnObstacleJobType.EXTEXT_LOG);
+                            var warn = new WarnObstacleManager(WarnObstacleJobType.EventSurveillant);
                             warn.add(-1);
                             warn.sendMail();
                             try
@@ -477,7 +477,7 @@ namespace AgentService.job
                             }
                             last_exec_PID = -1;
                             checkInterrupt();
-                            this.OnRestartSurveillant(ESVRemoteObject.SurveillantEndStatus.INSIDE_ERROR, AccumulateEventlog.count);
+                            this.OnRestartSurveillant(ESVRemoteObject.SurveillantEndStatus.ERROR_OTHER, AccumulateEventlog.count);
                         }
                         catch (InterupptException)
                         {
@@ -514,10 +514,10 @@ namespace AgentService.job
             public void Restart()
             {
                 if (Status == EventSurveillantMonitorStatus.RUN) return;
-                WarnObstacleManager warn = new WarnObstacleManager(WarnObstacleJobType.EXTEXT_LOG);
+                WarnObstacleManager warn = new WarnObstacleManager(WarnObstacleJobType.EventSurveillant);
                 warn.delete(-4);
 
-                this.OnRestartSurveillant(ESVRemoteObject.SurveillantEndStatus.INSIDE_ERROR, AccumulateEventlog.count);              
+                this.OnRestartSurveillant(ESVRemoteObject.SurveillantEndStatus.ERROR_OTHER, AccumulateEventlog.count);              
                 Start();
             }
             public override void Stop()

@@ -877,12 +877,12 @@ namespace AgentService.license
 
             // Windowsのバージョン情報の取得
             List<Win32_OperatingSystem.Key> keys = new List<Win32_OperatingSystem.Key>();
-            keys.Add(Win32_OperatingSystem.Key.OS_NAME);
-            keys.Add(Win32_OperatingSystem.Key.OS_CAPTION);
+            keys.Add(Win32_OperatingSystem.Key.Name);
+            keys.Add(Win32_OperatingSystem.Key.Caption);
             Dictionary<Win32_OperatingSystem.Key, string> result = Win32_OperatingSystem.select(keys);
 
-            string nameN = result[Common.license.Win32_OperatingSystem.Key.OS_NAME];
-            string captionN = result[Common.license.Win32_OperatingSystem.Key.OS_CAPTION];
+            string nameN = result[Common.license.Win32_OperatingSystem.Key.Name];
+            string captionN = result[Common.license.Win32_OperatingSystem.Key.Caption];
 
 
 
