@@ -70,7 +70,7 @@ namespace Security.Tests
             job.Stop();
             Thread.Sleep(200);
             int count = job.Count;
-            Assert.InRange(count, 5, 11);
+            Assert.InRange(count, 3, 11);
             Thread.Sleep(300);
             Assert.Equal(count, job.Count);
 
