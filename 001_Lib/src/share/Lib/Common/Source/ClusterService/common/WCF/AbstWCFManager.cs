@@ -155,6 +155,10 @@ namespace Common
             if (isValidClientCert)
                 setClientCert(selfHost.Credentials.ClientCertificate.Authentication);
 
+            // Mono の ServiceHost は Credentials をビヘイビアに入れないので入れる（入っていれば何もしない）
+            if (selfHost.Description.Behaviors.Find<ServiceCredentials>() == null)
+                selfHost.Description.Behaviors.Add(selfHost.Credentials);
+
             // 追加するビヘイビア
             selfHost.Description.Behaviors.Add(metadata);
             foreach (IServiceBehavior behavior in behaviors)
