@@ -24,7 +24,7 @@ namespace Security.Tests
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string Success = unchecked((long)0x8020000000000000).ToString();
-        private readonly DBSetting setting = new DBSetting();
+        private readonly DBSetting setting = CreateDb("vaudit_dr_");
         private readonly string dir = Path.Combine(Path.GetTempPath(), "va-dr-" + Guid.NewGuid().ToString("N"));
 
         private class DB : DBManagerBase
@@ -32,25 +32,34 @@ namespace Security.Tests
             public DB(string connStr) : base(createConnection(connStr)) { }
         }
 
-        public DataRegisterTests()
+        // create-db で <prefix><16桁> のDBを作る（ロールは VAUDIT_TEST_DB のもの）
+        internal static DBSetting CreateDb(string prefix)
         {
             var conn = new NpgsqlConnectionStringBuilder(DBManagerBaseTests.ConnectionStr);
-            setting.Database = "vaudit_dr_" + Guid.NewGuid().ToString("N").Substring(0, 16);
-            setting.User_id = conn.Username;
-            setting.planePassword = conn.Password;
+            var setting = new DBSetting { Database = prefix + Guid.NewGuid().ToString("N").Substring(0, 16), User_id = conn.Username, planePassword = conn.Password };
             using (var createDb = new ApplicationLauncher(Path.Combine(Bin, "../005_Bravolia/sql/create-db")) { IsConsoleRead = true })
             {
                 createDb.exec(setting.Database + " " + conn.Username + " " + conn.Password);
             }
-            Directory.CreateDirectory(dir);
+            return setting;
         }
 
-        public void Dispose()
+        internal static void DropDb(DBSetting setting)
         {
             using (var db = new DB(DBManagerBaseTests.ConnectionStr))
             {
                 db.execCommand("drop database if exists \"" + setting.Database + "\" with (force)");
             }
+        }
+
+        public DataRegisterTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            DropDb(setting);
             Directory.Delete(dir, true);
         }
 
@@ -86,6 +95,11 @@ namespace Security.Tests
         }
 
         private string[] Query(string sql)
+        {
+            return Query(setting, sql);
+        }
+
+        internal static string[] Query(DBSetting setting, string sql)
         {
             var rows = new List<string>();
             using (var db = new DB(setting.createConnectionStr() + ";Pooling=false"))

@@ -186,6 +186,7 @@ namespace LogCopy
 			//ユーザフォルダをループする
 			string destPathUser = Path.Combine(destPath, "Users");
 			var usersDir = Path.Combine(Environment.GetEnvironmentVariable("SystemDrive") + @"\", "Users");
+			if (!Directory.Exists(usersDir)) return;
 			foreach (string userdir in Directory.GetDirectories(usersDir))
 			{
 				//VVAULTAUDITAppClientが保存するファイルがあるディレクトリ
