@@ -24,7 +24,7 @@ namespace Security.Tests
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string Success = unchecked((long)0x8020000000000000).ToString();
-        private readonly DBSetting setting = new DBSetting();
+        private readonly DBSetting setting = CreateDb("vaudit_dr_");
         private readonly string dir = Path.Combine(Path.GetTempPath(), "va-dr-" + Guid.NewGuid().ToString("N"));
 
         private class DB : DBManagerBase
@@ -34,24 +34,33 @@ namespace Security.Tests
 
         public DataRegisterTests()
         {
-            var conn = new NpgsqlConnectionStringBuilder(DBManagerBaseTests.ConnectionStr);
-            setting.Database = "vaudit_dr_" + Guid.NewGuid().ToString("N").Substring(0, 16);
-            setting.User_id = conn.Username;
-            setting.planePassword = conn.Password;
-            using (var createDb = new ApplicationLauncher(Path.Combine(Bin, "../005_Bravolia/sql/create-db")) { IsConsoleRead = true })
-            {
-                createDb.exec(setting.Database + " " + conn.Username + " " + conn.Password);
-            }
             Directory.CreateDirectory(dir);
         }
 
         public void Dispose()
         {
+            DropDb(setting);
+            Directory.Delete(dir, true);
+        }
+
+        // create-db で新しいDB（prefix + 乱数）を作り、その接続設定を返す
+        internal static DBSetting CreateDb(string prefix)
+        {
+            var conn = new NpgsqlConnectionStringBuilder(DBManagerBaseTests.ConnectionStr);
+            var setting = new DBSetting() { Database = prefix + Guid.NewGuid().ToString("N").Substring(0, 16), User_id = conn.Username, planePassword = conn.Password };
+            using (var createDb = new ApplicationLauncher(Path.Combine(Bin, "../005_Bravolia/sql/create-db")) { IsConsoleRead = true })
+            {
+                createDb.exec(setting.Database + " " + conn.Username + " " + conn.Password);
+            }
+            return setting;
+        }
+
+        internal static void DropDb(DBSetting setting)
+        {
             using (var db = new DB(DBManagerBaseTests.ConnectionStr))
             {
                 db.execCommand("drop database if exists \"" + setting.Database + "\" with (force)");
             }
-            Directory.Delete(dir, true);
         }
 
         // EventSurveillant の CSV の1行（EventLogBase.ToList の並び）
@@ -81,11 +90,16 @@ namespace Security.Tests
             {
                 al.start(string.Format("-s \"{0}\" -p \"{1}\" -w 0 -db \"{2}\"", setting.ToPlaneString(), csv, dir));
                 al.waitForExit();
-                return (sbyte)al.getExitCode();   // Linux の終了コードは 0～255
+                return al.getExitCode();
             }
         }
 
         private string[] Query(string sql)
+        {
+            return Query(setting, sql);
+        }
+
+        internal static string[] Query(DBSetting setting, string sql)
         {
             var rows = new List<string>();
             using (var db = new DB(setting.createConnectionStr() + ";Pooling=false"))

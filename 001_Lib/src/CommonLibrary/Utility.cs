@@ -319,12 +319,12 @@ namespace Common
         /// “/./”や”/../”などが含まれているパスを絶対パスに変換します。
         /// </summary>
         /// <param name="path">パス</param>
-        /// <returns>正規化されたパス</returns>
+        /// <returns>正規化されたパス（大文字小文字を区別しないWindowsでは大文字）</returns>
         public static string Normalize(string path)
         {
-            return Path.GetFullPath(new Uri(path).LocalPath)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
-                .ToUpperInvariant();
+            string full = Path.GetFullPath(new Uri(path).LocalPath)
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            return Path.DirectorySeparatorChar == '\\' ? full.ToUpperInvariant() : full;
         }
     }
 }

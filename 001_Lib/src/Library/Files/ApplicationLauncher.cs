@@ -22,6 +22,7 @@ namespace Common {
     private readonly string arguments;
     private Process process = null;
     private EventHandler exitedHandler = null;
+    private bool killed = false;
 
     /// <summary>標準出力・標準エラーを1行ずつ ConsoleMessageReceived へ渡す</summary>
     public bool IsConsoleRead { get; set; }
@@ -108,8 +109,10 @@ namespace Common {
       return true;
     }
 
+    /// <summary>終了コード。Windows以外では 0～255 で返るので負のコードを取り戻し、stop で終わらせたものは Windows の Kill と同じ -1</summary>
     public int getExitCode() {
-      return process.ExitCode;
+      if (Path.DirectorySeparatorChar == '\\') return process.ExitCode;
+      return killed ? -1 : (sbyte)process.ExitCode;
     }
 
     /// <summary>start済みか（ApplicationManager用）</summary>
@@ -127,7 +130,10 @@ namespace Common {
     }
 
     public void stop() {
-      if (process != null && !process.HasExited) process.Kill();
+      if (process != null && !process.HasExited) {
+        killed = true;
+        process.Kill();
+      }
     }
 
     public void Dispose() {

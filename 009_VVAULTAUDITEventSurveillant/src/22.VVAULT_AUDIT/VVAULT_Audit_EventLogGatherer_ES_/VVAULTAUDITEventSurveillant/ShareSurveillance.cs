@@ -40,9 +40,6 @@ namespace EventSurveillant
         {
             using (EventLogWatcher watcher = new EventLogWatcher("Security"))
             {
-                watcher.Enabled = true;
-                watcher.EventRecordWritten += new EventHandler<EventRecordWrittenEventArgs>(EventLogEntryWritten);
-
                 this._limitCount = limitCount;
                 TimeSpan suspendSpan = limitSpan - DateTime.Now;
 
@@ -54,6 +51,9 @@ namespace EventSurveillant
                     this.svrObj.StartSurveillant((long)Process.GetCurrentProcess().Id);
                     logger.DebugFormat("監視の開始通知完了");
                 }
+                // 監視を始められなくても開始は通知する（エージェントは通知まで前回のプロセスを待たせる）
+                watcher.Enabled = true;
+                watcher.EventRecordWritten += new EventHandler<EventRecordWrittenEventArgs>(EventLogEntryWritten);
 
                 Thread forceStop = new Thread(new ThreadStart(() => {
                     try

@@ -27,6 +27,8 @@ namespace Bravolia.Audit
 
         /// <summary>テーブル保守ジョブの開始時刻（HH:mm）</summary>
         public string Maintenance_Job_Start_HM = "02:00";
+        /// <summary>ビューアのログインサービス（LoginCtrl）のURL。ビューアや他のエージェントは https://<アクセスポイント>/Login を呼ぶ</summary>
+        public string Login_Url = "http://127.0.0.1:20080";
         /// <summary>ビューア（アプリサーバ）の無操作タイムアウト[分]</summary>
         public int Viewer_Timeout_M = 30;
         /// <summary>EventSurveillant の実行間隔[分]・1回に読むイベント数・実行時間の上限[分]</summary>

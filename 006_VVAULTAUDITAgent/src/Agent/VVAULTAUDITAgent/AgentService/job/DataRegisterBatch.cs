@@ -93,7 +93,6 @@ namespace AgentService.job
 					{
 						checkStop();
 
-						if (this.obj.UserBelongGroup != null) this.obj.UserBelongGroup.Clear();
 						this.obj.UserBelongGroup = SettingManager.getInstance().getSetting<UserGroupMap>().UGMap;
 
 						using (ApplicationLauncher al = ApplicationManager.getInstance().createLauncher(Path.Combine(ExeDir, EXE_DAT)))

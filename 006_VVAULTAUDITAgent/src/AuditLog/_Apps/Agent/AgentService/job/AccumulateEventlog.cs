@@ -31,6 +31,7 @@ namespace AgentService.job
         private static readonly ILogger logger = LogManager.GetLogger();
 
         private static int last_exec_PID = -1;
+        private static bool last_exec_force = false;
 
         /// <summary>
         /// 管理プロセスのExeを保存するディレクトリパス
@@ -175,7 +176,7 @@ namespace AgentService.job
                         logger.DebugFormat("{1}({0}) 未だ終了していないので待機します", p.Id, EXE_ESV);
                         p.WaitForExit();
                     }
-                    int res = p.ExitCode;
+                    int res = al1.getExitCode();
                     logger.DebugFormat("{2}({0}) ExitCode:{1}", p.Id, res, EXE_ESV);
                     var warn = new WarnObstacleManager(WarnObstacleJobType.EventSurveillant);
 
@@ -221,10 +222,6 @@ namespace AgentService.job
                 {
                     logger.Fatal("終了時エラー", ee2);
                 }
-                finally
-                {
-                    al1.Dispose();
-                }
 
                 }));
 
@@ -253,6 +250,7 @@ namespace AgentService.job
                         + debugOption);
 
                     last_exec_PID = al1.ProcessId;
+                    last_exec_force = paramObj.IsForce;
                 }
                 catch (ApplicationLauncher.ProcessReuseException)
                 {
@@ -305,6 +303,7 @@ namespace AgentService.job
                 case ESVRemoteObject.SurveillantEndStatus.ERROR_OTHER://ファイル書き出し時エラー
                     level = "その他エラー";
                     break;
+                case ESVRemoteObject.SurveillantEndStatus.DISK_FULL://空き容量不足（監視の再開で再実行）
                 case ESVRemoteObject.SurveillantEndStatus.NOT_CONTINUE://強制終了（停止以外）
                     ProcessMonitor.Stop();
                     return;
@@ -368,9 +367,9 @@ namespace AgentService.job
                     {
                         if ((DateTime.Now - p.StartTime).TotalMinutes > setting.ESV_Wait_Limit_M)
                         {
-                            if (p.StartInfo.Arguments.IndexOf("--force") >= 0){
+                            if (last_exec_force){
                                 var dir = new DirectoryInfo(setting.Basic.Tmp_Dir);
-                                FileInfo[] list = dir.GetFiles("tmp_{0}.tmp");
+                                FileInfo[] list = dir.GetFiles("tmp_*.tmp");
                                 bool is_change = false;
                                 try
                                 {

@@ -1,0 +1,120 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Bravolia.Audit;
+using Bravolia.Audit.DB;
+using Common;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// エージェントを Main からコンソールで起動する。インストールフォルダは bin/ の写し（inf, tmp, logs は空から）、
+    /// DB は create-db で作った vaudit_ag_…、イベントログはテストのフォルダの Security.xml
+    /// </summary>
+    [Collection("DataRegister")]
+    public class AgentTests : IDisposable
+    {
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly DBSetting db = DataRegisterTests.CreateDb("vaudit_ag_");
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "va-ag-" + Guid.NewGuid().ToString("N"));
+        private readonly string inst;
+
+        public AgentTests()
+        {
+            inst = Path.Combine(dir, "inst");
+            foreach (string sub in new[] { "inf", "tmp" }) Directory.CreateDirectory(Path.Combine(inst, sub));
+            foreach (string file in Directory.GetFiles(Bin)) File.Copy(file, Path.Combine(inst, Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(dir, "Security.xml"), "");
+
+            // EventSurveillant は監視中にイベントが1件でも書かれたら書き出す（既定は1万件か1分）。ログインサービスは空いているポートで
+            var io = new XMLIO<AgentSetting>(Path.Combine(inst, RootFolderSetting.AgentSettingFileName));
+            AgentSetting setting = io.Read();
+            setting.DB.Database = db.Database;
+            setting.DB.User_id = db.User_id;
+            setting.DB.planePassword = db.planePassword;
+            setting.ESV_Exec_Limit = 0;
+            setting.Basic.Tmp_Dir = Path.Combine(inst, "tmp");   // 読んだ既定値はこのテストの bin/tmp
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            setting.Login_Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            io.Write(setting);
+        }
+
+        public void Dispose()
+        {
+            DataRegisterTests.DropDb(db);
+            Directory.Delete(dir, true);
+        }
+
+        // インストールフォルダの写しから動いているプロセス（エージェント、EventSurveillant, DataRegister）
+        private string[] Children()
+        {
+            return Directory.GetDirectories("/proc").Select(p => { try { return File.ReadAllText(Path.Combine(p, "cmdline")).Replace('\0', ' '); } catch (IOException) { return ""; } })
+                .Where(c => c.Contains(inst + "/")).ToArray();
+        }
+
+        private static bool Until(Func<bool> done, int seconds)
+        {
+            for (DateTime limit = DateTime.Now.AddSeconds(seconds); !done(); Thread.Sleep(500))
+                if (DateTime.Now > limit) return false;
+            return true;
+        }
+
+        [Fact]
+        public void EventsAppendedToSecurityLogBecomeRowsAndStopLeavesNoChild()
+        {
+            var info = new ProcessStartInfo(Path.Combine(inst, "VVAULTAUDITAgent.exe"), "--console")
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["VVAULT_EVENTLOG_DIR"] = dir;
+            var output = new StringBuilder();
+            using (Process agent = new Process() { StartInfo = info })
+            {
+                agent.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                agent.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                agent.Start();
+                agent.BeginOutputReadLine();
+                agent.BeginErrorReadLine();
+                try
+                {
+                    string log = Path.Combine(dir, "Security.xml");
+                    File.AppendAllText(log, EventSurveillantTests.Event(1, 4624, 1, EventSurveillantTests.LogonData) + EventSurveillantTests.Event(2, 5145, 2, CommonAuditTests.ShareData));
+                    long logoff = 3;
+                    string week = QueryEventLogTable.createTableNumber(new DateTime(2026, 12, 7, 1, 2, 2, DateTimeKind.Utc).ToLocalTime(), DayOfWeek.Sunday).ToString();
+                    string rows = null;
+                    bool loaded = Until(() =>
+                    {
+                        try
+                        {
+                            rows = string.Join(";", DataRegisterTests.Query(db, "select (select string_agg(event_record_id || '|' || ip_address, ',') from win_logon), "
+                                + "(select string_agg(event_record_id || '|' || ip_address, ',') from audit_share_" + week + ")"));
+                        }
+                        catch (FailDBControleException e)
+                        {
+                            rows = e.Message;   // 週のテーブルがまだ無い
+                        }
+                        if (rows == "1|192.168.10.5|2|192.168.10.5（PC01）") return true;
+                        // 監視を始める前に書いたイベントは次の書き出しまで残るので、取り込まれないログオフ（4634）で監視を終わらせる
+                        File.AppendAllText(log, EventSurveillantTests.Event(logoff++, 4634, 3, new[] { "S-1-5-21-1-2-3-1001" }));
+                        return false;
+                    }, 60);
+                    Assert.True(loaded, rows + "\n" + output);
+                }
+                finally
+                {
+                    agent.StandardInput.WriteLine();   // Enter で停止
+                    bool stopped = agent.WaitForExit(60000);
+                    if (!stopped) agent.Kill();
+                    Assert.True(stopped, "agent did not stop\n" + output);
+                }
+            }
+            Assert.True(Until(() => Children().Length == 0, 10), string.Join("\n", Children()));
+        }
+    }
+}
