@@ -90,7 +90,7 @@ namespace Security.Tests
             {
                 al.start(string.Format("-s \"{0}\" -p \"{1}\" -w 0 -db \"{2}\"", setting.ToPlaneString(), csv, dir));
                 al.waitForExit();
-                return (sbyte)al.getExitCode();   // Linux の終了コードは 0～255
+                return al.getExitCode();
             }
         }
 
