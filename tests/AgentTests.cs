@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.ServiceModel;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Bravolia.Audit;
 using Bravolia.Audit.DB;
@@ -40,10 +42,7 @@ namespace Security.Tests
             setting.DB.planePassword = db.planePassword;
             setting.ESV_Exec_Limit = 0;
             setting.Basic.Tmp_Dir = Path.Combine(inst, "tmp");   // 読んだ既定値はこのテストの bin/tmp
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            setting.Login_Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            setting.Login_Url = loginUrl = "http://127.0.0.1:" + FreePort();
             io.Write(setting);
         }
 
@@ -67,54 +66,135 @@ namespace Security.Tests
             return true;
         }
 
-        [Fact]
-        public void EventsAppendedToSecurityLogBecomeRowsAndStopLeavesNoChild()
+        private string loginUrl;
+
+        // エージェントを --console で起動する（標準出力・エラーは output へ）
+        private Process Start(StringBuilder output)
         {
             var info = new ProcessStartInfo(Path.Combine(inst, "VVAULTAUDITAgent.exe"), "--console")
                 { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             info.EnvironmentVariables["VVAULT_EVENTLOG_DIR"] = dir;
+            Process agent = new Process() { StartInfo = info };
+            agent.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            agent.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            agent.Start();
+            agent.BeginOutputReadLine();
+            agent.BeginErrorReadLine();
+            return agent;
+        }
+
+        // Enter で停止する
+        private static void Stop(Process agent, StringBuilder output)
+        {
+            agent.StandardInput.WriteLine();
+            bool stopped = agent.WaitForExit(60000);
+            if (!stopped) agent.Kill();
+            Assert.True(stopped, "agent did not stop\n" + output);
+            agent.Dispose();
+        }
+
+        [Fact]
+        public void EventsAppendedToSecurityLogBecomeRowsAndStopLeavesNoChild()
+        {
             var output = new StringBuilder();
-            using (Process agent = new Process() { StartInfo = info })
+            Process agent = Start(output);
+            try
             {
-                agent.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-                agent.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-                agent.Start();
-                agent.BeginOutputReadLine();
-                agent.BeginErrorReadLine();
+                string log = Path.Combine(dir, "Security.xml");
+                File.AppendAllText(log, EventSurveillantTests.Event(1, 4624, 1, EventSurveillantTests.LogonData) + EventSurveillantTests.Event(2, 5145, 2, CommonAuditTests.ShareData));
+                long logoff = 3;
+                string week = QueryEventLogTable.createTableNumber(new DateTime(2026, 12, 7, 1, 2, 2, DateTimeKind.Utc).ToLocalTime(), DayOfWeek.Sunday).ToString();
+                string rows = null;
+                bool loaded = Until(() =>
+                {
+                    try
+                    {
+                        rows = string.Join(";", DataRegisterTests.Query(db, "select (select string_agg(event_record_id || '|' || ip_address, ',') from win_logon), "
+                            + "(select string_agg(event_record_id || '|' || ip_address, ',') from audit_share_" + week + ")"));
+                    }
+                    catch (FailDBControleException e)
+                    {
+                        rows = e.Message;   // 週のテーブルがまだ無い
+                    }
+                    if (rows == "1|192.168.10.5|2|192.168.10.5（PC01）") return true;
+                    // 監視を始める前に書いたイベントは次の書き出しまで残るので、取り込まれないログオフ（4634）で監視を終わらせる
+                    File.AppendAllText(log, EventSurveillantTests.Event(logoff++, 4634, 3, new[] { "S-1-5-21-1-2-3-1001" }));
+                    return false;
+                }, 60);
+                Assert.True(loaded, rows + "\n" + output);
+            }
+            finally
+            {
+                Stop(agent, output);
+            }
+            Assert.True(Until(() => Children().Length == 0, 10), string.Join("\n", Children()));
+        }
+
+        [Fact]
+        public void LoginChecksAccountAndVersionAndAppServerNeedsOneTimePassword()
+        {
+            CommonTests.WithUser((user, password) =>
+            {
+                var output = new StringBuilder();
+                Process agent = Start(output);
                 try
                 {
-                    string log = Path.Combine(dir, "Security.xml");
-                    File.AppendAllText(log, EventSurveillantTests.Event(1, 4624, 1, EventSurveillantTests.LogonData) + EventSurveillantTests.Event(2, 5145, 2, CommonAuditTests.ShareData));
-                    long logoff = 3;
-                    string week = QueryEventLogTable.createTableNumber(new DateTime(2026, 12, 7, 1, 2, 2, DateTimeKind.Utc).ToLocalTime(), DayOfWeek.Sunday).ToString();
-                    string rows = null;
-                    bool loaded = Until(() =>
+                    var factory = new ChannelFactory<AgentService.MA.LoginCtrl>(new BasicHttpBinding(), loginUrl + "/Login");
+                    AgentService.MA.LoginCtrl login = null;
+                    string version = null;
+                    Assert.True(Until(() => { try { login = factory.CreateChannel(); version = login.getVersion(); return true; } catch (CommunicationException) { return false; } }, 30), output.ToString());
+                    int[] current = version.Split('.').Select(int.Parse).ToArray();
+
+                    Assert.Null(login.login2(user, "wrong", current));
+                    var old = Assert.Throws<FaultException<AgentService.MA.ErrorInfo>>(() => login.login2(user, password, new[] { current[0], current[1] - 1, 0, 0 }));
+                    Assert.Contains("未満のクライアントからは接続できません", old.Message);
+                    // エージェントが起動したアプリサーバはこのポートを共有できずに終わるが、ログインは待ち続けない
+                    AgentService.MA.AppSrvAccessInfo app = login.login2(user, password, current);
+                    Assert.True(app.Id > 0 && !string.IsNullOrEmpty(app.Onetime_Passwd), output.ToString());
+                    login.logout(app);
+
+                    // アプリサーバを自分のポートで起動し、ワンタイムパスワードで呼ぶ
+                    string ipc = null;
+                    Assert.True(Until(() => (ipc = Regex.Match(output.ToString(), @"アプリサーバ用IPC：(\S+)").Groups[1].Value) != "", 10), output.ToString());
+                    string host = "http://127.0.0.1:" + FreePort();
+                    using (var app2 = new ApplicationLauncher(Path.Combine(inst, "VVAULTAUDITAppServer.exe")) { IsConsoleRead = true })
                     {
+                        var opened = new ManualResetEventSlim();
+                        app2.ConsoleMessageReceived += (proc, message, isError) => { if (message.StartsWith("HostOpen")) opened.Set(); };
+                        app2.start(string.Format("-s \"{0}\" -h \"{1}\" -t 1 -l \"{2}\" -p otp-1 -u {3} -m", db.ToPlaneString(), host, user, ipc));
                         try
                         {
-                            rows = string.Join(";", DataRegisterTests.Query(db, "select (select string_agg(event_record_id || '|' || ip_address, ',') from win_logon), "
-                                + "(select string_agg(event_record_id || '|' || ip_address, ',') from audit_share_" + week + ")"));
+                            Assert.True(opened.Wait(30000));
+                            var binding = Common.http.ServiceUtil.CreateBind("WarnObstacle", TimeSpan.FromSeconds(30), false, true);
+                            foreach (string otp in new[] { "otp-1", "otp-2" })
+                            {
+                                var client = new AppServer.diverge.WarnObstacleCtrlClient(binding, new EndpointAddress(host + "/" + app2.ProcessId + "/WarnObstacle"));
+                                client.ClientCredentials.UserName.UserName = user;
+                                client.ClientCredentials.UserName.Password = otp;
+                                if (otp == "otp-1") Assert.NotNull(client.getWarnObstacleList(null, true));
+                                else Assert.ThrowsAny<Exception>(() => client.getWarnObstacleList(null, true));
+                            }
                         }
-                        catch (FailDBControleException e)
+                        finally
                         {
-                            rows = e.Message;   // 週のテーブルがまだ無い
+                            app2.stop();
                         }
-                        if (rows == "1|192.168.10.5|2|192.168.10.5（PC01）") return true;
-                        // 監視を始める前に書いたイベントは次の書き出しまで残るので、取り込まれないログオフ（4634）で監視を終わらせる
-                        File.AppendAllText(log, EventSurveillantTests.Event(logoff++, 4634, 3, new[] { "S-1-5-21-1-2-3-1001" }));
-                        return false;
-                    }, 60);
-                    Assert.True(loaded, rows + "\n" + output);
+                    }
                 }
                 finally
                 {
-                    agent.StandardInput.WriteLine();   // Enter で停止
-                    bool stopped = agent.WaitForExit(60000);
-                    if (!stopped) agent.Kill();
-                    Assert.True(stopped, "agent did not stop\n" + output);
+                    Stop(agent, output);
                 }
-            }
-            Assert.True(Until(() => Children().Length == 0, 10), string.Join("\n", Children()));
+            });
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
     }
 }

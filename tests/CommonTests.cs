@@ -72,16 +72,25 @@ namespace Security.Tests
         [Fact]
         public void LoginCheckAcceptsRightPasswordOnly()
         {
-            string user = "vatest" + Process.GetCurrentProcess().Id;
+            WithUser((user, password) =>
+            {
+                var ctrl = new WinAccountController();
+                Assert.True(ctrl.loginCheck(user, password));
+                Assert.True(ctrl.loginCheck(Environment.MachineName + "\\" + user, password));
+                Assert.False(ctrl.loginCheck(user, "wrong"));
+                Assert.False(ctrl.loginCheck("nosuchuser", password));
+            });
+        }
+
+        // この機械のアカウントを作って body を実行し、消す
+        internal static void WithUser(Action<string, string> body)
+        {
+            string user = "vatest" + Guid.NewGuid().ToString("N").Substring(0, 8);
             run("useradd", "-M " + user);
             try
             {
                 run("sh", "-c \"echo '" + user + ":Pa55-word' | chpasswd\"");
-                var ctrl = new WinAccountController();
-                Assert.True(ctrl.loginCheck(user, "Pa55-word"));
-                Assert.True(ctrl.loginCheck(Environment.MachineName + "\\" + user, "Pa55-word"));
-                Assert.False(ctrl.loginCheck(user, "wrong"));
-                Assert.False(ctrl.loginCheck("nosuchuser", "Pa55-word"));
+                body(user, "Pa55-word");
             }
             finally
             {

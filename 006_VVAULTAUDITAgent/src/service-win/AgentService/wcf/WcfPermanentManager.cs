@@ -106,6 +106,7 @@ namespace AgentService.wcf
             Process p = sender as Process;
             onetimePasswds.Remove(p.Id);
             users.Remove(p.Id);
+            tokenSource.Cancel();   // HostOpen の前に終了しても待ち続けない
           }
           catch (Exception){}
         });
@@ -190,6 +191,7 @@ namespace AgentService.wcf
       if (AppEvents == null)
       {
         AppEvents = new AppRemoteObj();
+        logger.InfoFormat("アプリサーバ用IPC：{0}", AppEvents.AppIcpUri.AbsoluteUri);
       }
     }
 
