@@ -20,7 +20,7 @@ namespace Security.Tests
     /// DB は create-db で作った vaudit_ag_…、イベントログはテストのフォルダの Security.xml
     /// </summary>
     [Collection("DataRegister")]
-    public class AgentTests : IDisposable
+    public partial class AgentTests : IDisposable
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         private readonly DBSetting db = DataRegisterTests.CreateDb("vaudit_ag_");
@@ -83,13 +83,19 @@ namespace Security.Tests
             return agent;
         }
 
+        // 読み取りのスレッドが書き足している出力
+        private static string Text(StringBuilder output)
+        {
+            lock (output) return output.ToString();
+        }
+
         // Enter で停止する
         private static void Stop(Process agent, StringBuilder output)
         {
             agent.StandardInput.WriteLine();
             bool stopped = agent.WaitForExit(60000);
             if (!stopped) agent.Kill();
-            Assert.True(stopped, "agent did not stop\n" + output);
+            Assert.True(stopped, "agent did not stop\n" + Text(output));
             agent.Dispose();
         }
 
@@ -121,7 +127,7 @@ namespace Security.Tests
                     File.AppendAllText(log, EventSurveillantTests.Event(logoff++, 4634, 3, new[] { "S-1-5-21-1-2-3-1001" }));
                     return false;
                 }, 60);
-                Assert.True(loaded, rows + "\n" + output);
+                Assert.True(loaded, rows + "\n" + Text(output));
             }
             finally
             {
@@ -142,7 +148,7 @@ namespace Security.Tests
                     var factory = new ChannelFactory<AgentService.MA.LoginCtrl>(new BasicHttpBinding(), loginUrl + "/Login");
                     AgentService.MA.LoginCtrl login = null;
                     string version = null;
-                    Assert.True(Until(() => { try { login = factory.CreateChannel(); version = login.getVersion(); return true; } catch (CommunicationException) { return false; } }, 30), output.ToString());
+                    Assert.True(Until(() => { try { login = factory.CreateChannel(); version = login.getVersion(); return true; } catch (CommunicationException) { return false; } }, 30), Text(output));
                     int[] current = version.Split('.').Select(int.Parse).ToArray();
 
                     Assert.Null(login.login2(user, "wrong", current));
@@ -150,25 +156,19 @@ namespace Security.Tests
                     Assert.Contains("未満のクライアントからは接続できません", old.Message);
                     // エージェントが起動したアプリサーバはこのポートを共有できずに終わるが、ログインは待ち続けない
                     AgentService.MA.AppSrvAccessInfo app = login.login2(user, password, current);
-                    Assert.True(app.Id > 0 && !string.IsNullOrEmpty(app.Onetime_Passwd), output.ToString());
+                    Assert.True(app.Id > 0 && !string.IsNullOrEmpty(app.Onetime_Passwd), Text(output));
                     login.logout(app);
 
                     // アプリサーバを自分のポートで起動し、ワンタイムパスワードで呼ぶ
-                    string ipc = null;
-                    Assert.True(Until(() => (ipc = Regex.Match(output.ToString(), @"アプリサーバ用IPC：(\S+)").Groups[1].Value) != "", 10), output.ToString());
-                    string host = "http://127.0.0.1:" + FreePort();
-                    using (var app2 = new ApplicationLauncher(Path.Combine(inst, "VVAULTAUDITAppServer.exe")) { IsConsoleRead = true })
+                    string url;
+                    using (var app2 = StartAppServer(output, user, "otp-1", out url))
                     {
-                        var opened = new ManualResetEventSlim();
-                        app2.ConsoleMessageReceived += (proc, message, isError) => { if (message.StartsWith("HostOpen")) opened.Set(); };
-                        app2.start(string.Format("-s \"{0}\" -h \"{1}\" -t 1 -l \"{2}\" -p otp-1 -u {3} -m", db.ToPlaneString(), host, user, ipc));
                         try
                         {
-                            Assert.True(opened.Wait(30000));
                             var binding = Common.http.ServiceUtil.CreateBind("WarnObstacle", TimeSpan.FromSeconds(30), false, true);
                             foreach (string otp in new[] { "otp-1", "otp-2" })
                             {
-                                var client = new AppServer.diverge.WarnObstacleCtrlClient(binding, new EndpointAddress(host + "/" + app2.ProcessId + "/WarnObstacle"));
+                                var client = new AppServer.diverge.WarnObstacleCtrlClient(binding, new EndpointAddress(url + "WarnObstacle"));
                                 client.ClientCredentials.UserName.UserName = user;
                                 client.ClientCredentials.UserName.Password = otp;
                                 if (otp == "otp-1") Assert.NotNull(client.getWarnObstacleList(null, true));
@@ -186,6 +186,22 @@ namespace Security.Tests
                     Stop(agent, output);
                 }
             });
+        }
+
+        // エージェントのログが名指す IPC に、アプリサーバを自分のポートで起動して HostOpen を待つ（url は <host>/<pid>/）
+        private ApplicationLauncher StartAppServer(StringBuilder output, string user, string otp, out string url)
+        {
+            string ipc = null;
+            Assert.True(Until(() => (ipc = Regex.Match(Text(output), @"アプリサーバ用IPC：(\S+)").Groups[1].Value) != "", 10), Text(output));
+            string host = "http://127.0.0.1:" + FreePort();
+            var app = new ApplicationLauncher(Path.Combine(inst, "VVAULTAUDITAppServer.exe")) { IsConsoleRead = true };
+            var opened = new ManualResetEventSlim();
+            app.ConsoleMessageReceived += (proc, message, isError) => { if (message.StartsWith("HostOpen")) opened.Set(); };
+            app.start(string.Format("-s \"{0}\" -h \"{1}\" -t 1 -l \"{2}\" -p {3} -u {4} -m", db.ToPlaneString(), host, user, otp, ipc));
+            if (!opened.Wait(30000)) app.stop();
+            Assert.True(opened.IsSet, "no HostOpen\n" + Text(output));
+            url = host + "/" + app.ProcessId + "/";
+            return app;
         }
 
         private static int FreePort()

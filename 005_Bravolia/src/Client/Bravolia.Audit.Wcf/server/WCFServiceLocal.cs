@@ -187,7 +187,7 @@ namespace Bravolia.Audit.Wcf
                         {
                             var list = agentDBM.getEffectiveMonitoringRuleList();
                             //有効可能数チェック
-                            if (list.Where(old => old.history_id == rule.history_id).FirstOrDefault() == null
+                            if (list.Where(old => old.rule_id == rule.rule_id).FirstOrDefault() == null
                                 && list.Count >= int.Parse(licenseInfoBean.access_monitoring_rule_limit))
                             {
                                 throw ErrorInfo.createFault("02", "アクセス監視ルール有効可能数が上限に達しています。これ以上有効なルールを追加することは出来ません。");
@@ -280,7 +280,7 @@ namespace Bravolia.Audit.Wcf
                                 case EventLogTableDataStatus.Deleted:
                                     throw ErrorInfo.createFault("03", "このデータテーブルは削除されています");
                                 default:
-                                    throw new InvalidOperationException("ステータス不整合：" + target.DataStatus.ToString());
+                                    throw new InvalidOperationException("ステータス不整合：" + target.MonitoringDataStatus.ToString());
                             }
 
                         }

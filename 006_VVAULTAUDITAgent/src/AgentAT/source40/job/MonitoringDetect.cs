@@ -121,7 +121,7 @@ namespace AgentService.job
                 }
 
                 AgentSetting setting = Common.SettingManager.getInstance().getSetting<AgentSetting>();
-                DBSetting conf = setting.DB;
+                DBSetting conf = (DBSetting)setting.DB.copyObj();
                 conf.CommandTimeout = 3600;
 
                 foreach (var table in tables)

@@ -243,7 +243,7 @@ namespace AgentService.job
 				return;
 
 			this.obj.WaitTime = setting.getDelayTime(setting.Basic.DBRegDelayMode);
-			if (this.obj.WaitTime == 0)
+			if (this.obj.WaitTime != 0)
 			{
 				MonitoringDetect.getInstance().Stop();
 			}
