@@ -23,14 +23,20 @@ namespace Security.Tests
     public class AgentTests : IDisposable
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly DBSetting db = DataRegisterTests.CreateDb("vaudit_ag_");
+        internal readonly DBSetting db;
         private readonly string dir = Path.Combine(Path.GetTempPath(), "va-ag-" + Guid.NewGuid().ToString("N"));
-        private readonly string inst;
+        internal readonly string inst;
 
-        public AgentTests()
+        public AgentTests() : this("vaudit_ag_")
         {
+        }
+
+        // 他のテストからも使う。prefix は作るDBの名前の頭
+        internal AgentTests(string prefix)
+        {
+            db = DataRegisterTests.CreateDb(prefix);
             inst = Path.Combine(dir, "inst");
-            foreach (string sub in new[] { "inf", "tmp" }) Directory.CreateDirectory(Path.Combine(inst, sub));
+            foreach (string sub in new[] { "inf", "tmp", "archive" }) Directory.CreateDirectory(Path.Combine(inst, sub));
             foreach (string file in Directory.GetFiles(Bin)) File.Copy(file, Path.Combine(inst, Path.GetFileName(file)));
             File.WriteAllText(Path.Combine(dir, "Security.xml"), "");
 
@@ -42,6 +48,7 @@ namespace Security.Tests
             setting.DB.planePassword = db.planePassword;
             setting.ESV_Exec_Limit = 0;
             setting.Basic.Tmp_Dir = Path.Combine(inst, "tmp");   // 読んだ既定値はこのテストの bin/tmp
+            setting.Basic.Arc_Dir = Path.Combine(inst, "archive");
             setting.Login_Url = loginUrl = "http://127.0.0.1:" + FreePort();
             io.Write(setting);
         }
@@ -59,7 +66,7 @@ namespace Security.Tests
                 .Where(c => c.Contains(inst + "/")).ToArray();
         }
 
-        private static bool Until(Func<bool> done, int seconds)
+        internal static bool Until(Func<bool> done, int seconds)
         {
             for (DateTime limit = DateTime.Now.AddSeconds(seconds); !done(); Thread.Sleep(500))
                 if (DateTime.Now > limit) return false;
@@ -69,7 +76,7 @@ namespace Security.Tests
         private string loginUrl;
 
         // エージェントを --console で起動する（標準出力・エラーは output へ）
-        private Process Start(StringBuilder output)
+        internal Process Start(StringBuilder output)
         {
             var info = new ProcessStartInfo(Path.Combine(inst, "VVAULTAUDITAgent.exe"), "--console")
                 { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -84,7 +91,7 @@ namespace Security.Tests
         }
 
         // Enter で停止する
-        private static void Stop(Process agent, StringBuilder output)
+        internal static void Stop(Process agent, StringBuilder output)
         {
             agent.StandardInput.WriteLine();
             bool stopped = agent.WaitForExit(60000);
@@ -154,38 +161,54 @@ namespace Security.Tests
                     login.logout(app);
 
                     // アプリサーバを自分のポートで起動し、ワンタイムパスワードで呼ぶ
-                    string ipc = null;
-                    Assert.True(Until(() => (ipc = Regex.Match(output.ToString(), @"アプリサーバ用IPC：(\S+)").Groups[1].Value) != "", 10), output.ToString());
-                    string host = "http://127.0.0.1:" + FreePort();
-                    using (var app2 = new ApplicationLauncher(Path.Combine(inst, "VVAULTAUDITAppServer.exe")) { IsConsoleRead = true })
+                    WithAppServer(output, user, url =>
                     {
-                        var opened = new ManualResetEventSlim();
-                        app2.ConsoleMessageReceived += (proc, message, isError) => { if (message.StartsWith("HostOpen")) opened.Set(); };
-                        app2.start(string.Format("-s \"{0}\" -h \"{1}\" -t 1 -l \"{2}\" -p otp-1 -u {3} -m", db.ToPlaneString(), host, user, ipc));
-                        try
+                        var binding = Common.http.ServiceUtil.CreateBind("WarnObstacle", TimeSpan.FromSeconds(30), false, true);
+                        foreach (string otp in new[] { "otp-1", "otp-2" })
                         {
-                            Assert.True(opened.Wait(30000));
-                            var binding = Common.http.ServiceUtil.CreateBind("WarnObstacle", TimeSpan.FromSeconds(30), false, true);
-                            foreach (string otp in new[] { "otp-1", "otp-2" })
-                            {
-                                var client = new AppServer.diverge.WarnObstacleCtrlClient(binding, new EndpointAddress(host + "/" + app2.ProcessId + "/WarnObstacle"));
-                                client.ClientCredentials.UserName.UserName = user;
-                                client.ClientCredentials.UserName.Password = otp;
-                                if (otp == "otp-1") Assert.NotNull(client.getWarnObstacleList(null, true));
-                                else Assert.ThrowsAny<Exception>(() => client.getWarnObstacleList(null, true));
-                            }
+                            var client = new AppServer.diverge.WarnObstacleCtrlClient(binding, new EndpointAddress(url + "/WarnObstacle"));
+                            client.ClientCredentials.UserName.UserName = user;
+                            client.ClientCredentials.UserName.Password = otp;
+                            if (otp == "otp-1") Assert.NotNull(client.getWarnObstacleList(null, true));
+                            else Assert.ThrowsAny<Exception>(() => client.getWarnObstacleList(null, true));
                         }
-                        finally
-                        {
-                            app2.stop();
-                        }
-                    }
+                    });
                 }
                 finally
                 {
                     Stop(agent, output);
                 }
             });
+        }
+
+        // エージェントのログに出るアプリサーバ用のIPCオブジェクト
+        internal static string Ipc(StringBuilder output)
+        {
+            string ipc = null;
+            Assert.True(Until(() => (ipc = Regex.Match(output.ToString(), @"アプリサーバ用IPC：(\S+)").Groups[1].Value) != "", 10), output.ToString());
+            return ipc;
+        }
+
+        // 動いているエージェントへアプリサーバを自分のポートで起動し（ワンタイムパスワード otp-1）、公開したら call(<host>/<pid>)
+        internal void WithAppServer(StringBuilder output, string user, Action<string> call)
+        {
+            string ipc = Ipc(output);
+            string host = "http://127.0.0.1:" + FreePort();
+            using (var app2 = new ApplicationLauncher(Path.Combine(inst, "VVAULTAUDITAppServer.exe")) { IsConsoleRead = true })
+            {
+                var opened = new ManualResetEventSlim();
+                app2.ConsoleMessageReceived += (proc, message, isError) => { if (message.StartsWith("HostOpen")) opened.Set(); };
+                app2.start(string.Format("-s \"{0}\" -h \"{1}\" -t 1 -l \"{2}\" -p otp-1 -u {3} -m", db.ToPlaneString(), host, user, ipc));
+                try
+                {
+                    Assert.True(opened.Wait(30000));
+                    call(host + "/" + app2.ProcessId);
+                }
+                finally
+                {
+                    app2.stop();
+                }
+            }
         }
 
         private static int FreePort()

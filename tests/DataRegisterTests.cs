@@ -69,12 +69,17 @@ namespace Security.Tests
             return new[] { id.ToString(), time.ToString("o"), "0", Success }.Concat(data).ToList();
         }
 
-        private static List<string> Share(long id, DateTime time, string accessMask)
+        internal static List<string> Share(long id, DateTime time, string accessMask)
         {
             return Row(id, time, CommonAuditTests.ShareData.Take(10).Concat(new[] { accessMask }).Concat(CommonAuditTests.ShareData.Skip(11)).ToArray());
         }
 
         private string Csv(string type, params List<string>[] rows)
+        {
+            return Csv(dir, type, rows);
+        }
+
+        internal static string Csv(string dir, string type, params List<string>[] rows)
         {
             string path = Path.Combine(dir, type + "_261103100000.csv");
             using (var writer = new CSVWriter(path))
@@ -85,6 +90,12 @@ namespace Security.Tests
         }
 
         private int Run(string csv)
+        {
+            return Run(setting, dir, csv);
+        }
+
+        // エージェントと同じ引数で起動する（-db はテストのフォルダ）
+        internal static int Run(DBSetting setting, string dir, string csv)
         {
             using (var al = new ApplicationLauncher(Path.Combine(Bin, "VVAULTAUDITDataRegister.exe")) { IsConsoleRead = true })
             {

@@ -147,6 +147,8 @@ namespace AgentService.job
                 string table_name;
                 lock (lcobj)
                 {
+                    //前のテーブルへのキャンセルを次のテーブルに持ち越さない
+                    isCanceled = false;
                     using (var m = new AuditDBManager())
                     {
                         var results = m.getEventTableList(int.MaxValue, EventLogTableDataStatus.DuringRestore, true);
@@ -353,6 +355,13 @@ namespace AgentService.job
                 error_message = "【ライセンス】復元機能の使用が許可されていません";
                 return false;
             }
+            return restoreDump(setting, dfpath, lfpath, hash, table_name, out error_message);
+        }
+
+        /// <summary>ライセンス確認後の復元：ダンプファイルを検証し、pg_restore でデータを読み込む</summary>
+        private bool restoreDump(DBSetting setting, string dfpath, string lfpath, string hash, string table_name, out string error_message)
+        {
+            error_message = null;
             bool ret = false;
             try
             {
@@ -365,7 +374,7 @@ namespace AgentService.job
                 //Hash値が渡された場合のみ、整合性を検証する
                 if (!string.IsNullOrEmpty(hash))
                 {
-                    string currHash = Common.crypto.HashConverter.ComputeHashStr(Common.crypto.AlgorithmName.SHA1, dfpath);
+                    string currHash = Common.crypto.HashConverter.ComputeHashStr(Common.crypto.AlgorithmName.SHA256, dfpath);
                     if (!currHash.Equals(hash))
                     {
                         error_message = "ダンプファイルが破損しています：" + dfpath;
