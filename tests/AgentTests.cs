@@ -23,12 +23,18 @@ namespace Security.Tests
     public class AgentTests : IDisposable
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly DBSetting db = DataRegisterTests.CreateDb("vaudit_ag_");
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "va-ag-" + Guid.NewGuid().ToString("N"));
-        private readonly string inst;
+        internal readonly DBSetting db;
+        internal readonly string dir = Path.Combine(Path.GetTempPath(), "va-ag-" + Guid.NewGuid().ToString("N"));
+        internal readonly string inst;
 
-        public AgentTests()
+        public AgentTests() : this("vaudit_ag_")
         {
+        }
+
+        // dbPrefix：create-db で作るDBの名前の頭
+        internal AgentTests(string dbPrefix)
+        {
+            db = DataRegisterTests.CreateDb(dbPrefix);
             inst = Path.Combine(dir, "inst");
             foreach (string sub in new[] { "inf", "tmp" }) Directory.CreateDirectory(Path.Combine(inst, sub));
             foreach (string file in Directory.GetFiles(Bin)) File.Copy(file, Path.Combine(inst, Path.GetFileName(file)));
@@ -59,17 +65,17 @@ namespace Security.Tests
                 .Where(c => c.Contains(inst + "/")).ToArray();
         }
 
-        private static bool Until(Func<bool> done, int seconds)
+        internal static bool Until(Func<bool> done, int seconds)
         {
             for (DateTime limit = DateTime.Now.AddSeconds(seconds); !done(); Thread.Sleep(500))
                 if (DateTime.Now > limit) return false;
             return true;
         }
 
-        private string loginUrl;
+        internal string loginUrl;
 
         // エージェントを --console で起動する（標準出力・エラーは output へ）
-        private Process Start(StringBuilder output)
+        internal Process Start(StringBuilder output)
         {
             var info = new ProcessStartInfo(Path.Combine(inst, "VVAULTAUDITAgent.exe"), "--console")
                 { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -84,12 +90,12 @@ namespace Security.Tests
         }
 
         // Enter で停止する
-        private static void Stop(Process agent, StringBuilder output)
+        internal static void Stop(Process agent, StringBuilder output)
         {
             agent.StandardInput.WriteLine();
             bool stopped = agent.WaitForExit(60000);
             if (!stopped) agent.Kill();
-            Assert.True(stopped, "agent did not stop\n" + output);
+            lock (output) Assert.True(stopped, "agent did not stop\n" + output);
             agent.Dispose();
         }
 
@@ -154,17 +160,11 @@ namespace Security.Tests
                     login.logout(app);
 
                     // アプリサーバを自分のポートで起動し、ワンタイムパスワードで呼ぶ
-                    string ipc = null;
-                    Assert.True(Until(() => (ipc = Regex.Match(output.ToString(), @"アプリサーバ用IPC：(\S+)").Groups[1].Value) != "", 10), output.ToString());
                     string host = "http://127.0.0.1:" + FreePort();
-                    using (var app2 = new ApplicationLauncher(Path.Combine(inst, "VVAULTAUDITAppServer.exe")) { IsConsoleRead = true })
+                    using (ApplicationLauncher app2 = StartAppServer(output, host, user, "otp-1"))
                     {
-                        var opened = new ManualResetEventSlim();
-                        app2.ConsoleMessageReceived += (proc, message, isError) => { if (message.StartsWith("HostOpen")) opened.Set(); };
-                        app2.start(string.Format("-s \"{0}\" -h \"{1}\" -t 1 -l \"{2}\" -p otp-1 -u {3} -m", db.ToPlaneString(), host, user, ipc));
                         try
                         {
-                            Assert.True(opened.Wait(30000));
                             var binding = Common.http.ServiceUtil.CreateBind("WarnObstacle", TimeSpan.FromSeconds(30), false, true);
                             foreach (string otp in new[] { "otp-1", "otp-2" })
                             {
@@ -188,7 +188,28 @@ namespace Security.Tests
             });
         }
 
-        private static int FreePort()
+        // エージェントのログが名前を出すIPCで、アプリサーバを自分のポート（host）で起動し、HostOpen を待つ（出力は output へ）
+        internal ApplicationLauncher StartAppServer(StringBuilder output, string host, string user, string otp)
+        {
+            string ipc = null;
+            bool found = Until(() => (ipc = AppIpc(output)) != "", 10);
+            lock (output) Assert.True(found, output.ToString());
+            var app = new ApplicationLauncher(Path.Combine(inst, "VVAULTAUDITAppServer.exe")) { IsConsoleRead = true };
+            var opened = new ManualResetEventSlim();
+            app.ConsoleMessageReceived += (proc, message, isError) => { lock (output) output.AppendLine(message); if (message.StartsWith("HostOpen")) opened.Set(); };
+            app.start(string.Format("-s \"{0}\" -h \"{1}\" -t 1 -l \"{2}\" -p {3} -u {4} -m", db.ToPlaneString(), host, user, otp, ipc));
+            if (!opened.Wait(30000)) app.stop();
+            lock (output) Assert.True(opened.IsSet, output.ToString());
+            return app;
+        }
+
+        // エージェントのログが名前を出すアプリサーバ用IPC（まだ無ければ ""）
+        internal static string AppIpc(StringBuilder output)
+        {
+            lock (output) return Regex.Match(output.ToString(), @"アプリサーバ用IPC：(\S+)").Groups[1].Value;
+        }
+
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -125,7 +125,7 @@ namespace Security.Tests
         }
 
         // SMTPの受け手（1通だけ受け取って、やりとりをすべて返す）
-        private static string receiveOneMail(TcpListener listener)
+        internal static string receiveOneMail(TcpListener listener)
         {
             var log = new StringBuilder();
             using (TcpClient client = listener.AcceptTcpClient())

@@ -46,7 +46,7 @@ namespace Common.wcf {
           } while (innerException != null);
         }
         myException.Message = mess.ToString();
-        faultcode = baseError.GetType().Name + ": " + baseError.TargetSite.ReflectedType.Name + "." + baseError.TargetSite.Name;
+        faultcode = baseError.GetType().Name + ": " + baseError.TargetSite?.ReflectedType.Name + "." + baseError.TargetSite?.Name;
       } else {
         myException.Message = wcfException.Message;
         faultcode = wcfException.Reason.ToString();

@@ -1000,7 +1000,7 @@ namespace Bravolia.Audit.DB {
 						// 前後に、をつけて ",ggg,"を検索する。
 						group_name[ii] = "," + group_name[ii].Trim() + ",";
 					}
-					group_names_detail_condition = group_names_detail_condition == DetailCondition.Match ? DetailCondition.Match : DetailCondition.NotInclude;
+					group_names_detail_condition = group_names_detail_condition == DetailCondition.Match ? DetailCondition.Include : DetailCondition.NotInclude;
 					break;
 				case DetailCondition.StartFrom:
 					for (var ii = 0; ii < group_name.Count() ; ii++) {
