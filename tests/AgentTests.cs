@@ -24,7 +24,7 @@ namespace Security.Tests
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         internal readonly DBSetting db;
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "va-ag-" + Guid.NewGuid().ToString("N"));
+        internal readonly string dir = Path.Combine(Path.GetTempPath(), "va-ag-" + Guid.NewGuid().ToString("N"));
         internal readonly string inst;
 
         public AgentTests() : this("vaudit_ag_")
@@ -188,7 +188,7 @@ namespace Security.Tests
         }
 
         // エージェントのログが名指す IPC に、アプリサーバを自分のポートで起動して HostOpen を待つ（url は <host>/<pid>/）
-        private ApplicationLauncher StartAppServer(StringBuilder output, string user, string otp, out string url)
+        internal ApplicationLauncher StartAppServer(StringBuilder output, string user, string otp, out string url)
         {
             string ipc = Ipc(output);
             string host = "http://127.0.0.1:" + FreePort();
