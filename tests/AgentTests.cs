@@ -227,7 +227,17 @@ namespace Security.Tests
             }
         }
 
-        private static int FreePort()
+        // アプリサーバ（url は <host>/<pid>/）の endpoint を呼ぶ 007 の生成済みクライアント（viewer とワンタイムパスワード otp で）
+        internal static C Client<C, I>(string url, string endpoint, string otp) where C : ClientBase<I> where I : class
+        {
+            var client = (C)Activator.CreateInstance(typeof(C), Common.http.ServiceUtil.CreateBind(endpoint, TimeSpan.FromSeconds(30), false, true),
+                new EndpointAddress(url + endpoint));
+            client.ClientCredentials.UserName.UserName = "viewer";
+            client.ClientCredentials.UserName.Password = otp;
+            return client;
+        }
+
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

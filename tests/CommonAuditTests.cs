@@ -76,14 +76,9 @@ namespace Security.Tests
             }
         }
 
-        [Fact]
-        public void LicenseReaderRefusesFileNoTrustedRootSigned()
+        // ルートとつながらない自己署名の証明書で署名したライセンス（PKCS#7 の DER、中身は rootCA で暗号化した空のライセンス）
+        internal static byte[] UntrustedLicence(byte[] rootCA)
         {
-            // 信頼するルート：このマシンの公開CA証明書の一つ（ライセンスには署名していない）
-            string pem = Directory.GetFiles("/etc/ssl/certs", "*.pem").OrderBy(f => f).First();
-            byte[] rootCA = Utils.decodeData(new StreamReader(pem));
-
-            // ルートとつながらない自己署名の証明書で署名したライセンス
             var key = new RsaKeyPair(2048);
             var cert = X509Cert.GenerateEndEntityCert(X509Cert.Algorithm_SHA256, key, 1, DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1),
                 new X509Parametor(new X509Name("CN=untrusted licence signer")));
@@ -92,8 +87,18 @@ namespace Security.Tests
             gen.AddSigner(key.PrivateKey, bcCert, CmsSignedGenerator.DigestSha256);
             gen.AddCertificates(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new[] { bcCert })));
             byte[] content = CryptUtil.encrypt(Encoding.UTF8.GetBytes("<license xmlns='urn:test'><properties/></license>"), rootCA);
+            return gen.Generate(new CmsProcessableByteArray(content), true).GetEncoded();
+        }
+
+        [Fact]
+        public void LicenseReaderRefusesFileNoTrustedRootSigned()
+        {
+            // 信頼するルート：このマシンの公開CA証明書の一つ（ライセンスには署名していない）
+            string pem = Directory.GetFiles("/etc/ssl/certs", "*.pem").OrderBy(f => f).First();
+            byte[] rootCA = Utils.decodeData(new StreamReader(pem));
+
             var store = new OnMemoryLicenseStore();
-            store.setData(gen.Generate(new CmsProcessableByteArray(content), true).GetEncoded());
+            store.setData(UntrustedLicence(rootCA));
 
             var lData = new LData { licenseStore = store };
             Utils.loadData(rootCA, lData);

@@ -114,11 +114,7 @@ namespace Security.Tests
         // アプリサーバの endpoint を呼ぶ 007 の生成済みクライアント（ユーザとワンタイムパスワードで）
         private C Client<C, I>(string endpoint) where C : ClientBase<I> where I : class
         {
-            var client = (C)Activator.CreateInstance(typeof(C), Common.http.ServiceUtil.CreateBind(endpoint, TimeSpan.FromSeconds(30), false, true),
-                new EndpointAddress(running.url + endpoint));
-            client.ClientCredentials.UserName.UserName = "viewer";
-            client.ClientCredentials.UserName.Password = "otp-v";
-            return client;
+            return AgentTests.Client<C, I>(running.url, endpoint, "otp-v");
         }
 
         private D.SystemSettingCtrlClient SystemSetting()

@@ -136,7 +136,6 @@ namespace AgentService.job.periodic
             catch (Exception ex)
             {
                 logger.Error("ライセンスファイルの読み込みでエラー発生", ex);
-                return;
             }
             finally
             {
