@@ -64,7 +64,7 @@ namespace Security.Tests
         }
 
         // EventSurveillant の CSV の1行（EventLogBase.ToList の並び）
-        private static List<string> Row(long id, DateTime time, params string[] data)
+        internal static List<string> Row(long id, DateTime time, params string[] data)
         {
             return new[] { id.ToString(), time.ToString("o"), "0", Success }.Concat(data).ToList();
         }

@@ -11,7 +11,7 @@ namespace Bravolia.Audit.Firewall
 
         public static readonly string FirewallNamePrefix = "VVAULT AUDIT Attack Block {0}";
 
-        public static readonly string FirewallDescription = "VVAULT AUDIT で攻撃検知した {0} からの接続を遮断します。";
+        public static readonly string FirewallDescription = "VVAULT AUDIT で攻撃検知した {0} からの接続を遮断します。（{1}）";
 
         /// <summary>
         /// ファイアウォールのポリシ情報

@@ -101,7 +101,7 @@ namespace AgentService.job
                                     FilesystemAccessList.ファイル削除, adset.delete_count,
                                     ref atklist);
             }
-            else
+            if (atklist == null)
             {
                 atklist = new List<AttackDetectionDetailsBean>();
             }
