@@ -75,12 +75,16 @@ namespace Security.Tests
 
         private string loginUrl;
 
+        // Mono の設定フォルダ（~/.config の代わり：https の証明書 .mono/httplistener と信頼ストア .mono/new-certs）。null なら既定
+        internal string ConfigHome;
+
         // エージェントを --console で起動する（標準出力・エラーは output へ）
         internal Process Start(StringBuilder output)
         {
             var info = new ProcessStartInfo(Path.Combine(inst, "VVAULTAUDITAgent.exe"), "--console")
                 { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             info.EnvironmentVariables["VVAULT_EVENTLOG_DIR"] = dir;
+            if (ConfigHome != null) info.EnvironmentVariables["XDG_CONFIG_HOME"] = ConfigHome;
             Process agent = new Process() { StartInfo = info };
             agent.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
             agent.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
@@ -227,7 +231,7 @@ namespace Security.Tests
             }
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

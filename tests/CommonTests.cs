@@ -98,7 +98,7 @@ namespace Security.Tests
             }
         }
 
-        private static void run(string exe, string args)
+        internal static void run(string exe, string args)
         {
             new ApplicationLauncher(exe, args).exec();
         }

@@ -48,13 +48,13 @@ namespace AgentService.job.periodic
         /// 「開始」と「終了」のトークンソース<br/>
         /// 開始時に再生成されます
         /// </summary>
-        private CancellationTokenSource execTokenSource = null;
+        private CancellationTokenSource execTokenSource = new CancellationTokenSource();
 
         /// <summary>
         /// 「ログイン」と「ログアウト」用トークンソース<br/>
         /// 処理中の実行を中断する際に使用し、中断します
         /// </summary>
-        private CancellationTokenSource loginoutTokenSource = null;
+        private CancellationTokenSource loginoutTokenSource = new CancellationTokenSource();
 
         /// <summary>
         /// プライベートコンストラクタ
@@ -292,7 +292,7 @@ namespace AgentService.job.periodic
                 logger.Debug("【MA接続チェック】完了しました：" + chkedTask.Count);
 
                 List<ManagedAgentServerInfo> svrlistCDate = new List<ManagedAgentServerInfo>(svrlist.OrderBy(cd => cd.getData().CreateDate));
-                for (int i = 0; i < svrlistCDate.Count - 1; i++)
+                for (int i = 0; i < svrlistCDate.Count; i++)
                 {
                     var chkInf = svrlistCDate[i];
 

@@ -106,16 +106,6 @@ namespace Bravolia.Audit
             {
                 foreach (ManagedAgentServer mas in list)
                 {
-                    #region Settings
-
-                    int idx = getIndex(mas.ServerID);
-                    if (idx != -1)
-                    {
-                        Settings[idx].setData(mas);
-                    }
-
-                    #endregion
-
                     #region cache
 
                     var serverInf = getCachedInf(mas.ServerID);
@@ -133,6 +123,17 @@ namespace Bravolia.Audit
                             serverInf.ServerStatus = ManagedAgentServerStatus.DuringConnection;
                         }
                         serverInf.setData(mas);
+                    }
+
+                    #endregion
+
+                    //Settings[idx]はキャッシュと同じオブジェクトなので、変更の判定（上）の後に書き換える
+                    #region Settings
+
+                    int idx = getIndex(mas.ServerID);
+                    if (idx != -1)
+                    {
+                        Settings[idx].setData(mas);
                     }
 
                     #endregion
