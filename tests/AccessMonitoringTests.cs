@@ -135,7 +135,7 @@ namespace Security.Tests
         }
 
         // 本文（quoted-printable の iso-2022-jp）
-        private static string MailBody(string data)
+        internal static string MailBody(string data)
         {
             string qp = Regex.Replace(data.Substring(data.IndexOf("\n\n") + 2), "=\r?\n", "");
             qp = Regex.Replace(qp, "=([0-9A-F]{2})", m => ((char)Convert.ToByte(m.Groups[1].Value, 16)).ToString());

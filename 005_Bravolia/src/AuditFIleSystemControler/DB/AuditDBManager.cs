@@ -2287,9 +2287,7 @@ namespace Bravolia.Audit.DB {
 			if (timeout > 0) {
 				cmd.CommandTimeout = timeout;
 			}
-			sql.Append(" WHERE time_created<@toDate and time_created>=@fromDate ORDER BY time_created DESC, id DESC");
-			cmd.Parameters.Add(createDbParameter(System.Data.DbType.DateTime, "@fromDate", date));
-			cmd.Parameters.Add(createDbParameter(System.Data.DbType.DateTime, "@toDate", date.AddDays(1)));
+			sql.AppendFormat(" WHERE time_created<'{0:yyyy-MM-dd}' and time_created>='{1:yyyy-MM-dd}' ORDER BY time_created DESC, id DESC", date.AddDays(1), date);
 			var hd = writeHeader ? "HEADER" : "";
 			cmd.CommandText = string.Format("COPY({0}) TO '{1}' CSV {2} FORCE QUOTE *", sql.ToString(), outPath, hd);
 			return (this.execCommand(cmd));

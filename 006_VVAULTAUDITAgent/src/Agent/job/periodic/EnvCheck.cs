@@ -367,6 +367,7 @@ namespace AgentService.job.periodic
                     string dir_conf_file = System.IO.Path.Combine(dir_conf, "VVAULTAUDITAgent.config"); 
                     System.IO.DirectoryInfo dir_info = new System.IO.DirectoryInfo(setting.DB.DB_Data_Dir);
                     string dir_conf_bk = System.IO.Path.Combine(dir_info.Parent.FullName, "backup_conf"); //Config Backup PATH
+                    System.IO.Directory.CreateDirectory(dir_conf_bk);
                     string dir_conf_bk_file = System.IO.Path.Combine(dir_conf_bk, "VVAULTAUDITAgent.config");
                     string dir_tmp = null;
                     do

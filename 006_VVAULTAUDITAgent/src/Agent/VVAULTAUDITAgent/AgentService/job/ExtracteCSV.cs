@@ -8,10 +8,10 @@ using Common;
 namespace AgentService.job
 {
 	/// <summary>CSV出力の対象テーブルの状態</summary>
-	enum AuditTableStatus
+	static class AuditTableStatus
 	{
-		/// <summary>テーブルがない</summary>
-		NoTableError
+		/// <summary>テーブルがない（アーカイブして削除した）</summary>
+		internal const EventLogTableDataStatus NoTableError = EventLogTableDataStatus.Deleted;
 	}
 
 	/// <summary>
