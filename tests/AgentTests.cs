@@ -32,9 +32,14 @@ namespace Security.Tests
         }
 
         // 他のテストからも使う。prefix は作るDBの名前の頭
-        internal AgentTests(string prefix)
+        internal AgentTests(string prefix) : this(DataRegisterTests.CreateDb(prefix))
         {
-            db = DataRegisterTests.CreateDb(prefix);
+        }
+
+        // db（ポートも）を使うエージェント
+        internal AgentTests(DBSetting db)
+        {
+            this.db = db;
             inst = Path.Combine(dir, "inst");
             foreach (string sub in new[] { "inf", "tmp", "archive" }) Directory.CreateDirectory(Path.Combine(inst, sub));
             foreach (string file in Directory.GetFiles(Bin)) File.Copy(file, Path.Combine(inst, Path.GetFileName(file)));
@@ -43,6 +48,7 @@ namespace Security.Tests
             // EventSurveillant は監視中にイベントが1件でも書かれたら書き出す（既定は1万件か1分）。ログインサービスは空いているポートで
             var io = new XMLIO<AgentSetting>(Path.Combine(inst, RootFolderSetting.AgentSettingFileName));
             AgentSetting setting = io.Read();
+            setting.DB.Port = db.Port;
             setting.DB.Database = db.Database;
             setting.DB.User_id = db.User_id;
             setting.DB.planePassword = db.planePassword;
@@ -73,13 +79,15 @@ namespace Security.Tests
             return true;
         }
 
-        private string loginUrl;
+        internal string loginUrl;
 
-        // エージェントを --console で起動する（標準出力・エラーは output へ）
-        internal Process Start(StringBuilder output)
+        // エージェントを --console で起動する（標準出力・エラーは output へ）。user があればそのユーザで（runuser）
+        internal Process Start(StringBuilder output, string user = null)
         {
-            var info = new ProcessStartInfo(Path.Combine(inst, "VVAULTAUDITAgent.exe"), "--console")
-                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            string exe = Path.Combine(inst, "VVAULTAUDITAgent.exe");
+            var info = user == null ? new ProcessStartInfo(exe, "--console") : new ProcessStartInfo("runuser", "-u " + user + " -- mono \"" + exe + "\" --console");
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
             info.EnvironmentVariables["VVAULT_EVENTLOG_DIR"] = dir;
             Process agent = new Process() { StartInfo = info };
             agent.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
@@ -227,7 +235,7 @@ namespace Security.Tests
             }
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

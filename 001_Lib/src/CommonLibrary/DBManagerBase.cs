@@ -31,6 +31,12 @@ namespace Common
             connectionStr = connStr;
         }
 
+        /// <summary>プールにある接続を捨てる（PostgreSQL を起動し直した後は新しく接続する）</summary>
+        public static void clearPool()
+        {
+            NpgsqlConnection.ClearAllPools();
+        }
+
         public static DbConnection createConnection(string connStr)
         {
             return new NpgsqlConnection(connStr);

@@ -69,7 +69,7 @@ namespace AgentService.Restoration
         public void recovDB(DBSetting setting)
         {
             string path = Path.Combine(setting.DB_Data_Dir,
-                @"base\16384");
+                "base", "16384");
             DirectoryInfo info = new DirectoryInfo(path);
 
             IEnumerable<FileInfo> list
@@ -167,7 +167,8 @@ namespace AgentService.Restoration
 
                 RestorationSetting rs = SettingManager.getInstance().
                     getSetting<RestorationSetting>();
-                if (rs.RestorationStatusEnum != RestorationStatus.DetectPgrnDamage)
+                bool onlyDrop = rs.RestorationStatusEnum == RestorationStatus.ONLY_DROP;
+                if (rs.RestorationStatusEnum != RestorationStatus.DetectPgrnDamage && !onlyDrop)
                 {
                     logger.Info("破損状態からの初期化は不要です："
                         + rs.RestorationStatusEnum.ToString());
@@ -176,7 +177,8 @@ namespace AgentService.Restoration
 
                 try
                 {
-                    param.addDetectDBDamageError("");
+                    if (param.Count == 0 && !onlyDrop) //インデックス種別の変更とDB停止待ちの繰り返しでは破損を通知しない
+                        param.addDetectDBDamageError("");
                 }catch(FailDBControleException) { }
 
                 try
@@ -199,7 +201,7 @@ namespace AgentService.Restoration
                     getSetting<AgentSetting>();
                 Message = MessageHeader + "(2/" + totalFlow.ToString() + " データべースを停止しています）";
                 logger.Info(Message);
-                if (PgCtrl.status(ags.DB))
+                if (!onlyDrop && PgCtrl.status(ags.DB))
                 {
                     try
                     {
@@ -222,7 +224,7 @@ namespace AgentService.Restoration
                     logger.Warn("プロセスの抽出処理でエラーが発生しました。環境の問題である可能性が高いので、無視して続行します。",e);
                     processes = new List<Process>();
                 }
-                if (processes.Count() > 0)
+                if (!onlyDrop && processes.Count() > 0)
                 {
                     if (++param.Count < 15)//15分待機
                     {
@@ -252,11 +254,11 @@ namespace AgentService.Restoration
 
                 Message = MessageHeader + "(3/" + totalFlow.ToString() + " 破損ファイルを削除しています）";
                 logger.Info(Message);
-                recovDB(ags.DB);
+                if (!onlyDrop) recovDB(ags.DB);
 
                 Message = MessageHeader + "(4/" + totalFlow.ToString() + " データベースを起動しています）";
                 logger.Info(Message);
-                PgCtrl.start(ags.DB);
+                if (!onlyDrop) PgCtrl.start(ags.DB);
 
                 Message = MessageHeader + "(5/" + totalFlow.ToString() + " インデックスを削除しています）";
                 logger.Info(Message);

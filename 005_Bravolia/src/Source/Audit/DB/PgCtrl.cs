@@ -29,6 +29,7 @@ namespace Bravolia.Audit.DB
             sb.Append(" start");
             int code = execPgCtlCommand(setting, sb.ToString());
             if (code != 0) throw new InvalidOperationException("Postgreサービス開始でエラー code:" + code);
+            DBManagerBase.clearPool();
         }
 
         public static void stop(DBSetting setting, Boolean isImmediate)
