@@ -142,6 +142,18 @@ namespace Security.Tests
             }
         }
 
+        // 同じIPのログオンが続くとき、キャッシュしたどのログオンより後のアクセスにも直前のログオンの端末名
+        [Fact]
+        public void LaterAccessGetsTheLogonJustBeforeIt()
+        {
+            string logon = Csv(typeof(WinLogon).FullName, new[] { "PC-A", "PC-B", "PC-C", "PC-D", "PC-E" }.Select((pc, i) => Row(501 + i, Tue.AddHours(i - 5),
+                "S-1-5-18", "FS01$", "EXAMPLE", "0x3e7", "S-1-5-21-1-2-3-1001", "taro", "EXAMPLE", "0x1234", "3", "NtLmSsp ", "NTLM", pc,
+                "{00000000-0000-0000-0000-000000000000}", "-", "NTLM V2", "128", "0x0", "-", "192.168.10.5", "50122")).ToArray());
+            Assert.Equal(0, Run(logon));
+            Assert.Equal(0, Run(Csv(typeof(ShareContentAccess).FullName, Share(601, Tue.AddHours(-4.5), "1"), Share(602, Tue.AddHours(-1.5), "1"))));
+            Assert.Equal(new[] { "192.168.10.5（PC-A）", "192.168.10.5（PC-D）" }, Query("select ip_address from audit_share_20261101 order by id"));
+        }
+
         [Fact]
         public void BadRowIsSkippedAndReported()
         {

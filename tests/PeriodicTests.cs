@@ -113,10 +113,22 @@ namespace Security.Tests
             TmpDirHistoryManager.GetInstance().ReLoad(setting);
             AgentService.job.AccumulateEventlog.getInstance(Bin);   // EventSurveillant は今成功したことに
             Task<string> received = Task.Run(() => CommonTests.receiveOneMail(listener));
-            // 1回目は前回を、2回目は前回のシーケンスを覚えるだけ
-            for (int i = 0; i < 3; i++) Exec("periodic.support.LogImportChecker");
+            // 1回目は前回（ファイルとシーケンス）を覚えるだけ、2回目で
+            for (int i = 0; i < 2; i++) Exec("periodic.support.LogImportChecker");
             Assert.Contains("一時ファイル保存先のファイルがデータベースに登録できませんでした。", Mail(received));
             Assert.Equal(new[] { "-1" }, DataRegisterTests.Query(db, "select ret_code from warn_obstacle where job_type=" + (int)WarnObstacleJobType.LogImportChecker));
+        }
+
+        // 旧形式の History.ves（一時フォルダ自身を指す）は消して、その一時フォルダから読み込む
+        [Fact]
+        public void OldFormatHistoryFileLeavesTmpDirToLoad()
+        {
+            File.WriteAllText(Path.Combine(dir, TmpDirHistoryManager.HistoryFileName), dir);
+            var current = new AgentSetting();
+            current.Basic.Tmp_Dir = dir;
+            TmpDirHistoryManager.GetInstance().ReLoad(current);
+            Assert.Equal(dir, TmpDirHistoryManager.GetInstance().GetLoadDir());
+            Assert.False(File.Exists(Path.Combine(dir, TmpDirHistoryManager.HistoryFileName)));
         }
 
         // 監査ポリシーは Windows の呼び出しなので読めずに警告。設定ファイルは DB のデータフォルダの隣の backup_conf（まだ無い）へ

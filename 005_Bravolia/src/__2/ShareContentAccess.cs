@@ -196,7 +196,7 @@ namespace Bravolia.Audit {
             }
           } else {
             if (i == tmp.Count - 1) {
-              WinLogon[][] box = audbmgr.getLogonlog(this.ip_address, this.time_created, 2, 1);
+              WinLogon[][] box = audbmgr.getLogonlog(this.ip_address, this.time_created, 2, 3);
               setHostCashe(tmp, box);
             } else {
               i++;

@@ -157,7 +157,7 @@ namespace Bravolia.Audit
                             // 旧tmp_dirの場合はファイルを削除する
                             logger.Info("このファイルは旧バージョンのものなので削除します。" + readHistoryPath);
                             File.Delete(readHistoryPath);
-                            return;
+                            break;
                         }
                         logger.Info(basePath + "にアクセスします");
 

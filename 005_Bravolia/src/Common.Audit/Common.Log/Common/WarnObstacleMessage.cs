@@ -52,6 +52,7 @@ namespace Bravolia.Audit.Message
 
         private static WarnObstacleMessage _default;
         
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static WarnObstacleMessage getDefault()
         {
             if (_default != null)

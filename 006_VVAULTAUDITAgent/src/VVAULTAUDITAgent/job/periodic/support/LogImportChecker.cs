@@ -220,11 +220,6 @@ namespace AgentService.job.periodic.support
 			Dictionary<String, long> seqList = new Dictionary<string, long>();
 			try
 			{
-				//前回が分からない場合は何もせずに終了
-				if (previous == null)
-				{
-					return false;
-				}
 				using (AuditDBManager db = new AuditDBManager())
 				{
 					seqList.Add("win_logon_id_seq", db.getSerialCurrentValue("win_logon_id_seq"));
@@ -235,6 +230,11 @@ namespace AgentService.job.periodic.support
 						long current = db.getSerialCurrentValue(name);
 						seqList.Add(name, current);
 					}
+				}
+				//前回が分からない場合は何もせずに終了
+				if (previous == null)
+				{
+					return false;
 				}
 				//SEQ値が前進していない＝もしくは取り込み対象ファイルが無い
 				if (seqList.SequenceEqual(prevSeqList))
