@@ -144,7 +144,7 @@ namespace Bravolia.Audit.DB {
 			tab.table_number = QueryEventLogTable.createTableNumberCurrent(table_date);
 			tab.start_date = table_date;
 			tab.end_date = table_date;
-			tab.data_status = (int)EventLogTableDataStatus.DuringRecording;
+			tab.DataStatus = EventLogTableDataStatus.DuringRecording;
 			tab.last_access_date = table_date;
 			addRecord(tab);
 			return tab;

@@ -217,14 +217,14 @@ namespace AgentService.Restoration
                 List<Process> processes = null;
                 try
                 {
-                    processes = ProcessUtil.getProcByPath(ags.DB.PostgreExePath);
+                    processes = onlyDrop ? new List<Process>() : ProcessUtil.getProcByPath(ags.DB.PostgreExePath);
                 }
                 catch(Exception e)
                 {
                     logger.Warn("プロセスの抽出処理でエラーが発生しました。環境の問題である可能性が高いので、無視して続行します。",e);
                     processes = new List<Process>();
                 }
-                if (!onlyDrop && processes.Count() > 0)
+                if (processes.Count() > 0)
                 {
                     if (++param.Count < 15)//15分待機
                     {

@@ -48,7 +48,7 @@ namespace AgentService.job
             if (!setting.Basic.Arc_Maintenance_Exec || !setting.Basic.EnableAutoArchive) return;
 
             DateTime start = DateTime.Now;
-            int limit = int.Parse(EventLogUtil.getReferenceDay(start.AddDays(-7 * setting.Basic.Table_Maintenance_W), (DayOfWeek)setting.Install_DOW).ToString("yyyyMMdd"));
+            int limit = QueryEventLogTable.createTableNumber(start.AddDays(-7 * setting.Basic.Table_Maintenance_W), (DayOfWeek)setting.Install_DOW);
             WarnObstacleManager warn = new WarnObstacleManager(WarnObstacleJobType.TableBackup);
             foreach (bool isMonitor in new bool[] { false, true })
             {

@@ -36,7 +36,7 @@ namespace AppServer
 
                 int timeout = int.Parse(param.Get("-t").Value);
                 int pid = Process.GetCurrentProcess().Id;
-                manager = new VAuditWcfManagerApp(typeof(WCFServiceLocal)) { UserName = param.Get("-l").Value, PassWd = param.Get("-p").Value, TimeOut_M = timeout, ServiceTimeOutMinute = timeout };
+                manager = new VAuditWcfManagerApp(typeof(WCFServiceLocal)) { UserName = param.Get("-l").Value, PassWd = param.Get("-p").Value };
                 manager.setTimeOut(timeout, new CancellationTokenSource());
                 manager.Open(param.Get("-h").Value.TrimEnd('/') + "/" + pid);
                 Console.Out.WriteLine("HostOpen");

@@ -193,10 +193,11 @@ namespace Bravolia.Audit.DB
         public static void CreatePasswordFile(DBSetting setting)
         {
             var di = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "postgresql"));
-            var sw = File.CreateText(Path.Combine(di.FullName, "pgpass.conf"));
+            string pgpass = Path.Combine(di.FullName, "pgpass.conf");
+            var sw = File.CreateText(pgpass);
             // Windows 以外の libpq はこの場所を読まないので PGPASSFILE で指す（所有者以外が読めるファイルは無視される）
-            Environment.SetEnvironmentVariable("PGPASSFILE", Path.Combine(di.FullName, "pgpass.conf"));
-            if (Path.DirectorySeparatorChar == '/') new Mono.Unix.UnixFileInfo(Path.Combine(di.FullName, "pgpass.conf")).FileAccessPermissions = Mono.Unix.FileAccessPermissions.UserRead | Mono.Unix.FileAccessPermissions.UserWrite;
+            Environment.SetEnvironmentVariable("PGPASSFILE", pgpass);
+            if (Path.DirectorySeparatorChar == '/') new Mono.Unix.UnixFileInfo(pgpass).FileAccessPermissions = Mono.Unix.FileAccessPermissions.UserRead | Mono.Unix.FileAccessPermissions.UserWrite;
             sw.WriteLine(setting.Server + ":" + setting.Port + ":" + setting.Database + ":" + setting.User_id + ":" + setting.planePassword);
             sw.Flush();
             sw.Close();
