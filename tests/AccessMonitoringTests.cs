@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security;
 using System.ServiceModel;
 using System.Text;
@@ -31,10 +30,7 @@ namespace Security.Tests
         [Fact]
         public void RuleDetectsMatchingAccessLoadedAfterItAndAppServerReadsHitsBack()
         {
-            var io = new XMLIO<AgentSetting>(Path.Combine(inst, RootFolderSetting.AgentSettingFileName));
-            AgentSetting setting = io.Read();
-            setting.Basic.DBRegDelayMode = PerformanceDelayMode.Low;
-            io.Write(setting);
+            EditSetting(setting => setting.Basic.DBRegDelayMode = PerformanceDelayMode.Low);
             var output = new StringBuilder();
             Process agent = Start(output);
             try
@@ -44,11 +40,7 @@ namespace Security.Tests
                 {
                     try
                     {
-                        var factory = new ChannelFactory<AppServer.diverge.AccessMonitoringCtrl>(Common.http.ServiceUtil.CreateBind("AccessMonitoring", TimeSpan.FromSeconds(30), false, true),
-                            new EndpointAddress(url + "AccessMonitoring"));
-                        factory.Credentials.UserName.UserName = "viewer";
-                        factory.Credentials.UserName.Password = "otp-1";
-                        AppServer.diverge.AccessMonitoringCtrl am = factory.CreateChannel();
+                        var am = Client<AppServer.diverge.AccessMonitoringCtrlClient, AppServer.diverge.AccessMonitoringCtrl>(url, "AccessMonitoring", "otp-1");
 
                         // ライセンスが無いので、ルールの作成（AM03）と検知したアクセスの検索（AM06）は断られる
                         AccessMonitoringRuleEditOnly rule = AccessMonitoringTests.Rule("経理へのアクセス", "192.168.10.9");
@@ -160,12 +152,10 @@ namespace Security.Tests
             setting.Mail.from = "agent@example.com";
             setting.AccessMonitoringNotifing.NotifingMailSendingIntervalMinute = 0;
 
-            Type type = typeof(AgentService.job.periodic.LicenseChecker).Assembly.GetType("AgentService.job.periodic.MonitoringDetectReporter");
-            object reporter = type.GetMethod("getInstance").Invoke(null, null);
-            type.GetMethod("addDetectCount").Invoke(reporter, new object[] { rule.rule_id, 2 });
-            type.GetMethod("exec", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(reporter, new object[] { null });
+            AgentTests.Job("periodic.MonitoringDetectReporter", "addDetectCount", rule.rule_id, 2);
+            AgentTests.Job("periodic.MonitoringDetectReporter", "exec", (object)null);
             Assert.False(received.Wait(500));
-            type.GetMethod("notify", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(reporter, new object[] { setting, DateTime.Now });
+            AgentTests.Job("periodic.MonitoringDetectReporter", "notify", setting, DateTime.Now);
             Assert.True(received.Wait(10000));
             listener.Stop();
             Assert.Contains("RCPT TO:<sec@example.com>", received.Result);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.ServiceModel;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -46,17 +47,27 @@ namespace Security.Tests
             File.WriteAllText(Path.Combine(dir, "Security.xml"), "");
 
             // EventSurveillant は監視中にイベントが1件でも書かれたら書き出す（既定は1万件か1分）。ログインサービスは空いているポートで
+            EditSetting(setting =>
+            {
+                setting.DB.Port = db.Port;
+                setting.DB.Database = db.Database;
+                setting.DB.User_id = db.User_id;
+                setting.DB.planePassword = db.planePassword;
+                setting.ESV_Exec_Limit = 0;
+                setting.Basic.Tmp_Dir = Path.Combine(inst, "tmp");   // 読んだ既定値はこのテストの bin/tmp
+                setting.Basic.Arc_Dir = Path.Combine(inst, "archive");
+                setting.Login_Url = loginUrl = "http://127.0.0.1:" + FreePort();
+            });
+        }
+
+        // インストールフォルダの設定ファイルを読み、change で変えて書き戻す（書いた設定を返す）
+        internal AgentSetting EditSetting(Action<AgentSetting> change)
+        {
             var io = new XMLIO<AgentSetting>(Path.Combine(inst, RootFolderSetting.AgentSettingFileName));
             AgentSetting setting = io.Read();
-            setting.DB.Port = db.Port;
-            setting.DB.Database = db.Database;
-            setting.DB.User_id = db.User_id;
-            setting.DB.planePassword = db.planePassword;
-            setting.ESV_Exec_Limit = 0;
-            setting.Basic.Tmp_Dir = Path.Combine(inst, "tmp");   // 読んだ既定値はこのテストの bin/tmp
-            setting.Basic.Arc_Dir = Path.Combine(inst, "archive");
-            setting.Login_Url = loginUrl = "http://127.0.0.1:" + FreePort();
+            change(setting);
             io.Write(setting);
+            return setting;
         }
 
         public void Dispose()
@@ -103,7 +114,7 @@ namespace Security.Tests
         }
 
         // 読み取りのスレッドが書き足している出力
-        private static string Text(StringBuilder output)
+        internal static string Text(StringBuilder output)
         {
             lock (output) return output.ToString();
         }
@@ -184,7 +195,7 @@ namespace Security.Tests
                         var binding = Common.http.ServiceUtil.CreateBind("WarnObstacle", TimeSpan.FromSeconds(30), false, true);
                         foreach (string otp in new[] { "otp-1", "otp-2" })
                         {
-                            var client = new AppServer.diverge.WarnObstacleCtrlClient(binding, new EndpointAddress(url + "/WarnObstacle"));
+                            var client = new AppServer.diverge.WarnObstacleCtrlClient(binding, new EndpointAddress(url + "WarnObstacle"));
                             client.ClientCredentials.UserName.UserName = user;
                             client.ClientCredentials.UserName.Password = otp;
                             if (otp == "otp-1") Assert.NotNull(client.getWarnObstacleList(null, true));
@@ -222,7 +233,7 @@ namespace Security.Tests
             return ipc;
         }
 
-        // 動いているエージェントへアプリサーバを自分のポートで起動し（ワンタイムパスワード otp-1）、公開したら call(<host>/<pid>)
+        // 動いているエージェントへアプリサーバを自分のポートで起動し（ワンタイムパスワード otp-1）、公開したら call(<host>/<pid>/)
         internal void WithAppServer(StringBuilder output, string user, Action<string> call)
         {
             string url;
@@ -230,7 +241,7 @@ namespace Security.Tests
             {
                 try
                 {
-                    call(url.TrimEnd('/'));
+                    call(url);
                 }
                 finally
                 {
@@ -247,6 +258,14 @@ namespace Security.Tests
             client.ClientCredentials.UserName.UserName = "viewer";
             client.ClientCredentials.UserName.Password = otp;
             return client;
+        }
+
+        // エージェントの内部のジョブ（AgentService.job.<name> の getInstance）のメソッドを呼ぶ
+        internal static object Job(string name, string method, params object[] args)
+        {
+            Type type = typeof(AgentService.VVAULTAUDITAgent).Assembly.GetType("AgentService.job." + name, true);
+            object job = type.GetMethod("getInstance").Invoke(null, null);
+            return type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(job, args);
         }
 
         internal static int FreePort()

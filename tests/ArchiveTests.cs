@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.ServiceModel;
 using System.Text;
 using Bravolia.Audit;
@@ -54,14 +53,6 @@ namespace Security.Tests
             return DataRegisterTests.Query(db, "select data_status, arc_hash, to_regclass('" + table.getTableName() + "')::text from event_log_table where table_number=" + table.table_number);
         }
 
-        // エージェントの内部のジョブ（getInstance）のメソッドを呼ぶ
-        private static object Job(string name, string method, params object[] args)
-        {
-            Type type = typeof(AgentService.VVAULTAUDITAgent).Assembly.GetType("AgentService.job." + name, true);
-            object job = type.GetMethod("getInstance").Invoke(null, null);
-            return type.GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(job, args);
-        }
-
         // エージェントの設定（アーカイブ先はテストのフォルダ、自動アーカイブあり）でこのプロセスの中の保守ジョブ（MaintenanceLogTable）を1回動かす
         private EventLogTableBean Archive()
         {
@@ -76,7 +67,7 @@ namespace Security.Tests
             setting.Basic.Arc_Dir = dir;
             setting.Basic.Arc_Maintenance_Exec = true;
             DBManagerBase.setConnectionStr(setting.DB.createConnectionStr());
-            Job("MaintenanceLogTable", "exec", (object)null);
+            AgentTests.Job("MaintenanceLogTable", "exec", (object)null);
             using (var m = new AuditDBManager())
             {
                 return m.getEventTable(old.table_type, old.table_number);
@@ -91,7 +82,7 @@ namespace Security.Tests
                 m.createAuditTable(table, setting.Basic.ConvertedIndexType);
             }
             object[] args = { setting.DB, setting.Basic.getAuditDmpFilePath(table, true), setting.Basic.getAuditDmpLogFilePath(table), table.arc_hash, table.getTableName(), null };
-            bool ok = (bool)Job("RestoreTableBatch", "restoreDump", args);
+            bool ok = (bool)AgentTests.Job("RestoreTableBatch", "restoreDump", args);
             error = (string)args[5];
             return ok;
         }
@@ -138,10 +129,7 @@ namespace Security.Tests
             {
                 agent.WithAppServer(output, "viewer", url =>
                 {
-                    var client = new AppServer.diverge.SystemSettingCtrlClient(Common.http.ServiceUtil.CreateBind("SystemSetting", TimeSpan.FromSeconds(30), false, true),
-                        new EndpointAddress(url + "/SystemSetting"));
-                    client.ClientCredentials.UserName.UserName = "viewer";
-                    client.ClientCredentials.UserName.Password = "otp-1";
+                    var client = AgentTests.Client<AppServer.diverge.SystemSettingCtrlClient, AppServer.diverge.SystemSettingCtrl>(url, "SystemSetting", "otp-1");
                     // ライセンスが読めない：復元は呼び出しの確認で、アーカイブは本体の確認（remote.GetLicenseData）で断られる
                     Assert.ThrowsAny<FaultException>(() => client.setRestore(null, new[] { old }));
                     Assert.ThrowsAny<FaultException>(() => client.makeArchive(null, new[] { old }));

@@ -16,6 +16,7 @@ using Common;
 using Common.eventlog;
 using Common.wcf;
 using Xunit;
+using D = AppServer.diverge;
 
 namespace Security.Tests
 {
@@ -83,14 +84,12 @@ namespace Security.Tests
         // ジョブのライセンス確認の後の検知：読み取り・書き込み・削除の順に detectShare で絞る（exec と同じ引数）
         private static List<AttackDetectionDetailsBean> Detect(AttackDetectionSettingBean adset, DateTime now)
         {
-            object job = Job.GetMethod("getInstance").Invoke(null, null);
-            MethodInfo detectShare = Job.GetMethod("detectShare", BindingFlags.Instance | BindingFlags.NonPublic);
             object list = null;
             foreach (var pass in new[] { Tuple.Create(adset.read_minute, FilesystemAccessList.共有フォルダ読取り, adset.read_count),
                 Tuple.Create(adset.write_minute, FilesystemAccessList.共有フォルダ書込み, adset.write_count), Tuple.Create(adset.delete_minute, FilesystemAccessList.ファイル削除, adset.delete_count) })
             {
                 object[] args = { now.AddMinutes(-pass.Item1), now, DayOfWeek.Sunday, pass.Item2, pass.Item3, list };
-                detectShare.Invoke(job, args);
+                AgentTests.Job("AttackDetection", "detectShare", args);
                 list = args[5];
             }
             return (List<AttackDetectionDetailsBean>)list;
@@ -193,10 +192,9 @@ namespace Security.Tests
             setting.Mail.port = ((IPEndPoint)listener.LocalEndpoint).Port;
             setting.Mail.from = "agent@example.com";
             setting.ReportMail.to = "admin@example.com";
-            object job = Job.GetMethod("getInstance").Invoke(null, null);
-            string body = (string)Job.GetMethod("CreateBlockMailBody", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(job, new object[] { second, occur });
+            string body = (string)AgentTests.Job("AttackDetection", "CreateBlockMailBody", second, occur);
             Assert.Contains("【ブロック異常】taro@EXAMPLE　：　192.168.10.5", body);
-            Job.GetMethod("SendMail", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(job, new object[] { 551, EventLogEntryType.Warning, "VVAULT AUDIT 攻撃ブロックメール", body });
+            AgentTests.Job("AttackDetection", "SendMail", 551, EventLogEntryType.Warning, "VVAULT AUDIT 攻撃ブロックメール", body);
             Assert.False(received.Wait(1000));
             listener.Stop();
         }
@@ -208,11 +206,11 @@ namespace Security.Tests
         {
             agent = new AgentTests("vaudit_ad_");
             string config = Path.Combine(agent.inst, RootFolderSetting.AgentSettingFileName);
-            var io = new XMLIO<AgentSetting>(config);
-            AgentSetting setting = io.Read();
-            Thresholds(setting.AttackDetectionSettingBean);
-            setting.AttackDetectionSettingBean.job_interval = 0;
-            io.Write(setting);
+            AgentSetting setting = agent.EditSetting(s =>
+            {
+                Thresholds(s.AttackDetectionSettingBean);
+                s.AttackDetectionSettingBean.job_interval = 0;
+            });
             Load(agent.db);
 
             // 前に終わった攻撃の履歴（確認の後の検知と記録を10分前に、終わって履歴へ）。jiro はビューアが手でブロックした
@@ -232,16 +230,12 @@ namespace Security.Tests
             try
             {
                 // ライセンス情報が無い（読めない）ので、ジョブは確認のところで終わる
-                Assert.True(AgentTests.Until(() => { lock (output) return output.ToString().Contains("AttackDetectionの処理でエラー"); }, 20), output.ToString());
+                Assert.True(AgentTests.Until(() => AgentTests.Text(output).Contains("AttackDetectionの処理でエラー"), 20), output.ToString());
                 Assert.Equal(new[] { "0|2|2" }, DataRegisterTests.Query(agent.db, counts));
 
                 agent.WithAppServer(output, "viewer", url =>
                 {
-                    var factory = new ChannelFactory<Bravolia.Audit.Wcf.AttackDetectionCtrl>(Common.http.ServiceUtil.CreateBind("AttackDetection", TimeSpan.FromSeconds(30), false, true),
-                        new EndpointAddress(url + "/AttackDetection"));
-                    factory.Credentials.UserName.UserName = "viewer";
-                    factory.Credentials.UserName.Password = "otp-1";
-                    Bravolia.Audit.Wcf.AttackDetectionCtrl ad = factory.CreateChannel();
+                    D.AttackDetectionCtrl ad = AgentTests.Client<D.AttackDetectionCtrlClient, D.AttackDetectionCtrl>(url, "AttackDetection", "otp-1");
 
                     // 設定（AD01/AD02/AD09）：変えた閾値はエージェントの設定ファイルに残る
                     AttackDetectionSettingBean current = ad.getAttackDetectionSetting(null);
@@ -254,7 +248,7 @@ namespace Security.Tests
                     // 一覧・詳細・CSV・ブロック・解除・除外一覧はライセンスの確認で断られる
                     var taro = new AttackDetectionBean { detect_id = Guid.NewGuid().ToString(), account_id = "taro@EXAMPLE", address = "192.168.10.5" };
                     foreach (Action refused in new Action[] { () => ad.getAttackDetectionOccurring(null, 1, 10), () => ad.getAttackDetectionLog(null, 1, 10),
-                        () => ad.getAttackDetectionLogDetails(null, taro.detect_id, 1, 10), () => ad.getAttackDetectionCSV(new AttackDetectionCSVRequest { code = 2 }),
+                        () => ad.getAttackDetectionLogDetails(null, taro.detect_id, 1, 10), () => ad.getAttackDetectionCSV(new D.AttackDetectionCSVRequest { code = 2 }),
                         () => ad.setAttackBlock(null, taro), () => ad.cancelAttackBlock(null, taro), () => ad.getAttackDetectionNotBlockList(null),
                         () => ad.saveAttackDetectionNotBlockList(null, new[] { new AttackDetectionNotBlockBean { ip_address = "192.168.10.5", operation_status = 1 } }) })
                         Assert.Contains("ライセンス", Assert.ThrowsAny<FaultException>(refused).Message);

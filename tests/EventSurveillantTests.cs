@@ -27,8 +27,7 @@ namespace Security.Tests
         // CSVの1行：event_record_id, time_created, level, keywords, データ（16進はWindowsの型どおり10進に）
         private static List<string> Row(long recordId, int second, params string[] data)
         {
-            return new[] { recordId.ToString(), new DateTime(2026, 12, 7, 1, 2, second, DateTimeKind.Utc).ToLocalTime().ToString("o"), "0",
-                unchecked((long)0x8020000000000000).ToString() }.Concat(data).ToList();
+            return DataRegisterTests.Row(recordId, new DateTime(2026, 12, 7, 1, 2, second, DateTimeKind.Utc).ToLocalTime(), data);
         }
 
         private static List<List<string>> Rows(string path)

@@ -43,12 +43,9 @@ namespace Security.Tests
                     siteProcess.OutputDataReceived += (s, e) => { lock (site) site.AppendLine(e.Data); };
                     siteProcess.Start();
                     siteProcess.BeginOutputReadLine();
-                    Assert.True(AgentTests.Until(() => Text(site).Contains("Listening"), 10), Text(site));
+                    Assert.True(AgentTests.Until(() => AgentTests.Text(site).Contains("Listening"), 10), AgentTests.Text(site));
 
-                    var io = new XMLIO<AgentSetting>(Path.Combine(agent.inst, RootFolderSetting.AgentSettingFileName));
-                    AgentSetting setting = io.Read();
-                    setting.WebSiteUrl = siteUrl;
-                    io.Write(setting);
+                    agent.EditSetting(setting => setting.WebSiteUrl = siteUrl);
                     process = agent.Start(output);
                     app = agent.StartAppServer(output, "viewer", "otp-l", out url);
                 }
@@ -57,11 +54,6 @@ namespace Security.Tests
                     Dispose();
                     throw;
                 }
-            }
-
-            internal static string Text(StringBuilder sb)
-            {
-                lock (sb) return sb.ToString();
             }
 
             public void Dispose()
@@ -113,7 +105,7 @@ namespace Security.Tests
             FaultException<ErrorInfo> fault = Assert.Throws<FaultException<ErrorInfo>>(() => license.isPossibleLogin(null, "user1", "pw1"));
             Assert.Equal("02", fault.Detail.Code);
             Assert.Equal("ライセンスサーバの代役は要求を受け付けません（web/infi/checkLogin） [STANDIN]", fault.Message);
-            Assert.Contains("POST /web/infi/checkLogin userid,password", Running.Text(running.site));
+            Assert.Contains("POST /web/infi/checkLogin userid,password", AgentTests.Text(running.site));
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace Security.Tests
             internal readonly AgentTests a, b;
             internal readonly StringBuilder outputA = new StringBuilder(), outputB = new StringBuilder();
             internal readonly string user = "vatest" + Guid.NewGuid().ToString("N").Substring(0, 8), password = "Pa55-word";
-            internal readonly string maConfig, loginUrl;
+            internal readonly string maConfig;
             internal Process agentA, agentB;
             internal ApplicationLauncher app;
             internal string url;
@@ -51,8 +51,7 @@ namespace Security.Tests
                     Run(config, "openssl", "rsa -in " + key + " -outform PVK -pvk-none -out " + Path.Combine(listener, port + ".pvk"));
                     Run(config, "cert-sync", "--quiet --user " + pem);
                     a.ConfigHome = b.ConfigHome = config;
-                    SetLoginUrl(b, "https://localhost:" + port);
-                    SetLoginUrl(a, loginUrl = "http://127.0.0.1:" + AgentTests.FreePort());
+                    b.EditSetting(setting => setting.Login_Url = "https://localhost:" + port);
 
                     // A の管理対象：B（正しいパスワード）と B（誤ったパスワード）。保存はコードと同じ（MASetting.add の後に XML へ）
                     var ma = new MASetting();
@@ -85,14 +84,6 @@ namespace Security.Tests
                     p.WaitForExit();
                     Assert.True(p.ExitCode == 0, exe + " " + args + "\n" + err);
                 }
-            }
-
-            private static void SetLoginUrl(AgentTests agent, string url)
-            {
-                var io = new XMLIO<AgentSetting>(Path.Combine(agent.inst, RootFolderSetting.AgentSettingFileName));
-                AgentSetting setting = io.Read();
-                setting.Login_Url = url;
-                io.Write(setting);
             }
 
             // A とそのアプリサーバ（ビューア）を起動する
@@ -142,7 +133,7 @@ namespace Security.Tests
         // ビューアが A にログインすると、A の MAConnect が管理対象の全サーバへログインする
         private void ViewerLogsInToA()
         {
-            var login = new ChannelFactory<AgentService.MA.LoginCtrl>(new BasicHttpBinding(), running.loginUrl + "/Login").CreateChannel();
+            var login = new ChannelFactory<AgentService.MA.LoginCtrl>(new BasicHttpBinding(), running.a.loginUrl + "/Login").CreateChannel();
             int[] version = login.getVersion().Split('.').Select(int.Parse).ToArray();
             Assert.NotNull(login.login2(running.user, running.password, version));
         }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.ServiceModel;
 using System.Text;
 using System.Threading.Tasks;
@@ -59,13 +58,6 @@ namespace Security.Tests
             DBManagerBase.setConnectionStr(setting.DB.createConnectionStr());
         }
 
-        // エージェントのジョブ（getInstance）の exec を1回
-        private static void Exec(string type)
-        {
-            Type job = typeof(AgentService.VVAULTAUDITAgent).Assembly.GetType("AgentService.job." + type, true);
-            job.GetMethod("exec", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(job.GetMethod("getInstance").Invoke(null, null), new object[] { null });
-        }
-
         private static List<string> Access(long id, DateTime time, bool success)
         {
             List<string> row = DataRegisterTests.Share(id, time, "1");
@@ -89,7 +81,7 @@ namespace Security.Tests
             Assert.Equal(0, DataRegisterTests.Run(db, dir, csv));
             UseSetting(db);
             Task<string> received = Task.Run(() => CommonTests.receiveOneMail(listener));
-            Exec("periodic.DairyReport");
+            AgentTests.Job("periodic.DairyReport", "exec", (object)null);
             Assert.Contains("　" + yesterday.ToString("yyyy/MM/dd") + "\n　・イベント総件数 ： 3件\n　・成功イベント ： 2件\n　・失敗イベント ： 1件\n", Mail(received));
         }
 
@@ -99,7 +91,7 @@ namespace Security.Tests
         {
             UseSetting(new DBSetting { Database = db.Database + "_none", User_id = db.User_id, planePassword = db.planePassword });
             Task<string> received = Task.Run(() => CommonTests.receiveOneMail(listener));
-            Exec("periodic.DairyReport");
+            AgentTests.Job("periodic.DairyReport", "exec", (object)null);
             Assert.Contains("データベースに接続できませんでした。", Mail(received));
         }
 
@@ -114,7 +106,7 @@ namespace Security.Tests
             AgentService.job.AccumulateEventlog.getInstance(Bin);   // EventSurveillant は今成功したことに
             Task<string> received = Task.Run(() => CommonTests.receiveOneMail(listener));
             // 1回目は前回（ファイルとシーケンス）を覚えるだけ、2回目で
-            for (int i = 0; i < 2; i++) Exec("periodic.support.LogImportChecker");
+            for (int i = 0; i < 2; i++) AgentTests.Job("periodic.support.LogImportChecker", "exec", (object)null);
             Assert.Contains("一時ファイル保存先のファイルがデータベースに登録できませんでした。", Mail(received));
             Assert.Equal(new[] { "-1" }, DataRegisterTests.Query(db, "select ret_code from warn_obstacle where job_type=" + (int)WarnObstacleJobType.LogImportChecker));
         }
@@ -139,7 +131,7 @@ namespace Security.Tests
             setting.ReportMail.isSendNotifingMail = false;
             setting.DB.DB_Data_Dir = Path.Combine(dir, "main");
             Directory.CreateDirectory(setting.DB.DB_Data_Dir);
-            Exec("periodic.EnvCheck");
+            AgentTests.Job("periodic.EnvCheck", "exec", (object)null);
             Assert.Equal(File.ReadAllText(Path.Combine(Bin, RootFolderSetting.AgentSettingFileName)),
                 File.ReadAllText(Path.Combine(dir, "backup_conf", RootFolderSetting.AgentSettingFileName)));
             Assert.Equal(new[] { "-8", "-1" }, DataRegisterTests.Query(db, "select ret_code from warn_obstacle where job_type="
@@ -165,12 +157,12 @@ namespace Security.Tests
                 string outDir = Path.Combine(agent.dir, "csv");
                 Directory.CreateDirectory(outDir);
                 new ApplicationLauncher("chmod", "777 \"" + outDir + "\"").exec();   // サーバの COPY が書く
-                var io = new XMLIO<AgentSetting>(Path.Combine(agent.inst, RootFolderSetting.AgentSettingFileName));
-                AgentSetting s = io.Read();
-                s.Basic.IsAutoCSVOutput = true;
-                s.Basic.CSVOutputPath = outDir;
-                s.Basic.CSVOutputDays = 8;
-                io.Write(s);
+                agent.EditSetting(s =>
+                {
+                    s.Basic.IsAutoCSVOutput = true;
+                    s.Basic.CSVOutputPath = outDir;
+                    s.Basic.CSVOutputDays = 8;
+                });
 
                 var output = new StringBuilder();
                 Process process = agent.Start(output);
@@ -179,11 +171,7 @@ namespace Security.Tests
                     var remote = IPCObjectManager.getClientInstance().getObject<AppSrvRemoteObject>(new Uri(AgentTests.Ipc(output)));
                     agent.WithAppServer(output, "viewer", url =>
                     {
-                        var client = new AppServer.diverge.SystemSettingCtrlClient(Common.http.ServiceUtil.CreateBind("SystemSetting", TimeSpan.FromSeconds(30), false, true),
-                            new EndpointAddress(url + "/SystemSetting"));
-                        client.ClientCredentials.UserName.UserName = "viewer";
-                        client.ClientCredentials.UserName.Password = "otp-1";
-                        client.controlCSVOutput(null, 1);
+                        AgentTests.Client<AppServer.diverge.SystemSettingCtrlClient, AppServer.diverge.SystemSettingCtrl>(url, "SystemSetting", "otp-1").controlCSVOutput(null, 1);
                     });
                     string file = Path.Combine(outDir, "audit_" + today.ToString("yyMMdd") + ".csv");
                     Assert.True(AgentTests.Until(() => File.Exists(file) && !remote.IsRunningCSVOutput(), 20), output.ToString());

@@ -121,19 +121,12 @@ namespace Security.Tests
             }
         }
 
-        private static string Text(StringBuilder output)
-        {
-            lock (output) return output.ToString();
-        }
-
         [Fact]
         public void RecordedDamageStopsAndStartsPostgreSQLDropsIndexesAndJobsRunAgain()
         {
             DBSetting db = Cluster();
             Agent(db);
-            AgentSetting setting = new XMLIO<AgentSetting>(Path.Combine(agent.inst, RootFolderSetting.AgentSettingFileName)).Read();
-            setting.DB.DB_Data_Dir = data;
-            new XMLIO<AgentSetting>(Path.Combine(agent.inst, RootFolderSetting.AgentSettingFileName)).Write(setting);
+            agent.EditSetting(setting => setting.DB.DB_Data_Dir = data);
             new XMLIO<RestorationSetting>(Path.Combine(agent.inst, RootFolderSetting.RestorationFileName)).Write(new RestorationSetting { RestorationStatusEnum = RestorationStatus.DetectPgrnDamage });
             string postmaster = File.ReadLines(Path.Combine(data, "postmaster.pid")).First();
             Run("chown", "-R postgres \"" + agent.dir + "\"", null);
@@ -163,10 +156,10 @@ namespace Security.Tests
                     {
                         return false;
                     }
-                }, 30), Text(output));
+                }, 30), AgentTests.Text(output));
                 Assert.Contains("インデックスを削除しています", refused);
 
-                Assert.True(AgentTests.Until(() => Restoration().RestorationStatusEnum == RestorationStatus.AllPgrnDroped, 60), Text(output));
+                Assert.True(AgentTests.Until(() => Restoration().RestorationStatusEnum == RestorationStatus.AllPgrnDroped, 60), AgentTests.Text(output));
                 Assert.Empty(FtsIndexes());
                 Assert.NotEqual(postmaster, File.ReadLines(Path.Combine(data, "postmaster.pid")).First());
                 RestorationTable dropped = Restoration().PgrnDropTables.Single();
@@ -181,7 +174,7 @@ namespace Security.Tests
                     if (DataRegisterTests.Query(db, "select count(*) from " + Table.getTableName())[0] == "2") return true;
                     File.AppendAllText(log, id == 2 ? EventSurveillantTests.Event(id++, 5145, 1, CommonAuditTests.ShareData) : EventSurveillantTests.Event(id++, 4634, 3, new[] { "S-1-5-21-1-2-3-1001" }));
                     return false;
-                }, 60), Text(output));
+                }, 60), AgentTests.Text(output));
             }
             finally
             {
@@ -204,25 +197,19 @@ namespace Security.Tests
                 var setting = new ServiceSetting(remote.Setting);
                 setting.Basic.IndexType = 2;
                 remote.UpdateSetting(setting);
-                Assert.True(AgentTests.Until(() => Restoration().RestorationStatusEnum == RestorationStatus.AllPgrnDroped, 60), Text(output));
+                Assert.True(AgentTests.Until(() => Restoration().RestorationStatusEnum == RestorationStatus.AllPgrnDroped, 60), AgentTests.Text(output));
                 Assert.Empty(FtsIndexes());
                 Assert.Equal(started, DataRegisterTests.Query(agent.db, "select pg_postmaster_start_time()")[0]);
 
                 agent.WithAppServer(output, "viewer", url =>
                 {
-                    var binding = Common.http.ServiceUtil.CreateBind("SystemSetting", TimeSpan.FromSeconds(30), false, true);
-                    var tables = new D.SystemSettingCtrlClient(binding, new EndpointAddress(url + "/SystemSetting"));
-                    var restoration = new D.RestorationCtrlClient(binding, new EndpointAddress(url + "/Restoration"));
-                    foreach (var credentials in new[] { tables.ClientCredentials.UserName, restoration.ClientCredentials.UserName })
-                    {
-                        credentials.UserName = "viewer";
-                        credentials.Password = "otp-1";
-                    }
+                    var tables = AgentTests.Client<D.SystemSettingCtrlClient, D.SystemSettingCtrl>(url, "SystemSetting", "otp-1");
+                    var restoration = AgentTests.Client<D.RestorationCtrlClient, D.RestorationCtrl>(url, "Restoration", "otp-1");
                     EventLogTableBean table = tables.getTableList(null, Table.table_type).Single(t => t.table_number == Table.table_number);
                     Assert.Equal(EventLogTableDataStatus.NecessaryToReindex, table.DataStatus);
                     restoration.startCreateIndex(null, new[] { table });
                 });
-                Assert.True(AgentTests.Until(() => Restoration().RestorationStatusEnum == RestorationStatus.None, 30), Text(output));
+                Assert.True(AgentTests.Until(() => Restoration().RestorationStatusEnum == RestorationStatus.None, 30), AgentTests.Text(output));
                 Assert.Empty(Restoration().PgrnDropTables);
                 string[] indexes = FtsIndexes();
                 Assert.Equal(5, indexes.Length);

@@ -48,10 +48,7 @@ namespace Security.Tests
             {
                 // アーカイブ保存先はまだ無いフォルダ。taro（…1001）は 経理 と 総務 に属する
                 config = Path.Combine(agent.inst, RootFolderSetting.AgentSettingFileName);
-                var io = new XMLIO<AgentSetting>(config);
-                AgentSetting setting = io.Read();
-                setting.Basic.Arc_Dir = Path.Combine(agent.dir, "archive");
-                io.Write(setting);
+                agent.EditSetting(setting => setting.Basic.Arc_Dir = Path.Combine(agent.dir, "archive"));
                 new XMLIO<UserGroupMap>(Path.Combine(agent.inst, "inf", InfFolderSetting.UserBelongGroupFileName)).Write(new UserGroupMap { UGMap = { new[] { "S-1-5-21-1-2-3-1001", "経理,総務" } } });
 
                 // 12/7 に taro と hanako が交互に file0～file5、前の週に1件
