@@ -48,7 +48,7 @@ namespace Security.Tests
             new XMLIO<AgentSetting>(Path.Combine(inst, "VVAULTAUDITAgent.config")).Write(agent);
             File.WriteAllText(Path.Combine(inst, "logs", "VVAULTAUDITAgent.log"), "agent log");
             File.WriteAllText(Path.Combine(inst, "inf", "Bookmark.ves"), "bookmark");
-            File.WriteAllText(Path.Combine(inst, "VVAULTAUDITMAServers.config"), "<MAServers/>");
+            File.Copy(Path.Combine(Bin, RootFolderSetting.MAServersFileName), Path.Combine(inst, RootFolderSetting.MAServersFileName));   // ビルドが置く管理対象なしの設定
             File.WriteAllText(Path.Combine(inst, "LICENSE.dat"), "licence");
             File.WriteAllText(Path.Combine(inst, "STATUS.dat"), "status");
             foreach (string log in new[] { "Application", "System" })
@@ -83,6 +83,7 @@ namespace Security.Tests
                     "logs/VVAULTAUDITAgent.log" }.Select(n => top + n), zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
                 Assert.Equal("", Entry(zip, "error.txt"));
                 Assert.Equal("agent log", Entry(zip, "VVAULTAUDITAgent.log"));
+                Assert.Contains("<MASetting>", Entry(zip, "VVAULTAUDITMAServers.config"));
                 Assert.Contains("<Data Name=\"d0\">System</Data>", Entry(zip, "System.evtx"));
                 Assert.Contains("----- システム情報 Start -----", Entry(zip, "ComputerInfo.txt"));
                 DateTime d2 = new DateTime(2026, 11, 2, 10, 0, 0), d3 = new DateTime(2026, 11, 3, 10, 0, 0);
