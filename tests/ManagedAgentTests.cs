@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.Text;
 using Bravolia.Audit;
 using Bravolia.Audit.Wcf;
 using Common;
 using Common.wcf;
+using Mono.Security.Authenticode;
 using Xunit;
 
 namespace Security.Tests
@@ -46,9 +48,17 @@ namespace Security.Tests
                     string listener = Path.Combine(config, ".mono", "httplistener");
                     Directory.CreateDirectory(listener);
                     string pem = Path.Combine(a.dir, "cert.pem"), key = Path.Combine(a.dir, "key.pem");
-                    Run(config, "openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -addext subjectAltName=DNS:localhost -keyout " + key + " -out " + pem);
-                    Run(config, "openssl", "x509 -in " + pem + " -outform DER -out " + Path.Combine(listener, port + ".cer"));
-                    Run(config, "openssl", "rsa -in " + key + " -outform PVK -pvk-none -out " + Path.Combine(listener, port + ".pvk"));
+                    string cer = Path.Combine(listener, port + ".cer"), pvk = Path.Combine(listener, port + ".pvk");
+                    // Mono の HttpListener（btls）は RSA 鍵のおよそ30に1つを使えない（秘密鍵の値を全長に 0 で詰めると DER の整数が最短でなくなる鍵）：
+                    // 証明書を鍵の無いまま持ち、https の接続をすべて閉じる。リスナーと同じ読み方で鍵が付くまで鍵を作り直す
+                    int tries = 0;
+                    do
+                    {
+                        Run(config, "openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -addext subjectAltName=DNS:localhost -keyout " + key + " -out " + pem);
+                        Run(config, "openssl", "x509 -in " + pem + " -outform DER -out " + cer);
+                        Run(config, "openssl", "rsa -in " + key + " -outform PVK -pvk-none -out " + pvk);
+                    }
+                    while (!new X509Certificate2(cer).CopyWithPrivateKey(PrivateKey.CreateFromFile(pvk).RSA).HasPrivateKey && ++tries < 5);
                     Run(config, "cert-sync", "--quiet --user " + pem);
                     a.ConfigHome = b.ConfigHome = config;
                     b.EditSetting(setting => setting.Login_Url = "https://localhost:" + port);
@@ -143,7 +153,7 @@ namespace Security.Tests
         {
             ManagedAgentServerInfo info = null;
             bool reached = AgentTests.Until(() => (info = running.remoteA.getAllMAServers().Single(s => s.ServerName == name)).ServerStatus == status, 30);
-            lock (running.outputA) Assert.True(reached, name + ": " + info.ServerStatus + " " + info.ErrorMessage + "\n" + running.outputA);
+            lock (running.outputA) Assert.True(reached, name + ": " + info.ServerStatus + " " + info.ErrorMessage + "\n" + running.outputA + "\nB:\n" + AgentTests.Text(running.outputB));
             return info;
         }
 
