@@ -153,7 +153,7 @@ namespace Security.Tests
         {
             ManagedAgentServerInfo info = null;
             bool reached = AgentTests.Until(() => (info = running.remoteA.getAllMAServers().Single(s => s.ServerName == name)).ServerStatus == status, 30);
-            lock (running.outputA) Assert.True(reached, name + ": " + info.ServerStatus + " " + info.ErrorMessage + "\n" + running.outputA + "\nB:\n" + AgentTests.Text(running.outputB));
+            Assert.True(reached, name + ": " + info.ServerStatus + " " + info.ErrorMessage + "\n" + AgentTests.Text(running.outputA) + "\nB:\n" + AgentTests.Text(running.outputB));
             return info;
         }
 
