@@ -1,5 +1,6 @@
 using System;
 using System.DirectoryServices.AccountManagement;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 
 namespace Common
@@ -9,10 +10,23 @@ namespace Common
     /// </summary>
     public static class ComputerInfo
     {
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        private static extern int NetGetJoinInformation(string server, out IntPtr name, out int status);
+
+        [DllImport("netapi32.dll")]
+        private static extern int NetApiBufferFree(IntPtr buffer);
         /// <summary>所属ドメイン名（ワークグループではコンピュータ名）</summary>
         public static string DOMAIN_NAME
         {
-            get { return Environment.UserDomainName; }
+            get
+            {
+                IntPtr name;
+                int status;
+                if (NetGetJoinInformation(null, out name, out status) != 0)
+                    return Environment.MachineName;
+                try { return status == 3 ? Marshal.PtrToStringUni(name) : Environment.MachineName; }
+                finally { NetApiBufferFree(name); }
+            }
         }
 
         public static bool IsDomain
@@ -26,7 +40,7 @@ namespace Common
             get
             {
                 using (PrincipalContext context = new PrincipalContext(IsDomain ? ContextType.Domain : ContextType.Machine, DOMAIN_NAME))
-                using (Principal user = Principal.FindByIdentity(context, IdentityType.SamAccountName, Environment.UserName))
+                using (Principal user = Principal.FindByIdentity(context, IdentityType.SamAccountName, IsDomain ? Environment.MachineName + "$" : Environment.UserName))
                 {
                     return user.Sid.AccountDomainSid;
                 }
