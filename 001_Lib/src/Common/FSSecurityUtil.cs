@@ -56,7 +56,7 @@ namespace Common
             RESOURCEUSAGE_ALL = (RESOURCEUSAGE_CONNECTABLE | RESOURCEUSAGE_CONTAINER | RESOURCEUSAGE_ATTACHED),//リソースが接続可能かどうかに関係なく使用される
         }
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         private struct NETRESOURCE
         {
             public uint dwScope;
@@ -238,7 +238,8 @@ namespace Common
                 AceFlags aceFlag = convAceFlag(baseRule.InheritanceFlags, baseRule.PropagationFlags);
 
                 
-                aceFlag |= AceFlags.AuditFlags;// AuditRuleは監査を指定するため
+                if (baseRule.AuditFlags == (AuditFlags.Success | AuditFlags.Failure))
+                    aceFlag |= AceFlags.AuditFlags;// AuditRuleは監査を指定するため
                 if (isDir || baseRule.IsInherited)
                     aceFlag |= AceFlags.Inherited;
                 if (baseRule.AuditFlags == AuditFlags.Success)
