@@ -202,6 +202,16 @@ namespace Security.Tests
                 try
                 {
                     new ApplicationLauncher("usermod", "-a -G " + group + " " + user).exec();
+
+                    // 単独で起動し、作業フォルダのファイル名だけを指定しても書く
+                    var alone = new ProcessStartInfo(Path.Combine(Bin, "VVAULTAUDITOutputGroups.exe"), "-p Group.ves") { UseShellExecute = false, WorkingDirectory = dir };
+                    using (Process p = Process.Start(alone))
+                    {
+                        p.WaitForExit();
+                        Assert.Equal(0, p.ExitCode);
+                    }
+                    Assert.Contains(new XMLIO<UserGroupMap>(Path.Combine(dir, "Group.ves")).Read().UGMap, e => e[1].Split(',').Contains(group));
+
                     using (var agent = new AgentTests("vaudit_pj_"))
                     {
                         var output = new StringBuilder();

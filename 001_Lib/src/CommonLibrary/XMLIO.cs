@@ -37,7 +37,7 @@ namespace Common
             if (filePath == null) throw new ArgumentException("filePathがnull");
             if (setting == null) throw new ArgumentException("settingがnull");
             string basedir = Path.GetDirectoryName(filePath);
-            Directory.CreateDirectory(basedir);     //親ディレクトリがなければ作る
+            if (!string.IsNullOrEmpty(basedir)) Directory.CreateDirectory(basedir);     //親ディレクトリがなければ作る
             //テンポラリファイル
             string tmpFilename = null;
             do
