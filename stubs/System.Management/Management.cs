@@ -209,15 +209,18 @@ namespace System.Management
     public class ManagementObject : ManagementBaseObject
     {
         private readonly ManagementPath path;
+        private readonly ManagementScope scope;
 
         public ManagementObject(string path) : this(new ManagementPath(path)) { }
+
+        public ManagementObject(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : this(path) { this.scope = scope; }
 
         private ManagementObject(ManagementPath path) : base(path.ClassName, null, false) { this.path = path; }
 
         internal ManagementObject(string className, IDictionary<string, object> properties, bool open)
             : base(className, properties, open) { }
 
-        internal override void Bind() { Load(ThisMachine.Get(path)); }
+        internal override void Bind() { if (scope != null) scope.Connect(); Load(ThisMachine.Get(path)); }
 
         public ManagementBaseObject GetMethodParameters(string methodName) { throw ThisMachine.NoMethod(ClassName, methodName); }
 

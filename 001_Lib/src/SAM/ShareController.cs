@@ -24,7 +24,7 @@ namespace Common
         /// <returns>エスケープ済みの値</returns>
         private static string escapeWql(string value)
         {
-            return (value == null) ? null : value.Replace("'", "\\'");
+            return (value == null) ? null : value.Replace("\\", "\\\\").Replace("'", "\\'");
         }
 
         /// <summary>
@@ -157,8 +157,8 @@ namespace Common
         /// <param name="dacl">DACL</param>
         public void setShareInfo(string sharename, uint? maximumAllowed, string description, DACL dacl)
         {
-            ManagementObject share = new ManagementObject(
-                string.Format(@"\root\cimv2:Win32_Share.Name='{0}'", sharename));
+            ManagementObject share = new ManagementObject(getMngScope(),
+                new ManagementPath(string.Format(@"Win32_Share.Name='{0}'", escapeWql(sharename))), null);
 
             ManagementObject paramDacl = (dacl == null) ? null : dacl.convert();
             uint result = (uint)share.InvokeMethod("SetShareInfo", new object[] { maximumAllowed, description, paramDacl });
