@@ -19,6 +19,7 @@ namespace Common.eventlog {
 		internal struct AUDIT_PARAMS {
 			public uint Length;
 			public ushort Flags;
+			private ushort FlagsHigh;
 			public ushort Count;
 			public IntPtr Parameters;
 		}
