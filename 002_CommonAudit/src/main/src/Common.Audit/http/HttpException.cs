@@ -46,7 +46,7 @@ namespace Common.http
             else
             {
                 this.Code = http.Code;
-                this.msg = e.Message;
+                this.msg = http.Message;
             }
         }
 
