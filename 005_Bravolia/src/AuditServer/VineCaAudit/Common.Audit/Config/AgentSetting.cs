@@ -70,6 +70,7 @@ namespace Bravolia.Audit
             copy.Mail = Mail.copyObj();
             copy.ReportMail = (ReportMailSetting)ReportMail.copyObj();
             copy.Domain = (DomainSetting)Domain.copyObj();
+            copy.EventLog = (EventLogSetting)EventLog.copyObj();
             copy.AccessMonitoringNotifing = AccessMonitoringNotifing.copyObj();
             copy.AttackDetectionSettingBean = (AttackDetectionSettingBean)AttackDetectionSettingBean.copyObj();
             copy.WebSiteProxy = (ProxySetting)WebSiteProxy.copyObj();

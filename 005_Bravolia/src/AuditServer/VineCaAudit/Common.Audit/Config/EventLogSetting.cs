@@ -18,5 +18,12 @@ namespace Bravolia.Audit
         {
             return Filters.FirstOrDefault(f => f.Key == key);
         }
+
+        public object copyObj()
+        {
+            EventLogSetting copy = (EventLogSetting)MemberwiseClone();
+            copy.Filters = Filters.ConvertAll(f => (EventLogFilter)f.copyObj());
+            return copy;
+        }
     }
 }
