@@ -165,12 +165,15 @@ namespace Bravolia.Audit
         /// <returns>サーバ情報</returns>
         public ManagedAgentServerInfo getCachedInf(string serverId)
         {
-            var mas = _cache.Find(x => serverId.Equals(x.ServerID));
-            if (mas != null && mas.getData().IsUseProxy)
+            lock (loclobj)
             {
-                mas.getData().Proxy = Proxy;
+                var mas = _cache.Find(x => serverId.Equals(x.ServerID));
+                if (mas != null && mas.getData().IsUseProxy)
+                {
+                    mas.getData().Proxy = Proxy;
+                }
+                return mas;
             }
-            return mas;
         }
 
         /// <summary>
@@ -228,7 +231,10 @@ namespace Bravolia.Audit
         /// <returns>ソート済み管理サーバ情報リスト</returns>
         public List<ManagedAgentServerInfo> getAllInfCacheData()
         {
-            return new List<ManagedAgentServerInfo>(_cache);
+            lock (loclobj)
+            {
+                return new List<ManagedAgentServerInfo>(_cache);
+            }
         }
     }
 }
