@@ -186,6 +186,9 @@ namespace Security.Tests
             {
             }
             Assert.True(shown == null || shown.All(s => s.ServerName != "agent-b"));
+
+            // ビューアは1件を読み直して受け取れる（ReloadManagedAgentServerInfo は A の checkMAServer の答え）
+            Assert.Equal("agent-b", Viewer().ReloadManagedAgentServerInfo(info.ServerID).ServerName);
         }
 
         [Fact]

@@ -222,6 +222,15 @@ namespace Bravolia.Audit
             ErrorNumber                 = "0";
         }
 
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            if (_server == null)
+            {
+                _server = new ManagedAgentServer();
+            }
+        }
+
         #endregion
 
         #region 一般メソッド
