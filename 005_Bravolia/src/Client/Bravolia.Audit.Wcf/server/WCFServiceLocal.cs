@@ -1738,7 +1738,7 @@ namespace Bravolia.Audit.Wcf
                     EventLogTableBean target = targets.Where(x => x.table_type.Equals(active.table_type) && x.table_number == active.table_number).FirstOrDefault();
                     if (target != null)
                     {
-                        if (isEqual(target))
+                        if (isEqual(active))
                         {
                             logger.DebugFormat("既に実行中：{0}, {1}", target.table_type, target.table_number);
                             return 1;
