@@ -51,6 +51,7 @@ namespace Bravolia.Audit.IO {
         {
             get
             {
+                sr.Flush();
                 return sr.BaseStream.Length;
             }
         }
