@@ -97,7 +97,7 @@ namespace Bravolia.Audit.IO
 						var list = message.Split(" ".ToArray(), StringSplitOptions.RemoveEmptyEntries);
 
 						// 物理アドレスがある場合はテーブルに登録
-						if (Regex.IsMatch(list[0], @"\d*\.\d*\.\d*\.\d*") && !maclist.ContainsKey(list[0])) maclist.Add(list[0], list[1]);
+						if (list.Length > 1 && Regex.IsMatch(list[0], @"\d*\.\d*\.\d*\.\d*") && !maclist.ContainsKey(list[0])) maclist.Add(list[0], list[1]);
 					};
 
 				// 実行
