@@ -208,6 +208,7 @@ namespace Bravolia.Audit.DB
                                 break;
                             default:
                                 // 非サポート
+                                sb.Length -= p.cattr.Name.Length + 2;
                                 break;
                         }
                     }
@@ -263,7 +264,7 @@ namespace Bravolia.Audit.DB
 
                     try
                     {
-                        if (!reader.IsDBNull(i))
+                        if (x != null && !reader.IsDBNull(i))
                             x.pinf.SetValue(d, reader.GetValue(i));
                     }
                     catch (Exception e)
