@@ -90,16 +90,29 @@ namespace Security.Tests
         [Fact]
         public void WeekPastRetentionIsArchivedDroppedAndRestoredWithTheSameRows()
         {
-            EventLogTableBean old = Archive();
-            string dump = setting.Basic.getAuditDmpFilePath(old, true);
-            Assert.Equal(new[] { "400|" + HashConverter.ComputeHashStr(AlgorithmName.SHA256, dump) + "|" }, Status(db, old));
-            var current = new EventLogTableBean { table_type = old.table_type, table_number = QueryEventLogTable.createTableNumber(DateTime.Now, DayOfWeek.Sunday) };
-            Assert.Equal(new[] { "100||" + current.getTableName() }, Status(db, current));
+            // 利用者自身のパスワードファイル（libpq の設定フォルダ）はツールの実行の後にも残る
+            string own = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "postgresql", "pgpass.conf");
+            bool had = File.Exists(own);
+            Directory.CreateDirectory(Path.GetDirectoryName(own));
+            if (!had) File.WriteAllText(own, "");
+            try
+            {
+                EventLogTableBean old = Archive();
+                string dump = setting.Basic.getAuditDmpFilePath(old, true);
+                Assert.Equal(new[] { "400|" + HashConverter.ComputeHashStr(AlgorithmName.SHA256, dump) + "|" }, Status(db, old));
+                var current = new EventLogTableBean { table_type = old.table_type, table_number = QueryEventLogTable.createTableNumber(DateTime.Now, DayOfWeek.Sunday) };
+                Assert.Equal(new[] { "100||" + current.getTableName() }, Status(db, current));
 
-            string error;
-            Assert.True(Restore(old, out error), error);
-            Assert.Equal(2, rows.Length);
-            Assert.Equal(rows, DataRegisterTests.Query(db, "select t::text from " + old.getTableName() + " t order by id"));
+                string error;
+                Assert.True(Restore(old, out error), error);
+                Assert.Equal(2, rows.Length);
+                Assert.Equal(rows, DataRegisterTests.Query(db, "select t::text from " + old.getTableName() + " t order by id"));
+                Assert.True(File.Exists(own));
+            }
+            finally
+            {
+                if (!had) File.Delete(own);
+            }
         }
 
         [Fact]

@@ -193,9 +193,9 @@ namespace Bravolia.Audit.DB
         public static void CreatePasswordFile(DBSetting setting)
         {
             var di = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "postgresql"));
-            string pgpass = Path.Combine(di.FullName, "pgpass.conf");
+            string pgpass = Path.Combine(di.FullName, "pgpass_pgctrl.conf");
             var sw = File.CreateText(pgpass);
-            // Windows 以外の libpq はこの場所を読まないので PGPASSFILE で指す（所有者以外が読めるファイルは無視される）
+            // libpq はこのファイルを既定では読まないので PGPASSFILE で指す（所有者以外が読めるファイルは無視される）
             Environment.SetEnvironmentVariable("PGPASSFILE", pgpass);
             if (Path.DirectorySeparatorChar == '/') new Mono.Unix.UnixFileInfo(pgpass).FileAccessPermissions = Mono.Unix.FileAccessPermissions.UserRead | Mono.Unix.FileAccessPermissions.UserWrite;
             sw.WriteLine(setting.Server + ":" + setting.Port + ":" + setting.Database + ":" + setting.User_id + ":" + setting.planePassword);
@@ -208,8 +208,7 @@ namespace Bravolia.Audit.DB
         {
             try
             {
-                var di = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "postgresql"));
-                di.Delete(true);
+                File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "postgresql", "pgpass_pgctrl.conf"));
             }
             catch (DirectoryNotFoundException)
             {
