@@ -153,7 +153,7 @@ namespace AgentService.job
 						}
 						catch (FailDBControleException e)
 						{
-							if (e.ErrorCode.Equals("57014"))
+							if (e.ErrorCode.Equals("57014") && isCanceled)
 							{
 								logger.InfoFormat("CSV出力のSQLがキャンセルされました。");
 							}
