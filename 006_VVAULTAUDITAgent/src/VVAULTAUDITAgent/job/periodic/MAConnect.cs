@@ -455,7 +455,7 @@ namespace AgentService.job.periodic
                                                            serverInf.setServerErr(che);
                                                            logger.Error("ログイン後対象情報取得失敗", che);
                                                        }
-                                                       else
+                                                       else if (chmasvinf != null)
                                                        {
                                                            chmasvinf.mergeTo(serverInf);
                                                        }
