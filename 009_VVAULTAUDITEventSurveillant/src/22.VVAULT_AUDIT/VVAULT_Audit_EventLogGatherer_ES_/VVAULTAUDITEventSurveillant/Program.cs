@@ -295,11 +295,13 @@ namespace EventSurveillant
                         }
                     }
 
+                    esvEndSt = ESVRemoteObject.SurveillantEndStatus.ERROR;
                     return -3;
                 }
                 catch (Exception e)
                 {
                     writeErrorMsg("イベントログ読み込みエラー", e);
+                    esvEndSt = ESVRemoteObject.SurveillantEndStatus.ERROR;
                     ret = -2;
                 }
                 finally
