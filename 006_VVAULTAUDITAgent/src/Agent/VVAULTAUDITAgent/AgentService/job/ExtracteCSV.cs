@@ -153,7 +153,7 @@ namespace AgentService.job
 						}
 						catch (FailDBControleException e)
 						{
-							if (e.ErrorCode.Equals("57014") && isCanceled)
+							if (e.ErrorCode.Equals(FailDBControleException.QUERY_CANCELED) && isCanceled)
 							{
 								logger.InfoFormat("CSV出力のSQLがキャンセルされました。");
 							}
