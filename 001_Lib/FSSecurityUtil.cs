@@ -274,7 +274,7 @@ namespace Common
 
             CommonSecurityDescriptor csd = new CommonSecurityDescriptor(isDir, false,
                 ControlFlags.None, oidSI,
-                new SecurityIdentifier(WellKnownSidType.NullSid, null), sysacl.Count == 0 ? null : sysacl, dacl.Count == 0 ? null : dacl
+                new SecurityIdentifier(WellKnownSidType.NullSid, null), sysacl.Count == 0 ? null : sysacl, dacl
                 );
             csd.SetDiscretionaryAclProtection(false, true);
             csd.SetSystemAclProtection(false, true);
@@ -357,7 +357,7 @@ namespace Common
                 ControlFlags.None,
                 (SecurityIdentifier)baseFS.GetOwner(typeof(SecurityIdentifier)),
                 (SecurityIdentifier)baseFS.GetGroup(typeof(SecurityIdentifier)),
-                sysacl.Count == 0 ? null : sysacl, dacl.Count == 0 ? null : dacl
+                sysacl.Count == 0 ? null : sysacl, dacl
                 );
             csd.SetDiscretionaryAclProtection(true, true);
             csd.SetSystemAclProtection(true, true);

@@ -60,7 +60,7 @@ namespace Common
                 ManagementObjectCollection mmos = searcher.Get();
                 foreach (ManagementObject mo in mmos)
                 {
-                    ret.Add(ShareInf.Get(mo));
+                    ret.Add(ShareInf.Get(mo, mmScope));
                 }
             }
 
@@ -467,12 +467,13 @@ namespace Common
             /// <summary>
             /// 共有のセキュリティ記述子からDACLを作成する
             /// </summary>
+            /// <param name="scope">共有のあるホストのスコープ</param>
             /// <param name="shareName">共有名</param>
             /// <returns>DACL</returns>
-            internal static DACL Get(string shareName)
+            internal static DACL Get(ManagementScope scope, string shareName)
             {
-                ManagementObject share = new ManagementObject(
-                    string.Format(@"\root\cimv2:win32_LogicalShareSecuritySetting.Name='{0}'", shareName));
+                ManagementObject share = new ManagementObject(scope,
+                    new ManagementPath(string.Format(@"win32_LogicalShareSecuritySetting.Name='{0}'", escapeWql(shareName))), null);
                 ManagementBaseObject outParams = share.InvokeMethod("GetSecurityDescriptor", null, null);
 
                 //戻り値チェック
@@ -564,15 +565,16 @@ namespace Common
             /// WMIオブジェクトから共有情報を作成する。
             /// </summary>
             /// <param name="mo">WMIオブジェクト</param>
+            /// <param name="scope">moを取得したスコープ</param>
             /// <returns>共有情報</returns>
-            internal static ShareInf Get(ManagementObject mo)
+            internal static ShareInf Get(ManagementObject mo, ManagementScope scope)
             {
                 ShareInf ret = new ShareInf();
                 ret.Name = mo["Name"].ToString();
                 ret.Description = mo["Description"].ToString();
                 ret.Path = mo["Path"].ToString();
                 ret.MaximumAllowed = (uint?)mo["MaximumAllowed"];
-                ret.DACL = DACL.Get(ret.Name);
+                ret.DACL = DACL.Get(scope, ret.Name);
                 return ret;
             }
 
